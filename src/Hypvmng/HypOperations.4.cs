@@ -632,7 +632,7 @@ namespace Hypvmng
         /// that the capabilities mark with the Default value role. Throws ManagementException when
         /// no capability has that role. The returned object belongs to the caller.
         /// </summary>
-        private static ManagementObject GetDefaultObjectFromResourcePool(ManagementObject resourcePool, ManagementScope scope)
+        internal static ManagementObject GetDefaultObjectFromResourcePool(ManagementObject resourcePool, ManagementScope scope)
         {
             using (ManagementObjectCollection allocationCapabilities =
             resourcePool.GetRelated(

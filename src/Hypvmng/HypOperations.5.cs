@@ -750,7 +750,7 @@ namespace Hypvmng
             {
                 // is Windows 8 
                 Logger.WriteLogLine("Calling AddVirtualSystemResources");
-                objVhdSD = Utility.GetResourceAllocationSettingData(gbVars.m_MngScope, 6,
+                objVhdSD = Utility.GetResourceAllocationsettingDataDefault(gbVars.m_MngScope, 6,
                 "Microsoft Synthetic SCSI Controller", "");
                 inParams = gbVars.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                 inParams["TargetSystem"] = objComputer.Path.Path;
@@ -763,7 +763,7 @@ namespace Hypvmng
             {
                 // is windows 8.1
                 Logger.WriteLogLine("Get GetResourceAllocationSettingData");
-                objVhdSD = Utility.GetResourceAllocationSettingData(gbVars.m_MngScope, 6,
+                objVhdSD = Utility.GetResourceAllocationsettingDataDefault(gbVars.m_MngScope, 6,
                 "Microsoft:Hyper-V:Synthetic SCSI Controller", "");
                 Logger.WriteLogLine("Get AddResourceSettings method");
                 inParams = gbVars.m_virtualSystemService.GetMethodParameters("AddResourceSettings");

@@ -218,7 +218,7 @@ namespace Hypvmng
                     // still added with what was read so far.
                     try
                     {
-                        ManagementObject settingData = Utility.GetVirtualSystemSettingData(mo);
+                        ManagementObject settingData = Utility.GetVirtualMachineSettings(mo);
                         Logger.WriteLogLine("BIOSSerialNumber:" + settingData["BIOSSerialNumber"]);
                         guestInfo.strVmGeneration = settingData["VirtualSystemSubType"].ToString();
                             // network settings

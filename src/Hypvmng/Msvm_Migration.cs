@@ -186,10 +186,10 @@ namespace Hypvmng
                     hr = (int)ErrorCodes.ErrorFindVm; return hr;
                 }
 
-                using (ManagementObject systemSettings = Utility.GetVirtualSystemSettingData(computerSystem))
+                using (ManagementObject systemSettings = Utility.GetVirtualMachineSettings(computerSystem))
                 {
                     String[] resourceDataSettings = null;
-                    ManagementObject[] vhdSettings = Utility.GetVhdSettings(systemSettings);
+                    ManagementObject[] vhdSettings = Utility.GetVhdSettingsFromVirtualMachineSettings(systemSettings);
                     if (vhdSettings != null)
                     {
                         resourceDataSettings = new String[vhdSettings.Length];

@@ -79,6 +79,125 @@ namespace Hypvmng
 
 
     /// <summary>
+    /// Codes and values the session and host operations compare with. Each takes its value from
+    /// ErrorCodes or ReturnCode where one of those already holds it.
+    /// </summary>
+    public static class HypInterface
+    {
+        public const int WMITYPE_2012 = 1;
+        public const int WMITYPE_2012R2 = 2;
+
+        public const int RET_SUCCESS = ErrorCodes.NoError;
+        public const int RET_MAN_SCOPE_CONNECT_EXCEPTION = ErrorCodes.ErrorGetHypervApi;
+        public const int RET_SESSION_EXISTED = ErrorCodes.ErrorSessionAlreadyExists;
+        public const int RET_ERROR_NON_WMI_CLASS = ErrorCodes.ErrorConnectRootScope;
+        public const int RET_ERROR_VM_NOT_EXISTS = ErrorCodes.ErrorFindVm;
+        public const int RET_ERROR_VM_DATA_LOAD = ErrorCodes.ErrorGetVmSettings;
+        public const int RET_ERROR_NETWORK_ADAPTER_ADD = ErrorCodes.ErrorCreateNetworkAdapter;
+        public const int RET_ERROR_SHUTREST_OPERATION = ErrorCodes.ErrorShutdownRestart;
+        public const int RET_ERROR_SHUTREST_WIN32OPER = ErrorCodes.ErrorGeneralException;
+        public const int RET_ERROR_VM_REALIZEPLANNEDSYSTEM = ErrorCodes.realizeSystemFailed;
+
+        public const UInt32 WMI_JOB_STARTED = ReturnCode.Started;
+        public const UInt32 WMI_SUCCESS = ReturnCode.Completed;
+
+        public const int SHUT_REST_HOST_SHUTDOWN = 0;
+        public const int SHUT_REST_HOST_REST = 1;
+
+        /// <summary>
+        /// ValueRole of Msvm_SettingsDefineCapabilities.
+        /// </summary>
+        public enum VALUE_ROLE : UInt16
+        {
+            Default = 0
+        }
+    }
+
+    public enum ErrorCode
+    {
+        ERR_VM_CREATE = ErrorCodes.ErrorCreateVm,
+        ERR_VM_NOT_FOUND = ErrorCodes.ErrorFindVm,
+        ERR_INVALID_CREDENTIALS = ErrorCodes.ErrorConnection,
+        ERR_CP_NOTFOUND = ErrorCodes.ErrorGetCheckpoint,
+        ERR_VM_CHKPOINT_CREATE = ErrorCodes.ErrorCreateCheckpoint,
+        ERR_CP_CONVERT = ErrorCodes.ErrorCreateReferencePoint,
+        ERR_FAILED_TO_EXPORT_CP = ErrorCodes.ErrorExportCheckPoint
+    }
+
+    public static class Constants
+    {
+        public const UInt32 WMI_JOB_STATUS_STARTED = ReturnCode.Started;
+        public const UInt32 WMI_SUCCESS = ReturnCode.Completed;
+    }
+
+    /// <summary>
+    /// JobState of a CIM concrete job.
+    /// </summary>
+    public enum JobState : UInt16
+    {
+        New = 2,
+        Starting = 3,
+        Running = 4,
+        Suspended = 5,
+        ShuttingDown = 6,
+        Completed = 7,
+        Terminated = 8,
+        Killed = 9,
+        Exception = 10,
+        Service = 11
+    }
+
+    public enum MigrationType : UInt16
+    {
+        Storage = 32769
+    }
+
+    #region WMI class and property names
+    public static class Msvm_Names
+    {
+        public const string Msvm_VirtualSystemMigrationSettingData = "Msvm_VirtualSystemMigrationSettingData";
+    }
+
+    public static class Msvm_VirtualSystemMigrationService
+    {
+        public const string ComputerSystem = "ComputerSystem";
+        public const string DestinationHost = "DestinationHost";
+        public const string MigrationSettingData = "MigrationSettingData";
+        public const string NewSystemSettingData = "NewSystemSettingData";
+        public const string NewResourceSettingData = "NewResourceSettingData";
+    }
+
+    public static class Msvm_StorageAllocationSettingData
+    {
+        public const string HostResource = "HostResource";
+        public const string PoolId = "PoolId";
+    }
+
+    public static class Msvm_VirtualSystemSettingData
+    {
+        public const string ConfigurationDataRoot = "ConfigurationDataRoot";
+        public const string SnapshotDataRoot = "SnapshotDataRoot";
+        public const string SwapFileDataRoot = "SwapFileDataRoot";
+    }
+
+    public static class Msvm_ConcreteJob
+    {
+        public const string JobState = "JobState";
+        public const string PercentComplete = "PercentComplete";
+    }
+
+    public static class Msvm_VirtualSystemMigrationSettingData
+    {
+        public const string MigrationType = "MigrationType";
+    }
+
+    public static class Msvm_VirtualSystemMigrationCapabilities
+    {
+        public const string AsynchronousMethodsSupported = "AsynchronousMethodsSupported";
+    }
+    #endregion
+
+    /// <summary>
     /// return code of hyper-v apis
     /// </summary>
     public static class ReturnCode
