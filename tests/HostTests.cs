@@ -12,7 +12,7 @@ namespace Hypvmng.Tests
     /// </summary>
     public abstract class HostTests
     {
-        protected const string Host = "HV01", Solo = "HVSOLO", Domain = "CORP", User = "admin", Password = "Passw0rd!";
+        protected const string Local = "", Host = "HV01", Solo = "HVSOLO", Domain = "CORP", User = "admin", Password = "Passw0rd!";
 
         static HostTests()
         {

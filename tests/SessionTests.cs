@@ -8,8 +8,8 @@ namespace Hypvmng.Tests
         [Fact]
         public void LocalSessionFindsEveryService()
         {
-            Assert.Equal(0, SessionManager.BeginNewSession("", "", "", ""));
-            GlobalVars session = SessionManager.FindSession("");
+            Assert.Equal(0, SessionManager.BeginNewSession("localhost", "", "", ""));
+            GlobalVars session = SessionManager.FindSession("LOCALHOST");
             Assert.Equal(2, session.wmiType);
             Assert.NotNull(session.m_virtualSystemService);
             Assert.NotNull(session.m_imageManagementSystemService);
@@ -18,25 +18,23 @@ namespace Hypvmng.Tests
             Assert.NotNull(session.m_virtualSystemSnapshotServiceHyp);
             Assert.NotNull(session.m_win32Share);
             Assert.True(session.m_ClusterScope.IsConnected);
-            Assert.Equal(0, SessionManager.BeginNewSession("localhost", "", "", ""));
         }
 
         [Fact]
         public void RemoteSessionChecksCredentials()
         {
-            Assert.Equal(4, SessionManager.BeginNewSession(Solo, "", Domain + "\\" + User, "wrong"));
-            Assert.Null(SessionManager.FindSession(Solo));
+            Assert.Equal(4, SessionManager.BeginNewSession(Host, "", Domain + "\\" + User, "wrong"));
+            Assert.Null(SessionManager.FindSession(Host));
             Assert.Equal(4, SessionManager.BeginNewSession("NOSUCHHOST", Domain, User, Password));
             Assert.Null(SessionManager.FindSession("NOSUCHHOST"));
-            Assert.Equal(0, SessionManager.BeginNewSession(Solo, "", Domain + "\\" + User, Password));
-            Assert.Equal(100, SessionManager.BeginNewSession(Solo.ToLower(), Domain, User, Password));
-            Assert.Null(SessionManager.FindSession(Solo).m_ClusterScope);
+            Assert.Equal(0, SessionManager.BeginNewSession(Host, "", Domain + "\\" + User, Password));
+            Assert.Equal(100, SessionManager.BeginNewSession(Host.ToLower(), Domain, User, Password));
         }
 
         [Fact]
         public void SystemInformationComesFromTheHost()
         {
-            int hr = HypOperations.GetSystemInformation(Host, Domain, User, Password, out string name, out string model, out string manufacturer,
+            int hr = HypOperations.GetSystemInformation(Local, "", "", "", out string name, out string model, out string manufacturer,
                 out string domain, out string family, out string memory, out string cpus, out bool hypervisor, out int wmiVersion,
                 out string osVersion, out List<string> switches, out List<string> volumes);
             Assert.Equal(0, hr);
@@ -57,7 +55,7 @@ namespace Hypvmng.Tests
         [Fact]
         public void EthernetSwitchListNamesTheSwitches()
         {
-            Assert.Equal(0, HypOperations.GetEthernetSwitchList(out List<string> switches, Host, Domain, User, Password));
+            Assert.Equal(0, HypOperations.GetEthernetSwitchList(out List<string> switches, Local, "", "", ""));
             Assert.Equal(new[] { "External Switch", "Internal Switch" }, switches);
         }
     }

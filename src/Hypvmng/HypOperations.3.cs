@@ -316,8 +316,8 @@ namespace Hypvmng
                 return 14;
             }
             // Cluster details need a connected cluster scope; 19 is returned when the host has
-            // none.
-            if (gVars.m_ClusterScope.IsConnected == false)
+            // none (the session leaves m_ClusterScope null then).
+            if (gVars.m_ClusterScope == null || gVars.m_ClusterScope.IsConnected == false)
             {
                 return 19;
             }

@@ -1270,7 +1270,7 @@ namespace Hypvmng
             {
                 ManagementBaseObject outParams = null;
 
-                ManagementObjectSearcher searcher1 = new ManagementObjectSearcher(OSOperation.m_CimV2Scope, new ObjectQuery(queryOS));
+                ManagementObjectSearcher searcher1 = new ManagementObjectSearcher(OSOperation.m_RootScope, new ObjectQuery(queryOS));
                 // ManagementObjectSearcher's constructor never returns null, so this check never
                 // fires.
                 if (null == searcher1)

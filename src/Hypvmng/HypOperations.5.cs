@@ -560,8 +560,11 @@ namespace Hypvmng
             int ret = 0;
             GlobalVars gbVars = new GlobalVars();
 
-            // The connection result is kept as the return value if no matching service is found.
+            // A failed connection returns its code at once; otherwise the connection result (0)
+            // is kept as the return value if no matching service is found.
             ret = GetManageObjectAndScopeNonHypv(strTargetMachine, strDomain, strUsername, strPassword, ref gbVars);
+            if (ret > 0)
+                return ret;
 
 
             string strService = "";

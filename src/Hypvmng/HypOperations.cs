@@ -245,13 +245,13 @@ namespace Hypvmng
                             Logger.WriteLogLine(String.Format("Item Volume {0}", dedp.Volume));
                         // String.Format on an array logs the array's type name, not its elements.
                         if (dedp.ExcludeFileType != null)
-                            Logger.WriteLogLine(String.Format("Item ExcludeFileType {0}", dedp.ExcludeFileType));
+                            Logger.WriteLogLine(String.Format("Item ExcludeFileType {0}", (object)dedp.ExcludeFileType));
                         if (dedp.ExcludeFileTypeDefault != null)
-                            Logger.WriteLogLine(String.Format("Item ExcludeFileTypeDefault {0}", dedp.ExcludeFileTypeDefault));
+                            Logger.WriteLogLine(String.Format("Item ExcludeFileTypeDefault {0}", (object)dedp.ExcludeFileTypeDefault));
                         if (dedp.ExcludeFolder != null)
-                            Logger.WriteLogLine(String.Format("Item ExcludeFolder {0}", dedp.ExcludeFolder));
+                            Logger.WriteLogLine(String.Format("Item ExcludeFolder {0}", (object)dedp.ExcludeFolder));
                         if (dedp.NoCompressionFileType != null)
-                            Logger.WriteLogLine(String.Format("Item NoCompressionFileType {0}", dedp.NoCompressionFileType));
+                            Logger.WriteLogLine(String.Format("Item NoCompressionFileType {0}", (object)dedp.NoCompressionFileType));
 
                         dedupInfo.Add(dedp);
                         #endregion
