@@ -126,9 +126,9 @@ namespace Hypvmng
               // throughout, for example 2024:03:07:14:05:09.
               file.WriteLine(string.Format("<DumpDate>{0}</DumpDate>", DateTime.Now.ToString("yyyy:MM:dd:HH:mm:ss")));
 
-               // Cluster mode is decided once from the cluster scope's connection state, so every
-               // file in this run gets the same iscluster value.
-               if (m_GlobalVars.m_ClusterScope.IsConnected)
+               // Cluster mode is decided once from the cluster scope's connection state (none on a
+               // host without cluster), so every file in this run gets the same iscluster value.
+               if (m_GlobalVars.m_ClusterScope != null && m_GlobalVars.m_ClusterScope.IsConnected)
                {
                    file.WriteLine("<iscluster>true</iscluster>");
                    

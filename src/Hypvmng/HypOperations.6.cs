@@ -10,8 +10,8 @@ namespace Hypvmng
     public partial class HypOperations
     {
         /// <summary>
-        /// Queries the VM's key-value pair exchange component settings and prints their properties.
-        /// The key is not looked up; strValue is returned empty.
+        /// Queries the VM's key-value pair exchange component settings, prints their properties and
+        /// returns in strValue the Data of the host item whose Name is strKey.
         /// </summary>
         /// <param name="inStrVmName">
         /// The name of the virtual machine to be managed.
@@ -26,7 +26,7 @@ namespace Hypvmng
         /// Specify the key of the key-value pair to be queried on
         /// </param>
         /// <param name="strValue">
-        /// Always returned empty.
+        /// The value of the key; empty when the VM has no host item of that name.
         /// </param>
         /// <param name="strTargetMachine">
         /// Specifies that the operations reside on a remote machine
@@ -112,9 +112,17 @@ namespace Hypvmng
                         foreach (ManagementObject mObj_kvpComSet in kvpComSetCol)
                         {
                             PropertyDataCollection propCol = mObj_kvpComSet.Properties;
-                            // Each setting-data instance is only printed; nothing here compares
-                            // against strKey or fills strValue.
                             PrintProps(ref propCol);
+                            // Each host item is an XML INSTANCE document, read as the guest items
+                            // are: its Data when its Name is the key.
+                            foreach (string kvpItem in (string[])mObj_kvpComSet["HostExchangeItems"] ?? new string[0])
+                            {
+                                XPathNavigator xn = new XPathDocument(new StringReader(kvpItem)).CreateNavigator();
+                                if (xn.SelectSingleNode(string.Format("/INSTANCE/PROPERTY[@NAME='Name']/VALUE[child::text() = '{0}']", strKey)) == null)
+                                    continue;
+                                xn = xn.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='Data']/VALUE/child::text()");
+                                strValue = xn == null ? "" : xn.Value;
+                            }
                         }
                     }
                 }

@@ -227,9 +227,13 @@ namespace Hypvmng
             return nStatus;
         }
 
+        /// <summary>
+        /// Saves the machine's thumbnail to strFilename at 320 by 240; true when VMGetSystemThumbNail
+        /// returns 0.
+        /// </summary>
         public static bool GetVmThumbNail(string strFilename, string strVmName, string strVmUUID, string strTargetMachine, string strDomain, string strUsername, string strPassword)
         {
-            bool success = true;
+            bool success = VMGetSystemThumbNail(strVmName, strVmUUID, strFilename, 320, 240, strTargetMachine, strDomain, strUsername, strPassword) == 0;
             return success;
         }
 
@@ -876,7 +880,14 @@ namespace Hypvmng
                     Logger.WriteLogLine(ex.ToString());
                 }
             }
-            // For wmiType other than 1, outParameters is null and this cast throws. The method
+            if (2 == gbVars.wmiType)
+            {
+                virtualMachineSettings["Notes"] = new string[] { strNotes };
+                inParameters = gbVars.m_virtualSystemService.GetMethodParameters("ModifySystemSettings");
+                inParameters["SystemSettings"] = virtualMachineSettings.GetText(TextFormat.CimDtd20);
+                outParameters = gbVars.m_virtualSystemService.InvokeMethod("ModifySystemSettings", inParameters, null);
+            }
+            // For wmiType other than 1 or 2, outParameters is null and this cast throws. The method
             // otherwise always returns 0, whatever the result.
             if (((uint)outParameters["ReturnValue"]) == 0x1000)
             {

@@ -100,6 +100,7 @@ namespace System.Management
         static HostMethods()
         {
             RegisterWin32();
+            RegisterVirtualMachines();
         }
 
         static CimInstance New(CimNamespace ns, string className, params (string name, object value, bool key)[] props)

@@ -123,7 +123,7 @@ namespace System.Management
         /// <summary>A relative reference in the host file names an instance of this namespace.</summary>
         public string Expand(string path)
         {
-            if (string.IsNullOrEmpty(path) || path.StartsWith("\\\\") || path.Contains(":")) return path;
+            if (string.IsNullOrEmpty(path) || new CimPath(path).Namespace.Length > 0) return path;
             return string.Format("\\\\{0}\\{1}:{2}", Machine.Name, Name, path);
         }
 
@@ -263,7 +263,11 @@ namespace System.Management
     {
         public static string TypeOf(object v)
         {
-            if (v is Array a && !(v is byte[])) v = a.Length > 0 ? a.GetValue(0) : null;
+            if (v is Array a && !(v is byte[]))
+            {
+                Type et = a.GetType().GetElementType();
+                v = a.Length > 0 ? a.GetValue(0) : et == typeof(string) ? "" : et.IsValueType ? Activator.CreateInstance(et) : null;
+            }
             if (v is byte[]) return "uint8";
             switch (v)
             {
@@ -464,7 +468,7 @@ namespace System.Management
             }
             int colon = IndexOutsideQuotes(rest, ':');
             if (colon >= 0) { Namespace = rest.Substring(0, colon); RelativePath = rest.Substring(colon + 1); }
-            else if (path.StartsWith("\\\\") || path.StartsWith("//") || rest.Contains("\\")) Namespace = rest;
+            else if (path.StartsWith("\\\\") || path.StartsWith("//")) Namespace = rest;
             else RelativePath = rest;
             int dot = IndexOutsideQuotes(RelativePath, '.');
             int eq = RelativePath.IndexOf('=');
