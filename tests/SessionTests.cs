@@ -49,7 +49,7 @@ namespace Hypvmng.Tests
             Assert.True(hypervisor);
             Assert.Equal(2, wmiVersion);
             Assert.Equal(new[] { "External Switch", "Internal Switch" }, switches);
-            Assert.Equal(new[] { "C:(214748364800)", "D:(1649267441664)", "C:\\ClusterStorage\\Volume1\\(912680550400)" }, volumes);
+            Assert.Equal(new[] { "C:(214748364800)", "D:(1649267441664)", "C:\\ClusterStorage\\Volume1\\(912680550400)", "E:(536870912000)", "F:(107374182400)" }, volumes);
         }
 
         [Fact]

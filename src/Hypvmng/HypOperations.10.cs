@@ -540,9 +540,8 @@ namespace Hypvmng
                     inParams["ResourceSettings"] = new string[] { GetDiskSettings(gbVars.m_MngScope,
                         21, "Microsoft:Hyper-V:Virtual Hard Disk",
                         strVirtualDiskFile, verifiedVhdObject.Path.Path, "", gbVars, true) }; //controller
-                    // On wmiType 2 this step passes the computer system path as
-                    // AffectedConfiguration. Step 1 passed the settings path.
-                    inParams["AffectedConfiguration"] = virtualMachine.Path.Path;
+                    // Like step 1, this step passes the settings path as AffectedConfiguration.
+                    inParams["AffectedConfiguration"] = servicesettings.Path.Path;
                     outParams = gbVars.m_virtualSystemService.InvokeMethod("AddResourceSettings", inParams, null);
                 }
 

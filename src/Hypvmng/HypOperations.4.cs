@@ -890,7 +890,7 @@ namespace Hypvmng
         /// <summary>
         /// Adds a synthetic adapter with a generated name, then looks it up by that name to connect
         /// it to the switch whose ElementName equals strNetworkName. A non-empty strAddressMAc is
-        /// sent as an Address method parameter. A failure while adding the adapter sets an error
+        /// set on the adapter's settings as its static MAC address. A failure while adding the adapter sets an error
         /// code, but the switch step still runs.
         /// </summary>
         public static int AddNetworkAdapter(string strVmName,
@@ -984,6 +984,11 @@ namespace Hypvmng
                 // "{xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx}".
                 val[0] = "{" + Guid.NewGuid().ToString() + "}";
                 newSyntheticAdapter["VirtualSystemIdentifiers"] = val;
+                if (strAddressMAc.Length > 0)
+                {
+                    newSyntheticAdapter["Address"] = strAddressMAc;
+                    newSyntheticAdapter["StaticMacAddress"] = true;
+                }
 
                 inParams = testNetWork.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                 inParams["TargetSystem"] = virtualMachine.Path.Path;
@@ -1007,6 +1012,11 @@ namespace Hypvmng
                 string[] val2 = new string[1];
                 val2[0] = "{" + Guid.NewGuid().ToString() + "}";
                 newSyntheticAdapter["VirtualSystemIdentifiers"] = val2;
+                if (strAddressMAc.Length > 0)
+                {
+                    newSyntheticAdapter["Address"] = strAddressMAc;
+                    newSyntheticAdapter["StaticMacAddress"] = true;
+                }
 
                 inParams = testNetWork.m_virtualSystemService.GetMethodParameters("AddResourceSettings");
                 // v2 adds resources to the settings object (AffectedConfiguration), where v1 adds
@@ -1084,8 +1094,6 @@ namespace Hypvmng
                             modifySettingParam["ComputerSystem"] = virtualMachineData.Path.Path;
                             modifySettingParam["ResourcesettingData"] = new string[] { allocationSettingData.GetText(TextFormat.WmiDtd20) };
 
-                            if(strAddressMAc.Length>0)
-                                modifySettingParam["Address"] = strAddressMAc;
 
 
                             modifyOutParams = testNetWork.m_virtualSystemService.InvokeMethod("ModifyVirtualSystemResources", modifySettingParam, null);
@@ -1108,8 +1116,6 @@ namespace Hypvmng
                             modifySettingParam["AffectedConfiguration"] = virtualMachineData.Path.Path;
                             modifySettingParam["ResourceSettings"] = new string[] { allocationSettingData.GetText(TextFormat.WmiDtd20) };
 
-                            if (strAddressMAc.Length > 0)
-                                modifySettingParam["Address"] = strAddressMAc;
 
 
                             modifyOutParams = testNetWork.m_virtualSystemService.InvokeMethod("AddResourceSettings", modifySettingParam, null);

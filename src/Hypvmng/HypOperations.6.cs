@@ -551,25 +551,29 @@ namespace Hypvmng
                 strDifferencingVirtualHardDiskName = strFilePathChild.Replace(".vhdx", ".avhdx");
             }
             // The second test overrides the first only for names ending in "vhd"; "disk.vhdx"
-            // becomes "disk.avhdx" and "disk.vhd" becomes "disk.avhd". Other endings keep the name
-            // and the move is a no-op rename to itself.
+            // becomes "disk.avhdx" and "disk.vhd" becomes "disk.avhd". Other endings, and names
+            // that already end in .avhdx or .avhd, keep the name, and then neither the delete nor
+            // the move below runs.
             if (strFilePathChild.Substring(strFilePathChild.Length - 3).Equals("vhd", StringComparison.InvariantCultureIgnoreCase))
             {
                 strDifferencingVirtualHardDiskName = strFilePathChild.Replace(".vhd", ".avhd");
             }
 
             //force move, delete the old file if it exists and don't clobber.
-            try
+            if (!string.Equals(strDifferencingVirtualHardDiskName, strFilePathChild))
             {
-                // Any file already at the new name is removed first; a failed delete is ignored
-                // and File.Move will then throw.
-                File.Delete(strDifferencingVirtualHardDiskName);
+                try
+                {
+                    // Any file already at the new name is removed first; a failed delete is
+                    // ignored and File.Move will then throw.
+                    File.Delete(strDifferencingVirtualHardDiskName);
+                }
+                catch (Exception)
+                { }
+                // File.Move throws if the child file does not exist; the target name was cleared
+                // just above so the move does not fail on an existing file.
+                File.Move(strFilePathChild, strDifferencingVirtualHardDiskName);
             }
-            catch (Exception)
-            { }
-            // File.Move throws if the child file does not exist; the target name was cleared just
-            // above so the move does not fail on an existing file.
-            File.Move(strFilePathChild, strDifferencingVirtualHardDiskName);
 
             strFilePathChild = strDifferencingVirtualHardDiskName;
 

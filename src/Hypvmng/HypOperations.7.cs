@@ -364,9 +364,9 @@ namespace Hypvmng
 
                                 inParams["ResourceSettings"] = nRec;
 
-                                // This call passes the VM's own path as AffectedConfiguration,
-                                // whereas the first call passed the settings path.
-                                inParams["AffectedConfiguration"] = gbVmController.Path.Path;
+                                // Like the first call, this one passes the VM's settings path as
+                                // AffectedConfiguration.
+                                inParams["AffectedConfiguration"] = vsmsOldSystem.Path.Path;
                                 outParams = gbDiskVars.m_virtualSystemService.InvokeMethod("AddResourceSettings", inParams, null);
                             }
 
@@ -774,12 +774,14 @@ namespace Hypvmng
                                         }
                                     }
                                 }
-                                // These early returns skip the cleanup at the end of the method.
+                                // These early returns skip the cleanup at the end of the method. A
+                                // removal ends here with 0.
                                 if (!bFound)
                                 {
                                     Logger.WriteLogLine("No device could be found to remove");
                                     return 40;
                                 }
+                                return 0;
                             }
                             else
                             {
@@ -791,9 +793,6 @@ namespace Hypvmng
                                 inParams["ResourceSettings"] = nRec;
                             }
 
-                            // After a successful removal, AddResourceSettings is still called with
-                            // the inParams from the remove call, which has no
-                            // AffectedConfiguration parameter.
                             inParams["AffectedConfiguration"] = vsmsOldSystem.Path.Path;
                             outParams = gbDiskVars.m_virtualSystemService.InvokeMethod("AddResourceSettings", inParams, null);
                         }
@@ -875,7 +874,7 @@ namespace Hypvmng
 
                                 inParams["ResourceSettings"] = nRec;
 
-                                inParams["AffectedConfiguration"] = gbVmController.Path.Path;
+                                inParams["AffectedConfiguration"] = vsmsOldSystem.Path.Path;
                                 outParams = gbDiskVars.m_virtualSystemService.InvokeMethod("AddResourceSettings", inParams, null);
                             }
 

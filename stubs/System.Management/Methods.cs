@@ -101,6 +101,7 @@ namespace System.Management
         {
             RegisterWin32();
             RegisterVirtualMachines();
+            RegisterStorage();
         }
 
         static CimInstance New(CimNamespace ns, string className, params (string name, object value, bool key)[] props)

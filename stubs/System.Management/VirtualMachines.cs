@@ -66,8 +66,13 @@ namespace System.Management
         {
             string owner = ((string)settings["InstanceID"]).Substring("Microsoft:".Length);
             SetKey(device, "InstanceID", string.Format("Microsoft:{0}\\{1}", owner, NewGuid()));
+            if (device.Is("Msvm_SyntheticEthernetPortSettingData") && string.IsNullOrEmpty((string)device["Address"]))
+                device["Address"] = "00155D" + NewGuid().Substring(0, 6);
             settings.Ns.Add(device);
             settings.Ns.Associate("Msvm_VirtualSystemSettingDataComponent", "GroupComponent", settings, "PartComponent", device);
+            var parent = device.Find("Parent") == null ? null : settings.Ns.Machine.ResolveAnywhere((string)device["Parent"], settings.Ns);
+            if (parent != null)
+                settings.Ns.Associate("Msvm_ParentChildSettingData", "Antecedent", parent, "Dependent", device);
             return device;
         }
 
@@ -102,6 +107,14 @@ namespace System.Management
             foreach (var d in ns.Related(system, null, "Msvm_SystemDevice", "PartComponent", "GroupComponent").ToList()) ns.Remove(d);
             foreach (var s in settings) ns.Remove(s);
             ns.Remove(system);
+        }
+
+        /// <summary>Removes a device setting and the settings whose Parent it is (an adapter's port, a drive's disk).</summary>
+        static void RemoveWithChildren(CimInstance device)
+        {
+            foreach (var child in device.Ns.Related(device, null, "Msvm_ParentChildSettingData", "Dependent", "Antecedent").ToList())
+                RemoveWithChildren(child);
+            device.Ns.Remove(device);
         }
 
         static readonly Dictionary<ushort, ushort> enabledStateOf = new Dictionary<ushort, ushort>
@@ -188,14 +201,14 @@ namespace System.Management
                     added.Add(AddDevice(settings, device).FullPath);
                 }
                 c.Out["ResultingResourceSettings"] = added.ToArray();
-                return c.Job();
+                return 0;
             });
             Reg(VSMS, "RemoveResourceSettings", "ResourceSettings:reference[]", "Job:reference", c =>
             {
                 var paths = (string[])c.In["ResourceSettings"] ?? new string[0];
                 var devices = paths.Select(p => c.Ns.Machine.ResolveAnywhere(p, c.Ns)).ToList();
                 if (devices.Count == 0 || devices.Any(d => d == null)) return InvalidParameter;
-                foreach (var d in devices) c.Ns.Remove(d);
+                foreach (var d in devices) RemoveWithChildren(d);
                 return c.Job();
             });
             Reg(VSMS, "DestroySystem", "AffectedSystem:reference", "Job:reference", c =>
