@@ -102,6 +102,7 @@ namespace System.Management
             RegisterWin32();
             RegisterVirtualMachines();
             RegisterStorage();
+            RegisterCheckpoints();
         }
 
         static CimInstance New(CimNamespace ns, string className, params (string name, object value, bool key)[] props)

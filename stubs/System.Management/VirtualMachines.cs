@@ -139,6 +139,7 @@ namespace System.Management
                 settings["SnapshotDataRoot"] = (string)settings["SnapshotDataRoot"] ?? root;
                 settings["SwapFileDataRoot"] = (string)settings["SwapFileDataRoot"] ?? root;
                 settings["ConfigurationFile"] = root + "\\Virtual Machines\\" + guid + ".vmcx";
+                settings["IsSaved"] = false;
                 var system = New(c.Ns, "Msvm_ComputerSystem", ("CreationClassName", "Msvm_ComputerSystem", true), ("Name", guid, true),
                     ("ElementName", (string)settings["ElementName"], false), ("Description", "Microsoft Virtual Machine", false),
                     ("Caption", "Virtual Machine", false), ("EnabledState", (ushort)3, false), ("HealthState", (ushort)5, false));
@@ -159,6 +160,11 @@ namespace System.Management
                     ("ElementName", "Key-Value Pair Exchange", false), ("GuestIntrinsicExchangeItems", new string[0], false));
                 c.Ns.Associate("Msvm_SystemDevice", "GroupComponent", system, "PartComponent", kvp);
                 c.Ns.Associate("Msvm_ElementSettingData", "ManagedElement", kvp, "SettingData", kvpSettings);
+                var export = New(c.Ns, "Msvm_VirtualSystemExportSettingData", ("InstanceID", "Microsoft:" + guid + "\\Export", true),
+                    ("CopySnapshotConfiguration", (byte)0, false), ("CopyVmRuntimeInformation", true, false), ("CopyVmStorage", false, false),
+                    ("CreateVmExportSubdirectory", true, false), ("SnapshotVirtualSystem", "", false), ("DifferentialBackupBase", "", false),
+                    ("CaptureLiveState", (byte)0, false), ("BackupIntent", (byte)0, false));
+                c.Ns.Associate("Msvm_SystemExportSettingData", "ManagedElement", system, "SettingData", export);
                 foreach (string text in (string[])c.In["ResourceSettings"] ?? new string[0])
                 {
                     var device = FromDefault(c.Ns, CimXml.Parse(text));
