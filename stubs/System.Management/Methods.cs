@@ -103,6 +103,7 @@ namespace System.Management
             RegisterVirtualMachines();
             RegisterStorage();
             RegisterCheckpoints();
+            RegisterIscsi();
         }
 
         static CimInstance New(CimNamespace ns, string className, params (string name, object value, bool key)[] props)
