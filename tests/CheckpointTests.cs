@@ -137,10 +137,28 @@ namespace Hypvmng.Tests
             Assert.StartsWith("E:\\", ((string[])devices.Single(d => d.ClassName == "Msvm_StorageAllocationSettingData")["HostResource"])[0]);
             string internalSwitch = HostJobTests.HostObjects("root\\virtualization\\v2", "SELECT * FROM Msvm_VirtualEthernetSwitch WHERE ElementName = 'Internal Switch'").Single().Path.Path;
             Assert.Equal(internalSwitch, ((string[])devices.Single(d => d.ClassName == "Msvm_EthernetPortAllocationSettingData")["HostResource"])[0]);
-            Assert.Empty(Checkpoints("vm-imported", guid).Where(c => c.strCheckpointName == "next"));
+            Assert.DoesNotContain(Checkpoints("vm-imported", guid), c => c.strCheckpointName == "next");
             Assert.Empty(HostJobTests.HostObjects("root\\virtualization\\v2", "SELECT * FROM Msvm_PlannedComputerSystem"));
 
             Assert.Equal(42, HypOperations.ImportVM(Local, "", "", "", dir + "/missing.xml", "D:\\Imported\\Snapshots", "E", "vm-missing", "Internal Switch", 2, out _));
+        }
+
+        [Fact]
+        public void PlannedSystemIsValidatedOrDestroyed()
+        {
+            string definition = Exported("vm-planned", VmWithDisk("vm-planned"));
+            SessionManager.BeginNewSession(Local, "", "", "");
+            GlobalVars session = SessionManager.FindSession(Local);
+            ManagementBaseObject inParams = session.m_virtualSystemService.GetMethodParameters("ImportSystemDefinition");
+            inParams["SystemDefinitionFile"] = definition;
+            inParams["SnapshotFolder"] = dir;
+            inParams["GenerateNewSystemIdentifier"] = true;
+            ManagementBaseObject imported = session.m_virtualSystemService.InvokeMethod("ImportSystemDefinition", inParams, null);
+            Assert.Equal(0, HypOperations.ValidatePlannedSystem(ref session, imported, "vm-planned-copy"));
+            HypOperations.destoryPlannedSystem(ref session, new ManagementObject((string)imported["ImportedSystem"]));
+            Assert.Empty(HostJobTests.HostObjects("root\\virtualization\\v2", "SELECT * FROM Msvm_PlannedComputerSystem"));
+            Assert.Equal(ErrorCodes.validatePlannedSystemFailed, HypOperations.ValidatePlannedSystem(ref session, imported, "vm-planned-copy"));
+            Assert.Equal(HypInterface.RET_ERROR_VM_REALIZEPLANNEDSYSTEM, HypOperations.RealizePlannedSystem(ref session, imported));
         }
 
         [Fact]

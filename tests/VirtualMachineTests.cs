@@ -154,8 +154,18 @@ namespace Hypvmng.Tests
                 Assert.Contains("<Guest_OSname>Windows Server 2019 Datacenter</Guest_OSname>", web);
                 Assert.Contains("<IDE_CONTROLER_0>", web);
                 Assert.Contains("<VirtualQuantity>4096</VirtualQuantity>", web);
-                Assert.Contains("<totalSnapshots>", web);
+                Assert.Contains("<totalSnapshots>0</totalSnapshots>", web);
                 System.Xml.Linq.XDocument.Parse(web);
+
+                string guid = CreateVm("vm-dump");
+                Assert.Equal(0, HypOperations.CreateVirtualDisk("dump.vhdx", dir.TrimEnd(Path.DirectorySeparatorChar), "", 3, 3, 3UL << 30, Local, "", "", ""));
+                Assert.Equal(0, HypOperations.AttachVirtualDisk("vm-dump", "", dir + "dump.vhdx", "IDE 0", 0));
+                Assert.Equal(0, HypOperations.VmCreateCheckpoint("vm-dump", "", "dumped", 2, Local, "", "", "", out string id, out _));
+                Assert.Equal(0, new HypOperations().DumpAllVirtualMachines(Local, "", "", "", dir));
+                string dumped = File.ReadAllText(dir + guid + ".xml");
+                Assert.Contains("<Size>" + (3UL << 30) + "</Size>", dumped);
+                Assert.Contains("<ElementName>dumped</ElementName>", dumped);
+                Assert.Contains("<totalSnapshots>1</totalSnapshots>", dumped);
 
                 Assert.Equal(0, new HypOperations().DumpAllVirtualMachines(Solo, Domain, User, Password, dir));
                 Assert.Contains("<iscluster>false</iscluster>", File.ReadAllText(dir + "HOSTDATA.xml"));

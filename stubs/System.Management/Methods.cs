@@ -82,8 +82,7 @@ namespace System.Management
         public static CimInstance Invoke(ManagementObject target, string method, CimInstance inData)
         {
             bool isClass = target is ManagementClass;
-            string className = isClass ? target.Data.ClassName : target.Data.ClassName;
-            Method m = Lookup(className, method);
+            Method m = Lookup(target.Data.ClassName, method);
             var call = new HostCall { In = inData, Out = Params(m.Outs) };
             call.Out.Props.Insert(0, new CimProp { Name = "ReturnValue", Type = "uint32" });
             if (isClass)
