@@ -7,14 +7,8 @@ using Xunit;
 
 namespace Hypvmng.Tests
 {
-    public class CheckpointTests : HostTests, IDisposable
+    public class CheckpointTests : FolderTests
     {
-        readonly string dir = Path.Combine(Path.GetTempPath(), "hypvmng-cp-" + Guid.NewGuid().ToString("N"));
-
-        public CheckpointTests() { Directory.CreateDirectory(dir); }
-
-        public void Dispose() { Directory.Delete(dir, true); }
-
         /// <summary>A VM with one VHD on IDE 0 and a network adapter on the external switch.</summary>
         string VmWithDisk(string name, int ram = 2048)
         {
@@ -134,9 +128,9 @@ namespace Hypvmng.Tests
             Assert.Equal("Microsoft:Hyper-V:System:Realized", settings["VirtualSystemType"]);
             Assert.Equal("D:\\Imported\\Snapshots", settings["SnapshotDataRoot"]);
             var devices = settings.GetRelated(null, "Msvm_VirtualSystemSettingDataComponent", null, null, null, null, false, null).Cast<ManagementObject>().ToList();
-            Assert.StartsWith("E:\\", ((string[])devices.Single(d => d.ClassName == "Msvm_StorageAllocationSettingData")["HostResource"])[0]);
+            Assert.StartsWith("E:\\", ((string[])devices.Single(d => d.Path.ClassName == "Msvm_StorageAllocationSettingData")["HostResource"])[0]);
             string internalSwitch = HostJobTests.HostObjects("root\\virtualization\\v2", "SELECT * FROM Msvm_VirtualEthernetSwitch WHERE ElementName = 'Internal Switch'").Single().Path.Path;
-            Assert.Equal(internalSwitch, ((string[])devices.Single(d => d.ClassName == "Msvm_EthernetPortAllocationSettingData")["HostResource"])[0]);
+            Assert.Equal(internalSwitch, ((string[])devices.Single(d => d.Path.ClassName == "Msvm_EthernetPortAllocationSettingData")["HostResource"])[0]);
             Assert.DoesNotContain(Checkpoints("vm-imported", guid), c => c.strCheckpointName == "next");
             Assert.Empty(HostJobTests.HostObjects("root\\virtualization\\v2", "SELECT * FROM Msvm_PlannedComputerSystem"));
 

@@ -19,7 +19,7 @@ namespace Hypvmng.Tests
         /// <summary>Instances of a class on the local stand-in host, as the host holds them now.</summary>
         internal static List<ManagementObject> HostObjects(string ns, string query)
         {
-            return new ManagementObjectSearcher(new ManagementScope("\\\\.\\" + ns), new ObjectQuery(query)).Get().Cast<ManagementObject>().ToList();
+            return new ManagementObjectSearcher(new ManagementScope("\\\\.\\" + ns, null), new ObjectQuery(query)).Get().Cast<ManagementObject>().ToList();
         }
 
         [Fact]
@@ -99,7 +99,7 @@ namespace Hypvmng.Tests
         [Fact]
         public void ShutdownAndRebootReachTheTargetHost()
         {
-            string OsStatus(string machine) => (string)new ManagementObjectSearcher(new ManagementScope("\\\\" + machine + "\\root\\cimv2"),
+            string OsStatus(string machine) => (string)new ManagementObjectSearcher(new ManagementScope("\\\\" + machine + "\\root\\cimv2", null),
                 new ObjectQuery("SELECT * FROM Win32_OperatingSystem")).Get().Cast<ManagementObject>().Single()["Status"];
             Assert.Equal(HypInterface.RET_SUCCESS, HypOperations.ShutRestOperation(Solo, Domain, User, Password, HypInterface.SHUT_REST_HOST_REST));
             Assert.Equal("Rebooting", OsStatus(Solo));

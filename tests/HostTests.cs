@@ -20,4 +20,14 @@ namespace Hypvmng.Tests
             Environment.SetEnvironmentVariable("HYPVMNG_HOST", Path.Combine(dir, "host.xml") + ":" + Path.Combine(dir, "standalone.xml"));
         }
     }
+
+    /// <summary>Host tests that keep their files in a temporary folder of their own.</summary>
+    public abstract class FolderTests : HostTests, IDisposable
+    {
+        protected readonly string dir = Path.Combine(Path.GetTempPath(), "hypvmng-" + Guid.NewGuid().ToString("N"));
+
+        protected FolderTests() { Directory.CreateDirectory(dir); }
+
+        public void Dispose() { Directory.Delete(dir, true); }
+    }
 }

@@ -7,14 +7,8 @@ using Xunit;
 
 namespace Hypvmng.Tests
 {
-    public class StorageTests : HostTests, IDisposable
+    public class StorageTests : FolderTests
     {
-        readonly string dir = Path.Combine(Path.GetTempPath(), "hypvmng-disks-" + Guid.NewGuid().ToString("N"));
-
-        public StorageTests() { Directory.CreateDirectory(dir); }
-
-        public void Dispose() { Directory.Delete(dir, true); }
-
         string Vhd(string name, ushort type = 3, ulong size = 1UL << 30, string parent = "")
         {
             Assert.Equal(0, HypOperations.CreateVirtualDisk(name, dir, parent, type, 3, size, Local, "", "", ""));
@@ -81,7 +75,7 @@ namespace Hypvmng.Tests
             Assert.Equal(17, Convert.ToInt32(drive["ResourceType"]));
             Assert.Equal(Controller(guid, "Microsoft:Hyper-V:Emulated IDE Controller", "0").Path.Path, drive["Parent"]);
             ManagementObject image = Drives(guid).Single(d => ((string[])d["HostResource"])?.FirstOrDefault() == disk);
-            Assert.Equal("Msvm_StorageAllocationSettingData", image.ClassName);
+            Assert.Equal("Msvm_StorageAllocationSettingData", image.Path.ClassName);
             Assert.Equal(drive.Path.Path, image["Parent"]);
             Assert.Contains(Drives(guid), d => ((string[])d["HostResource"])?.FirstOrDefault() == disk2);
             Assert.Equal(2, HypOperations.AttachVirtualDisk("vm-attach", "", disk, "SATA 0", 0));
@@ -162,7 +156,7 @@ namespace Hypvmng.Tests
             HostJobTests.HostObjects("root\\virtualization\\v2", "SELECT * FROM Msvm_VirtualEthernetSwitch WHERE ElementName = '" + name + "'").Single();
 
         static List<ManagementObject> Adapters(string guid) =>
-            Drives(guid).Where(d => d.ClassName == "Msvm_SyntheticEthernetPortSettingData").ToList();
+            Drives(guid).Where(d => d.Path.ClassName == "Msvm_SyntheticEthernetPortSettingData").ToList();
 
         static string PortSwitch(ManagementObject adapter) =>
             ((string[])adapter.GetRelated("Msvm_EthernetPortAllocationSettingData").Cast<ManagementObject>().Single()["HostResource"])[0];
@@ -188,7 +182,7 @@ namespace Hypvmng.Tests
 
             Assert.Equal(0, HypOperations.RemoveAllNetworkAdapter("vm-nic", "", Local, "", "", ""));
             Assert.Empty(Adapters(guid));
-            Assert.DoesNotContain(Drives(guid), d => d.ClassName == "Msvm_EthernetPortAllocationSettingData");
+            Assert.DoesNotContain(Drives(guid), d => d.Path.ClassName == "Msvm_EthernetPortAllocationSettingData");
             Assert.Equal(HypInterface.RET_ERROR_VM_NOT_EXISTS, HypOperations.AddNetworkAdapter("no-such-vm", "", Local, "", "", "", "External Switch", ""));
         }
 

@@ -33,20 +33,14 @@ namespace System.Management
 
     public class ManagementPath
     {
-        public ManagementPath() { Path = ""; }
         public ManagementPath(string path) { Path = path ?? ""; }
         public string Path { get; set; }
-        public string RelativePath { get { return new CimPath(Path).RelativePath; } }
         public string ClassName { get { return new CimPath(Path).ClassName; } }
-        public string NamespacePath { get { return new CimPath(Path).Namespace; } }
-        public string Server { get { return new CimPath(Path).Server; } }
         public override string ToString() { return Path; }
     }
 
     public class ManagementScope
     {
-        public ManagementScope() : this("root\\cimv2", null) { }
-        public ManagementScope(string path) : this(path, null) { }
         public ManagementScope(string path, ConnectionOptions options)
         {
             Path = new ManagementPath(path);
@@ -110,7 +104,6 @@ namespace System.Management
     public class ManagementObjectSearcher : IDisposable
     {
         public ManagementObjectSearcher(ManagementScope scope, ObjectQuery query) { Scope = ManagementScope.OrLocal(scope); Query = query; }
-        public ManagementObjectSearcher(string query) : this(null, new ObjectQuery(query)) { }
         public ManagementScope Scope { get; set; }
         public ObjectQuery Query { get; set; }
 
@@ -144,7 +137,6 @@ namespace System.Management
             get { return ManagementBaseObject.Outward(prop.Value); }
             set { owner[prop.Name] = value; }
         }
-        public bool IsArray { get { return prop.IsArray; } }
     }
 
     public class PropertyDataCollection : IEnumerable<PropertyData>
@@ -190,12 +182,7 @@ namespace System.Management
             set { Data[propertyName] = value; }
         }
 
-        public object GetPropertyValue(string propertyName) { return this[propertyName]; }
-        public void SetPropertyValue(string propertyName, object value) { this[propertyName] = value; }
-
         public PropertyDataCollection Properties { get { return new PropertyDataCollection(Data); } }
-
-        public string ClassName { get { return Data.ClassName; } }
 
         public string GetText(TextFormat format) { return CimXml.Write(Data); }
 
@@ -208,13 +195,11 @@ namespace System.Management
         ManagementPath path;
         bool bound;
 
-        public ManagementObject() : base(null) { path = new ManagementPath(); }
         public ManagementObject(string path) : this(null, new ManagementPath(path), null) { }
-        public ManagementObject(ManagementPath path) : this(null, path, null) { }
         public ManagementObject(ManagementScope scope, ManagementPath path, ObjectGetOptions options) : base(null)
         {
             this.scope = scope;
-            this.path = path ?? new ManagementPath();
+            this.path = path ?? new ManagementPath("");
         }
 
         internal static ManagementObject Of(CimInstance stored, ManagementScope scope)
@@ -228,7 +213,7 @@ namespace System.Management
         internal ManagementObject(CimInstance created, ManagementScope scope) : base(created)
         {
             this.scope = scope;
-            path = new ManagementPath();
+            path = new ManagementPath("");
             bound = true;
         }
 
@@ -271,18 +256,12 @@ namespace System.Management
         /// <summary>The stored instance behind this object, or null when it no longer exists.</summary>
         internal CimInstance Stored
         {
-            get
-            {
-                if (bound && base.Data != null && base.Data.Ns != null && base.Data.Ns.Instances.Contains(base.Data)) return base.Data;
-                var ns = Ns;
-                return ns.Resolve(new CimPath(path.Path).RelativePath);
-            }
+            get { return Ns.Resolve(new CimPath(path.Path).RelativePath); }
         }
 
         public void Get()
         {
-            CimInstance stored = Ns.Resolve(new CimPath(path.Path).RelativePath);
-            if (stored == null) throw new ManagementException("Not found ");
+            CimInstance stored = Stored ?? throw new ManagementException("Not found ");
             Data = stored.Clone();
             path = new ManagementPath(stored.FullPath);
             bound = true;
@@ -347,7 +326,6 @@ namespace System.Management
             classObject = new CimInstance(className);
         }
 
-        public ManagementClass(string path) : this(null, new ManagementPath(path), null) { }
         public ManagementClass(ManagementPath path, ObjectGetOptions options) : this(null, path, options) { }
 
         internal override CimInstance Data
