@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Management;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Hypvmng.Tests
@@ -122,9 +123,20 @@ namespace Hypvmng.Tests
                 Logger.WriteLogLine("first line");
                 Assert.Matches(@"^\d\d-\d\d-\d{4} \d\d:\d\d:\d\d     first line\r?\n$", File.ReadAllText(file));
 
-                var props = HostObjects("root\\cimv2", "SELECT * FROM Win32_Share WHERE Name = 'VMs'")[0].Properties;
+                ManagementObject share = HostObjects("root\\cimv2", "SELECT * FROM Win32_Share WHERE Name = 'VMs'")[0];
+                var props = share.Properties;
                 Logger.PrintProps(ref props);
                 Assert.Contains("<Path>D:\\Hyper-V</Path>", File.ReadAllText(file));
+                HypOperations.LogProps(ref props);
+                HypOperations.ListProps(share);
+                Assert.Equal(2, Regex.Matches(File.ReadAllText(file), "<Path>D:\\\\Hyper-V</Path>").Count);
+                Assert.Contains("Name - Path -> Value - D:\\Hyper-V", File.ReadAllText(file));
+                var console = new StringWriter();
+                TextWriter stdout = Console.Out;
+                Console.SetOut(console);
+                HypOperations.PrintProps(ref props);
+                Console.SetOut(stdout);
+                Assert.Contains("<Name>VMs</Name>", console.ToString());
 
                 File.WriteAllBytes(file, new byte[5 * 1024 * 1024]);
                 Logger.WriteLogLine("after rotation");

@@ -231,7 +231,7 @@ namespace System.Management
         /// <summary>An empty server or "." is the local (first) host; any other name must be a host's own name.</summary>
         public static Machine Find(string server)
         {
-            if (string.IsNullOrEmpty(server) || server == "." || string.Equals(server, "localhost", StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrEmpty(server) || server == ".")
                 return Machines[0];
             return Machines.FirstOrDefault(m => string.Equals(m.Name, server, StringComparison.OrdinalIgnoreCase));
         }
