@@ -890,8 +890,8 @@ namespace Hypvmng
         /// <summary>
         /// Adds a synthetic adapter with a generated name, then looks it up by that name to connect
         /// it to the switch whose ElementName equals strNetworkName. A non-empty strAddressMAc is
-        /// set on the adapter's settings as its static MAC address. A failure while adding the adapter sets an error
-        /// code, but the switch step still runs.
+        /// set on the adapter's settings as its static MAC address. A failure while adding the
+        /// adapter sets an error code, but the switch step still runs.
         /// </summary>
         public static int AddNetworkAdapter(string strVmName,
                                             string strIdGuid,
