@@ -174,17 +174,13 @@ namespace System.Management
                     .All(p => keys.Contains(CimPath.Canonical((string)p.Value)))).ToList();
                 foreach (var i in items.Concat(assocs)) doc.Append(CimXml.Write(i));
                 doc.Append("</DEFINITION>");
-                string file = HostFile(dir + "\\Virtual Machines\\" + system["Name"] + ".xml");
-                Directory.CreateDirectory(Path.GetDirectoryName(file));
-                File.WriteAllText(file, doc.ToString());
+                File.WriteAllText(InFolder(HostFile(dir + "\\Virtual Machines\\" + system["Name"] + ".xml")), doc.ToString());
                 if (!Equals(options["CopyVmStorage"], false))
                     foreach (var disk in items.Where(i => i.Is("Msvm_StorageAllocationSettingData")))
                     {
                         string path = ((string[])disk["HostResource"])?.FirstOrDefault();
                         if (path == null || !File.Exists(HostFile(path))) continue;
-                        string target = HostFile(dir + "\\Virtual Hard Disks\\" + Path.GetFileName(HostFile(path)));
-                        Directory.CreateDirectory(Path.GetDirectoryName(target));
-                        File.Copy(HostFile(path), target, true);
+                        File.Copy(HostFile(path), InFolder(HostFile(dir + "\\Virtual Hard Disks\\" + Path.GetFileName(HostFile(path)))), true);
                     }
                 return c.Job(system);
             });

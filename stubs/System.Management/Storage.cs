@@ -14,6 +14,14 @@ namespace System.Management
             return path == null ? null : path.Replace('\\', '/');
         }
 
+        /// <summary>Creates the folder of a host file and returns the file.</summary>
+        static string InFolder(string file)
+        {
+            string dir = Path.GetDirectoryName(file);
+            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+            return file;
+        }
+
         static CimInstance ReadVhd(string path)
         {
             return File.Exists(HostFile(path)) ? CimXml.Parse(File.ReadAllText(HostFile(path))) : null;
@@ -21,18 +29,13 @@ namespace System.Management
 
         static void WriteVhd(CimInstance vhd)
         {
-            string file = HostFile((string)vhd["Path"]);
-            string dir = Path.GetDirectoryName(file);
-            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            File.WriteAllText(file, CimXml.Write(vhd));
+            File.WriteAllText(InFolder(HostFile((string)vhd["Path"])), CimXml.Write(vhd));
         }
 
         /// <summary>Moves a host file, creating the folder it goes to.</summary>
         static void MoveHostFile(string from, string to)
         {
-            string dir = Path.GetDirectoryName(HostFile(to));
-            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            if (HostFile(from) != HostFile(to)) File.Move(HostFile(from), HostFile(to));
+            if (HostFile(from) != HostFile(to)) File.Move(HostFile(from), InFolder(HostFile(to)));
         }
 
         static void RegisterStorage()

@@ -101,11 +101,8 @@ namespace System.Management
         static void DestroySystem(CimInstance system)
         {
             var ns = system.Ns;
-            var settings = ns.Related(system, "Msvm_VirtualSystemSettingData", null, null, null).ToList();
-            foreach (var s in settings)
-                foreach (var d in DevicesOf(s)) ns.Remove(d);
+            foreach (var s in ns.Related(system, "Msvm_VirtualSystemSettingData", null, null, null).ToList()) DestroySettings(s);
             foreach (var d in ns.Related(system, null, "Msvm_SystemDevice", "PartComponent", "GroupComponent").ToList()) ns.Remove(d);
-            foreach (var s in settings) ns.Remove(s);
             ns.Remove(system);
         }
 
