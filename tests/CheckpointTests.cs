@@ -65,6 +65,8 @@ namespace Hypvmng.Tests
             Assert.Equal("4096", VirtualMachineTests.Guest("vm-apply").strMemVirtualQuantity);
             Assert.Equal(0, HypOperations.VmApplyCheckpoint("vm-apply", "", id, Local, "", "", ""));
             Assert.Equal("2048", VirtualMachineTests.Guest("vm-apply").strMemVirtualQuantity);
+            // The current state goes on in a new disk over the checkpoint's, so both are listed.
+            Assert.Equal(new[] { "-NJCURRENTNJ-", "before" }, Checkpoints("vm-apply", guid).Select(c => c.strCheckpointName));
             Assert.Equal(15, HypOperations.VmApplyCheckpoint("vm-apply", "", Guid.NewGuid().ToString().ToUpper(), Local, "", "", ""));
         }
 
@@ -82,10 +84,11 @@ namespace Hypvmng.Tests
         public void BackupCheckpointsBecomeReferencePointsAndExport()
         {
             string guid = VmWithDisk("vm-backup");
-            string first = Checkpoint("vm-backup", "full", 40001);
+            string first = Checkpoint("vm-backup", "full", 40002);
             string standard = Checkpoint("vm-backup", "standard", 2);
             Assert.Equal(0, HypOperations.VmConvertVmBackupCheckpoint("vm-backup", "", first, Local, "", "", "", out VmReferencePoint point));
             Assert.Equal("full", point.strElementName);
+            Assert.Equal(2, point.nConsistencyLevel);
             Assert.Equal(guid, point.strVirtualSystemIdentifier);
             Assert.Single(point.lstVirtualDiskIdentifiers);
             Assert.Single(point.ResilientChangeTrackingIdentifiers);
@@ -94,6 +97,7 @@ namespace Hypvmng.Tests
 
             Assert.Equal(0, HypOperations.VmGetReferencePoints("vm-backup", "", Local, "", "", "", out ManagementObjectCollection points));
             Assert.Equal(new[] { point.srtInstanceID }, points.Cast<ManagementObject>().Select(p => (string)p["InstanceID"]));
+            Assert.Equal((ushort)2, points.Cast<ManagementObject>().Single()["ConsistencyLevel"]);
 
             string second = Checkpoint("vm-backup", "incremental", 40001);
             string export = dir + "/export";

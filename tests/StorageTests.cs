@@ -144,12 +144,11 @@ namespace Hypvmng.Tests
             Assert.All(mounts, m => Assert.Equal(1u, m.nDiskNum));
             Assert.Equal(new[] { 0u, 1u }, mounts.Select(m => m.nPartNum));
             var started = HostJobTests.HostObjects("root\\cimv2", "SELECT * FROM Win32_Process").Select(p => (string)p["CommandLine"]).ToList();
-            // Unlettered NTFS volumes get a free letter for the check and lose it again when no
-            // logical disk of this disk stands behind it.
-            Assert.Contains("mountvol B: \\\\?\\Volume{3f2e1d0c-0000-0000-0000-400000000000}\\", started);
+            // Unlettered NTFS volumes, but for the Recovery one, get a free letter for the check
+            // and lose it again when no logical disk of this disk stands behind it.
+            Assert.DoesNotContain(started, l => l.Contains("Volume{3f2e1d0c-0000-0000-0000-400000000000}"));
+            Assert.Contains("mountvol B: \\\\?\\Volume{3f2e1d0c-0000-0000-0000-600000000000}\\", started);
             Assert.Contains("mountvol B: /D", started);
-            Assert.Contains("mountvol G: \\\\?\\Volume{3f2e1d0c-0000-0000-0000-600000000000}\\", started);
-            Assert.Contains("mountvol G: /D", started);
         }
 
         static ManagementObject Switch(string name) =>

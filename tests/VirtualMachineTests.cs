@@ -47,6 +47,13 @@ namespace Hypvmng.Tests
             Assert.Equal("Microsoft:Hyper-V:Subtype:2", guest.strVmGeneration);
             Assert.Equal(new[] { "notes of vm-create" }, (string[])Settings(guid)["Notes"]);
             Assert.Equal(2, Devices(guid, "Microsoft:Hyper-V:Synthetic SCSI Controller").Count);
+            // A second machine of the same name takes its own settings; the first keeps its own.
+            string twinGuid = CreateVm("vm-create", 6144, 3, 1);
+            Assert.Equal(6144UL, Devices(twinGuid, "Microsoft:Hyper-V:Memory").Single()["VirtualQuantity"]);
+            Assert.Equal(3UL, Devices(twinGuid, "Microsoft:Hyper-V:Processor").Single()["VirtualQuantity"]);
+            Assert.Single(Devices(twinGuid, "Microsoft:Hyper-V:Synthetic SCSI Controller"));
+            Assert.Equal(2048UL, Devices(guid, "Microsoft:Hyper-V:Memory").Single()["VirtualQuantity"]);
+            Assert.Equal(4UL, Devices(guid, "Microsoft:Hyper-V:Processor").Single()["VirtualQuantity"]);
 
             string dynamicGuid = CreateVm("vm-dynamic", 4096, 1, 0, true);
             ManagementObject memory = Devices(dynamicGuid, "Microsoft:Hyper-V:Memory").Single();
@@ -98,6 +105,7 @@ namespace Hypvmng.Tests
             Assert.Equal("3072", guest.strMemVirtualQuantity);
             Assert.Equal("6", guest.strCpuVirtualQuantity);
             Assert.Equal(-1, HypOperations.VmSetCpuCount("no-such-vm", "", Local, "", "", "", 2));
+            Assert.Equal(-1, HypOperations.VmSetVmRamSize("no-such-vm", "", Local, "", "", "", "2048", false, "512", "4096"));
         }
 
         [Fact]

@@ -447,10 +447,10 @@ namespace Hypvmng
                     {
                         // These reads throw when a property is null. Because FileSystem is read
                         // first, a null value leaves filesystem empty and the catch below treats
-                        // the volume as NTFS. A null DriveLetter leaves driveLetter empty, which
-                        // makes the volume a mount candidate.
+                        // the volume as NTFS. A null DriveLetter reads as empty, which makes the
+                        // volume a mount candidate, and the label is still read.
                         filesystem = volume["FileSystem"].ToString();
-                        driveLetter = volume["DriveLetter"].ToString();
+                        driveLetter = Convert.ToString(volume["DriveLetter"]);
                         label = volume["Label"].ToString();
                         Logger.WriteLogLine(string.Format("{0}", volume.ToString()));
                         Logger.WriteLogLine(string.Format("{0}:{1}:{2}", volume["DriveLetter"], volume["FileSystem"].ToString(), (uint)volume["DriveType"]));

@@ -482,6 +482,7 @@ namespace Hypvmng
                     {
                         ManagementClass classSystemSnapshotSettings = new ManagementClass(objVariables.m_MngScope, new ManagementPath("Msvm_VirtualSystemSnapshotSettingData"), null);
                         int consistencyLvl = 0;
+                        string strSnapshotSettings = null;
                         Logger.WriteLogLine(string.Format("snapshotType is set to: {0}", nType));
                         // Values from 40000 upward pack a snapshot type and a consistency level
                         // together. For example, 40011 gives SnapshotType 2 with ConsistencyLevel
@@ -521,18 +522,18 @@ namespace Hypvmng
 
                             Logger.WriteLogLine(string.Format("nType is set to: {0}", nType));
                             Logger.WriteLogLine(string.Format("nConLvl is set to: {0}", consistencyLvl));
-                            // settingData is built and logged, but it is never passed to
-                            // CreateSnapshot, so only SnapshotType reaches the service.
+                            // settingData carries the consistency level to CreateSnapshot.
                             ManagementObject settingData = classSystemSnapshotSettings.CreateInstance();
                             settingData["ConsistencyLevel"] = consistencyLvl;
                             settingData["IgnoreNonSnapshottableDisks"] = true;
-                            settingData.GetText(TextFormat.WmiDtd20);
+                            strSnapshotSettings = settingData.GetText(TextFormat.WmiDtd20);
                             Logger.WriteLogLine(settingData.ToString());
                         }
 
                         inParams = objVariables.m_virtualSystemSnapshotService.GetMethodParameters("CreateSnapshot");
                         inParams["AffectedSystem"] = virtualMachine.Path.Path;
                         inParams["SnapshotType"] = nType;
+                        inParams["SnapshotSettings"] = strSnapshotSettings;
                         outParams = objVariables.m_virtualSystemSnapshotService.InvokeMethod("CreateSnapshot", inParams, null);
                     }
                     catch(Exception ex)
@@ -1006,10 +1007,10 @@ namespace Hypvmng
             {
                 Logger.WriteLogLine("Error getting target vm");
                 nStatus = -1;
+                return nStatus;
             }
 
-            // This runs even when targetComputer is null, and the -1 set above is overwritten by
-            // the result of this call. The target memory is passed as an empty string.
+            // The target memory is passed as an empty string.
             nStatus = SetVmRamSize(targetComputer, strNewRam, objVariables, bUseDynamicMemory, strMinRam, strMaxRam, "");
             
             return nStatus;

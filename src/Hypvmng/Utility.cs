@@ -33,15 +33,15 @@ namespace Hypvmng
         }
 
         /// <summary>
-        /// Returns the Msvm_ComputerSystem whose ElementName is strVmName or, when strVmName is
-        /// empty, whose Name is strIdGuid; null when none. With bLogProps the found item's
+        /// Returns the Msvm_ComputerSystem whose Name is strIdGuid or, when strIdGuid is empty,
+        /// whose ElementName is strVmName; null when none. With bLogProps the found item's
         /// properties are written to the log.
         /// </summary>
         public static ManagementObject GetTargetComputer(string strVmName, ManagementScope scope, string strIdGuid, bool bLogProps)
         {
-            string strWhere = string.IsNullOrEmpty(strVmName)
-                ? string.Format("Name = '{0}'", Quote(strIdGuid))
-                : string.Format("ElementName = '{0}'", Quote(strVmName));
+            string strWhere = string.IsNullOrEmpty(strIdGuid)
+                ? string.Format("ElementName = '{0}'", Quote(strVmName))
+                : string.Format("Name = '{0}'", Quote(strIdGuid));
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT * FROM Msvm_ComputerSystem WHERE " + strWhere));
             ManagementObject computer = GetFirstObjectFromCollection(searcher.Get(), false);
             if (computer == null)

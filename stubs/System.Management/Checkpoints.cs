@@ -63,7 +63,26 @@ namespace System.Management
             foreach (var end in ends) end.Value = inst.FullPath;
         }
 
-        static readonly string[] keptSettings = { "InstanceID", "VirtualSystemIdentifier", "VirtualSystemType", "ElementName", "ConfigurationFile", "CreationTime" };
+        /// <summary>The running configuration goes on in a new differencing disk over each disk of the settings.</summary>
+        static void NewDifferencingDisks(CimInstance settings, string guid)
+        {
+            foreach (var disk in DevicesOf(settings).Where(d => d.Is("Msvm_StorageAllocationSettingData")))
+            {
+                string path = ((string[])disk["HostResource"])?.FirstOrDefault();
+                var parent = path == null ? null : ReadVhd(path);
+                if (parent == null) continue;
+                string ext = Path.GetExtension(path);
+                string child = path.Substring(0, path.Length - ext.Length) + "_" + guid + (ext.Equals(".vhd", StringComparison.OrdinalIgnoreCase) ? ".avhd" : ".avhdx");
+                var vhd = parent.Clone();
+                vhd["Path"] = child;
+                vhd["ParentPath"] = path;
+                vhd["Type"] = (ushort)4;
+                WriteVhd(vhd);
+                disk["HostResource"] = new[] { child };
+            }
+        }
+
+        static readonly string[] keptSettings = { "InstanceID", "VirtualSystemIdentifier", "VirtualSystemType", "ElementName", "ConfigurationFile", "CreationTime", "ConsistencyLevel" };
 
         static void RegisterCheckpoints()
         {
@@ -84,22 +103,10 @@ namespace System.Management
                 snapshot["IsSaved"] = Convert.ToUInt16(system["EnabledState"]) == 2;
                 c.Ns.Add(snapshot);
                 c.Ns.Associate("Msvm_SnapshotOfVirtualSystem", "Antecedent", system, "Dependent", snapshot);
+                if (!string.IsNullOrEmpty(c.S("SnapshotSettings")))
+                    snapshot["ConsistencyLevel"] = Convert.ToUInt16(CimXml.Parse(c.S("SnapshotSettings"))["ConsistencyLevel"]);
                 CopyDevices(current, snapshot);
-                // The running configuration goes on in a new differencing disk over each disk.
-                foreach (var disk in DevicesOf(current).Where(d => d.Is("Msvm_StorageAllocationSettingData")))
-                {
-                    string path = ((string[])disk["HostResource"])?.FirstOrDefault();
-                    var parent = path == null ? null : ReadVhd(path);
-                    if (parent == null) continue;
-                    string ext = Path.GetExtension(path);
-                    string child = path.Substring(0, path.Length - ext.Length) + "_" + guid + (ext.Equals(".vhd", StringComparison.OrdinalIgnoreCase) ? ".avhd" : ".avhdx");
-                    var vhd = parent.Clone();
-                    vhd["Path"] = child;
-                    vhd["ParentPath"] = path;
-                    vhd["Type"] = (ushort)4;
-                    WriteVhd(vhd);
-                    disk["HostResource"] = new[] { child };
-                }
+                NewDifferencingDisks(current, guid);
                 c.Out["ResultingSnapshot"] = snapshot.FullPath;
                 return c.Job(snapshot);
             });
@@ -112,6 +119,7 @@ namespace System.Management
                 foreach (var d in DevicesOf(current)) c.Ns.Remove(d);
                 current.CopyFrom(snapshot, keptSettings);
                 CopyDevices(snapshot, current);
+                NewDifferencingDisks(current, NewGuid());
                 return c.Job(system);
             });
             Reg(VSSS, "DestroySnapshot", "AffectedSnapshot:reference", "Job:reference", c =>
@@ -136,7 +144,7 @@ namespace System.Management
                 var disks = DevicesOf(snapshot).Where(d => d.Is("Msvm_StorageAllocationSettingData")).ToList();
                 var point = New(c.Ns, "Msvm_VirtualSystemReferencePoint", ("InstanceID", ((string)snapshot["InstanceID"]).Replace("Microsoft:", "Microsoft:ReferencePoint:"), true),
                     ("ElementName", snapshot["ElementName"], false), ("VirtualSystemIdentifier", system["Name"], false),
-                    ("ReferencePointType", (ushort)1, false), ("ConsistencyLevel", (ushort)0, false), ("CreationTime", snapshot["CreationTime"], false),
+                    ("ReferencePointType", (ushort)1, false), ("ConsistencyLevel", Convert.ToUInt16(snapshot["ConsistencyLevel"]), false), ("CreationTime", snapshot["CreationTime"], false),
                     ("VirtualDiskIdentifiers", disks.Select(d => (string)d["InstanceID"]).ToArray(), false),
                     ("ResilientChangeTrackingIdentifiers", disks.Select(d => "rctX:" + NewGuid() + ":0").ToArray(), false));
                 c.Ns.Associate("Msvm_ReferencePointOfVirtualSystem", "Antecedent", system, "Dependent", point);
