@@ -63,6 +63,9 @@ namespace Hypvmng.Tests
             string id = Checkpoint("vm-apply", "before", 2);
             Assert.Equal(0, HypOperations.VmSetVmRamSize("vm-apply", "", Local, "", "", "", "4096", false, "512", "4096"));
             Assert.Equal("4096", VirtualMachineTests.Guest("vm-apply").strMemVirtualQuantity);
+            Assert.Equal(0, HypOperations.VMChangeStateMachine("vm-apply", "", 2, Local, "", "", ""));
+            Assert.Equal(ErrorCodes.ErrorApplyCheckpoint, HypOperations.VmApplyCheckpoint("vm-apply", "", id, Local, "", "", ""));
+            Assert.Equal(0, HypOperations.VMChangeStateMachine("vm-apply", "", 3, Local, "", "", ""));
             Assert.Equal(0, HypOperations.VmApplyCheckpoint("vm-apply", "", id, Local, "", "", ""));
             Assert.Equal("2048", VirtualMachineTests.Guest("vm-apply").strMemVirtualQuantity);
             // The current state goes on in a new disk over the checkpoint's, so both are listed.

@@ -95,6 +95,7 @@ namespace Hypvmng.Tests
             Assert.Equal("0", physical["AddressOnParent"]);
             Assert.Equal("1", Drives(guid).Single(d => (string)d["ResourceSubType"] == "Microsoft:Hyper-V:Synthetic DVD Drive")["AddressOnParent"]);
             Assert.Equal(5, HypOperations.AttachPhysicalDisk("vm-physical", "", 9, "IDE 1", 0, Local, "", "", ""));
+            Assert.Equal(4, HypOperations.AttachPhysicalDisk("vm-physical", "", 1, "IDE 0", 0, "NOSUCHHOST", Domain, User, Password));
         }
 
         [Fact]

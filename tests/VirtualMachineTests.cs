@@ -104,6 +104,13 @@ namespace Hypvmng.Tests
             VmGuestInfo guest = Guest("vm-resize");
             Assert.Equal("3072", guest.strMemVirtualQuantity);
             Assert.Equal("6", guest.strCpuVirtualQuantity);
+            // Dynamic memory takes the minimum and maximum asked for; a change the host refuses is an error.
+            Assert.Equal(0, HypOperations.VmSetVmRamSize("vm-resize", "", Local, "", "", "", "4096", true, "1024", "8192"));
+            ManagementObject memory = Devices(guest.strGuestUUID, "Microsoft:Hyper-V:Memory").Single();
+            Assert.Equal(1024UL, memory["Reservation"]);
+            Assert.Equal(8192UL, memory["Limit"]);
+            Assert.Equal(ErrorCodes.ErrorSetVmMemory, HypOperations.VmSetVmRamSize("vm-resize", "", Local, "", "", "", "2048", true, "4096", "8192"));
+            Assert.Equal(ErrorCodes.ErrorSetVmCpu, HypOperations.VmSetCpuCount("vm-resize", "", Local, "", "", "", 64));
             Assert.Equal(-1, HypOperations.VmSetCpuCount("no-such-vm", "", Local, "", "", "", 2));
             Assert.Equal(-1, HypOperations.VmSetVmRamSize("no-such-vm", "", Local, "", "", "", "2048", false, "512", "4096"));
         }

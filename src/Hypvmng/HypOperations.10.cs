@@ -14,8 +14,8 @@ namespace Hypvmng
         public static int SetVmRamSize(ManagementObject virtualMachine, string strNewRam, GlobalVars gbVars, bool bUseDynamicMemory = false,
             string strMinRam = "512", string strMaxRam = "4192", string strTargetBuffer = "20")
         {
-            // The minimum, maximum and buffer arguments are only logged here. The dynamic branch
-            // below writes its own fixed reservation and buffer values.
+            // With dynamic memory, the minimum, maximum and buffer arguments become the
+            // reservation, limit and target buffer of the memory setting.
             Logger.WriteLogLine(string.Format("Ram options: bUseDynamicMemory-{0},  strMinRam-{1}, strMaxRam-{2}, strTargetBuffer-{3}",
                 bUseDynamicMemory, strMinRam, strMaxRam, strTargetBuffer));
             ManagementObject virtualMachineSettings = null;
@@ -79,19 +79,18 @@ namespace Hypvmng
 
                             // set ram params
                             Logger.WriteLogLine("set RAM params");
-                            // Every failure in this block is logged and swallowed.
-                            // ModifyResourceSettings below still runs with whatever properties
-                            // were set before the exception.
+                            // A failure in this block is logged and returned, so no partial
+                            // memory setting is sent.
                             memory["DynamicMemoryEnabled"] = true;
                             memory["VirtualQuantity"] = strNewRam;
-                            // The reservation is fixed at "512" and the buffer at "20", whatever
-                            // strMinRam and strTargetBuffer contain.
-                            memory["Reservation"] = "512";
-                            memory["TargetMemoryBuffer"] = "20";
+                            memory["Reservation"] = strMinRam;
+                            memory["Limit"] = strMaxRam;
+                            memory["TargetMemoryBuffer"] = strTargetBuffer;
                         }
                         catch (Exception ex)
                         {
                             Logger.WriteLogLine("**Exception occured :" + ex.ToString());
+                            return ErrorCodes.ErrorSetVmMemory;
                         }
 
                     }
@@ -110,17 +109,18 @@ namespace Hypvmng
             }
 
             // ReturnValue 4096 means the service started an asynchronous job. JobCompleted waits
-            // on that job. Any other non-zero value is only logged, and the method still returns
-            // 0.
+            // on that job. A failed job or any other non-zero value returns ErrorSetVmMemory.
             if ((UInt32)(outParams["ReturnValue"]) == 4096)
             {
                 if (!Utility.JobCompleted(outParams, gbVars.m_MngScope))
                 {
+                    return ErrorCodes.ErrorSetVmMemory;
                 }
             }
             else if ((UInt32)(outParams["ReturnValue"]) != 0)
             {
                 Logger.WriteLogLine(string.Format("Error woth code {0}", (UInt32)(outParams["ReturnValue"])));
+                return ErrorCodes.ErrorSetVmMemory;
             }
             return 0;
         }
@@ -202,9 +202,13 @@ namespace Hypvmng
                     inParams["ResourceSettings"] = new string[] { processorData.GetText(TextFormat.CimDtd20) };
                     outParams = gbVars.m_virtualSystemService.InvokeMethod("ModifyResourceSettings", inParams, null);
                 }
+                // A rejected count or a failed job returns ErrorSetVmCpu.
+                if ((UInt32)outParams["ReturnValue"] == 4096 ? !Utility.JobCompleted(outParams, gbVars.m_MngScope) : (UInt32)outParams["ReturnValue"] != 0)
+                {
+                    Logger.WriteLogLine(string.Format("Error setting CPU count, code {0}", outParams["ReturnValue"]));
+                    return ErrorCodes.ErrorSetVmCpu;
+                }
             }
-            // The result of the WMI call is not inspected. The method returns 0 even when the
-            // service rejects the count or starts a job.
             return 0;
         }
 
@@ -479,8 +483,8 @@ namespace Hypvmng
                 outParams = gbVars.m_virtualSystemService.InvokeMethod("AddResourceSettings", inParams, null);
             }
 
-            // The new drive's path is read only from a synchronous success (0). When the call runs
-            // as job 4096, verifiedVhdObject stays null even after the job succeeds.
+            // The new drive's path is read once the call has succeeded, at once (0) or through its
+            // job (4096). If it failed, step 2 is skipped.
             if ((UInt32)(outParams["ReturnValue"]) == 4096)
             {
                 if (!Utility.JobCompleted(outParams, gbVars.m_MngScope))
@@ -488,7 +492,11 @@ namespace Hypvmng
                     errorCode = 3;
                 }
             }
-            else if ((UInt32)(outParams["ReturnValue"]) == 0)
+            else if ((UInt32)(outParams["ReturnValue"]) != 0)
+            {
+                errorCode = 3;
+            }
+            if (0 == errorCode)
             {
                 PropertyDataCollection pdc = outParams.Properties;
 
@@ -505,16 +513,12 @@ namespace Hypvmng
                     verifiedVhdObject = new System.Management.ManagementObject(((string[])outParams["ResultingResourceSettings"])[0]);
                 }
             }
-            else
-            {
-                errorCode = 3;
-            }
 
             //
             // Step 2: If we're actually inserting a .vhd file, modify the settings (again)
             //
 
-            if (strVirtualDiskFile.Length > 0)
+            if (0 == errorCode && strVirtualDiskFile.Length > 0)
             {
                 if (inParams != null)
                     inParams.Dispose();
@@ -569,8 +573,12 @@ namespace Hypvmng
                 virtualMachine.Dispose();
             if (controller != null)
                 controller.Dispose();
-            if (virtualMachine != null)
-                virtualMachine.Dispose();
+            if (verifiedVhdObject != null)
+                verifiedVhdObject.Dispose();
+            if (servicesettings != null)
+                servicesettings.Dispose();
+            if (outParams != null)
+                outParams.Dispose();
             Logger.WriteLogLine(string.Format("Finish AddVirtualDisk [{0}]", errorCode));
             return errorCode;
         }
@@ -596,10 +604,9 @@ namespace Hypvmng
 
             GlobalVars gbVars = new GlobalVars();
 
-            // This method builds its own GlobalVars through GetManageObjectAndScope on the local
-            // host. It does not use SessionManager, and the target machine and credential
-            // arguments are not used.
-            errorCode = GetManageObjectAndScope("", "", "", "", ref gbVars, false);
+            // This method builds its own GlobalVars through GetManageObjectAndScope on the target
+            // machine. It does not use SessionManager.
+            errorCode = GetManageObjectAndScope(strTargetMachine, strDomain, strUsername, strPassword, ref gbVars, false);
 
             if (errorCode > 0)
             {

@@ -1036,9 +1036,8 @@ namespace Hypvmng
         {
             Logger.WriteLogLine("GetManageObjectAndScope");
             SplitAuthInfo(ref strUserName, ref strDomain);
-            // Only an empty name is local; "localhost" is cleared below but still takes the remote
-            // branch, with empty credentials and "\\\\\\root\\cimv2" as its path.
-            bool fIsLocal = strTargetMachine.Length == 0;
+            // An empty name and "localhost", which is cleared below, are local.
+            bool fIsLocal = strTargetMachine.Length == 0 || strTargetMachine == "localhost";
             string strCimv2 = @"root\virtualization\cimv2";
             ConnectionOptions oConn = new ConnectionOptions();
 

@@ -37,10 +37,9 @@ namespace Hypvmng
             // The user name and domain are normalized before any use, so every later connection
             // attempt and log line sees the split values.
             SplitAuthInfo(ref strUserName,ref strDomain);
-            // Local mode is decided from the target as passed in. "localhost" is blanked further
-            // down but still leaves bLocal false, so it takes the remote path with empty
-            // credentials and an NTLMDOMAIN authority with an empty domain.
-            bool bLocal = (strTargetMachine.Length == 0);
+            // Local mode is decided from the target as passed in: an empty name or "localhost",
+            // which is blanked further down.
+            bool bLocal = (strTargetMachine.Length == 0 || strTargetMachine == "localhost");
 
             int nRet = 0;
   
@@ -799,8 +798,8 @@ namespace Hypvmng
 
         /// <summary>
         /// Removes every synthetic network adapter from the VM, one call per adapter. A failure on
-        /// one adapter is logged and the loop goes on, so the method returns RET_SUCCESS even when
-        /// some adapters remain. RemoveResourceSettings is the v2 method name. On v1 the call
+        /// one adapter is logged and the loop goes on, and the method then returns
+        /// ErrorRemoveNetworkAdapter. RemoveResourceSettings is the v2 method name. On v1 the call
         /// throws and is caught for each adapter.
         /// </summary>
         public static int RemoveAllNetworkAdapter(string strVmName, string strIdGuid, string strTargetMachine, string strDomain, string strUsername, string strPassword)
@@ -872,12 +871,14 @@ namespace Hypvmng
                     setting[0] = cntlVirtualMachineData.Path.Path;
                     remArgs["ResourceSettings"] = setting;
 
-                    testNetWork.m_virtualSystemService.InvokeMethod("RemoveResourceSettings", remArgs, null);
+                    ManagementBaseObject remOut = testNetWork.m_virtualSystemService.InvokeMethod("RemoveResourceSettings", remArgs, null);
+                    if ((UInt32)remOut["ReturnValue"] == HypInterface.WMI_JOB_STARTED ? !Utility.JobCompleted(remOut, testNetWork.m_MngScope) : (UInt32)remOut["ReturnValue"] != HypInterface.WMI_SUCCESS)
+                        throw new Exception(string.Format("RemoveResourceSettings returned {0}", remOut["ReturnValue"]));
                 }
                 catch (Exception)
                 {
                     Logger.WriteLogLine("Error removing adapter");
-                    
+                    nRet = ErrorCodes.ErrorRemoveNetworkAdapter;
 
                 }
 
@@ -952,8 +953,8 @@ namespace Hypvmng
             
             ManagementObject networkSwitch = null;
 
-            // When no switch matches, networkSwitch stays null. On v1 that throws when the
-            // requested resources are built; on v2 the adapter is added and left unconnected.
+            // When no switch matches, networkSwitch stays null, and the adapter is added and left
+            // unconnected.
             foreach (ManagementObject nnswitch in networkSwitchs)
             {
                 
@@ -972,9 +973,8 @@ namespace Hypvmng
 
             if (testNetWork.wmiType == HypInterface.WMITYPE_2012)
             {
-                // requestedResources is built but never passed on. Its one effect is the exception
-                // when networkSwitch is null.
-                string[] requestedResources = new string[] { networkSwitch.Path.Path };
+                // requestedResources is built but never passed on.
+                string[] requestedResources = networkSwitch == null ? new string[0] : new string[] { networkSwitch.Path.Path };
 
                 newSyntheticAdapter = GetDefaultSyntheticAdapter(testNetWork);
                 newSyntheticAdapter["ElementName"] = myName;
@@ -1041,7 +1041,13 @@ namespace Hypvmng
                     nRet = HypInterface.RET_ERROR_NETWORK_ADAPTER_ADD;                    
                 }
             }
-            else if ((UInt32)outParams["ReturnValue"] == HypInterface.WMI_SUCCESS)
+            else if ((UInt32)outParams["ReturnValue"] != HypInterface.WMI_SUCCESS)
+            {
+                // Error
+                nRet = HypInterface.RET_ERROR_NETWORK_ADAPTER_ADD;
+            }
+            // The new adapter's path is read once the add has succeeded, at once or through its job.
+            if (nRet == HypInterface.RET_SUCCESS)
             {
                 // Ok
                 nRet = HypInterface.RET_SUCCESS;
@@ -1056,11 +1062,6 @@ namespace Hypvmng
                     newSyntheticAdapter1 = new ManagementObject(((string[])outParams["ResultingResourceSettings"])[0]);
                 }
 
-            }
-            else
-            {
-                // Error
-                nRet = HypInterface.RET_ERROR_NETWORK_ADAPTER_ADD;
             }
 
             if (networkSwitch != null)
@@ -1091,7 +1092,7 @@ namespace Hypvmng
                             allocationSettingData["Connection"] = new String[] { networkSwitch.Path.Path };
 
                             modifySettingParam = testNetWork.m_virtualSystemService.GetMethodParameters("ModifyVirtualSystemResources");
-                            modifySettingParam["ComputerSystem"] = virtualMachineData.Path.Path;
+                            modifySettingParam["ComputerSystem"] = virtualMachine.Path.Path;
                             modifySettingParam["ResourcesettingData"] = new string[] { allocationSettingData.GetText(TextFormat.WmiDtd20) };
 
 
@@ -1123,19 +1124,24 @@ namespace Hypvmng
                         }
 
 
-                        // The result of the switch step only affects nRet when it is WMI_SUCCESS.
-                        // A failed job or an error code leaves nRet as the add step set it.
+                        // A failed job or an error code of the switch step sets
+                        // RET_ERROR_NETWORK_ADAPTER_ADD.
                         UInt32 returnValue = (UInt32)modifyOutParams["ReturnValue"];
 
                         if ((UInt32)modifyOutParams["ReturnValue"] == HypInterface.WMI_JOB_STARTED)
                         {
                             // Synthetic Ethernet Port modification is a synchronouse operation
-                            Utility.JobCompleted(modifyOutParams, testNetWork.m_MngScope);
+                            if (!Utility.JobCompleted(modifyOutParams, testNetWork.m_MngScope))
+                                nRet = HypInterface.RET_ERROR_NETWORK_ADAPTER_ADD;
                         }
                         else if ((UInt32)modifyOutParams["ReturnValue"] == HypInterface.WMI_SUCCESS)
                         {
                             // Ok
                             nRet = HypInterface.RET_SUCCESS;
+                        }
+                        else
+                        {
+                            nRet = HypInterface.RET_ERROR_NETWORK_ADAPTER_ADD;
                         }
                     }
                 }

@@ -29,9 +29,12 @@ namespace Hypvmng
             Logger.WriteLogLine("AddVirtualDisk");
             // Both passes collapse doubled backslashes to single ones. A run of four becomes two
             // after the first pass and one after the second, so up to four in a row end up as one
-            // backslash.
+            // backslash. A share path keeps its leading two.
+            bool bSharePath = strVirtualDiskFile.StartsWith("\\\\");
             strVirtualDiskFile = strVirtualDiskFile.Replace("\\\\", "\\");
             strVirtualDiskFile = strVirtualDiskFile.Replace("\\\\", "\\");
+            if (bSharePath)
+                strVirtualDiskFile = "\\" + strVirtualDiskFile;
             Logger.WriteLogLine(string.Format("Disk: {0}, Controller: {1}, Unit: {2}", strVirtualDiskFile, strContoller, nControllerUnitNum));
 
             //found session
@@ -292,14 +295,18 @@ namespace Hypvmng
                                 nRetCode = 3;
                             }
                         }
-                        else if ((UInt32)outParams["ReturnValue"] == 0)
+                        else if ((UInt32)outParams["ReturnValue"] != 0)
+                        {
+                            nRetCode = 3;
+                        }
+                        if (0 == nRetCode)
                         {
                             Console.WriteLine("---------------------------------------");
                             if (1 == gbDiskVars.wmiType)
                             {
-                                // vsmsDefineSystem is only set when the first call returns 0. If a
-                                // job was started instead, it stays null, and the
-                                // virtual-hard-disk step below then dereferences it.
+                                // vsmsDefineSystem is set once the first call has succeeded, at once
+                                // or through its job. If it failed, the virtual-hard-disk step
+                                // below is skipped.
                                 vsmsDefineSystem = new ManagementObject(((string[])outParams["NewResources"])[0]);
                             }
                             if (2 == gbDiskVars.wmiType)
@@ -307,13 +314,9 @@ namespace Hypvmng
                                 vsmsDefineSystem = new ManagementObject(((string[])outParams["ResultingResourceSettings"])[0]);
                             }
                         }
-                        else
-                        {
-                            nRetCode = 3;
-                        }
 
                         // add virtual disk file to disk
-                        if (strVirtualDiskFile.Length > 0)
+                        if (0 == nRetCode && strVirtualDiskFile.Length > 0)
                         {
                             if (inParams != null)
                             {
@@ -410,6 +413,18 @@ namespace Hypvmng
             {
                 vsmsEmulatedIDEController.Dispose();
             }
+            if (outParams != null)
+            {
+                outParams.Dispose();
+            }
+            if (vsmsOldSystem != null)
+            {
+                vsmsOldSystem.Dispose();
+            }
+            if (vsmsDefineSystem != null)
+            {
+                vsmsDefineSystem.Dispose();
+            }
 
             Logger.WriteLogLine("Finish AddVirtualDisk");
             return nRetCode;
@@ -441,8 +456,11 @@ namespace Hypvmng
             int nRetCode = 0;
 
             Logger.WriteLogLine("AddVirtualDisk");
+            bool bSharePath = strVirtualDiskFile.StartsWith("\\\\");
             strVirtualDiskFile = strVirtualDiskFile.Replace("\\\\", "\\");
             strVirtualDiskFile = strVirtualDiskFile.Replace("\\\\", "\\");
+            if (bSharePath)
+                strVirtualDiskFile = "\\" + strVirtualDiskFile;
             Logger.WriteLogLine(string.Format("Disk: {0}, Controller: {1}, Unit: {2}", strVirtualDiskFile, strContoller, nControllerUnitNum));
 
             //found session
@@ -595,9 +613,9 @@ namespace Hypvmng
                 }
                 else
                 {
-                    // When removing, no host physical disk is looked up, so PhyHardDiskObj stays
-                    // null. The wmiType 1 physical-disk branch below still dereferences it.
-                    if (1000 != nPhyHardDiskNum && -1 != nPhyHardDiskNum && !bRemoveDisk)
+                    // When removing on a wmiType 2 host, no host physical disk is looked up, so
+                    // PhyHardDiskObj stays null. A wmiType 1 host adds the disk and needs it.
+                    if (1000 != nPhyHardDiskNum && -1 != nPhyHardDiskNum && !(bRemoveDisk && 2 == gbDiskVars.wmiType))
                     {
                         Logger.WriteLogLine("Set physical disk");
                         PhyHardDiskObj = Utility.GetSystemDisk(nPhyHardDiskNum, gbDiskVars.m_MngScope);
@@ -716,7 +734,7 @@ namespace Hypvmng
                                             }
                                             catch (Exception ex)
                                             {
-                                                Logger.WriteLogLine("Failed  the file from synthetic disk");
+                                                Logger.WriteLogLine("Failed  the file from synthetic disk: " + ex.Message);
                                                 break;
                                             }
                                         }
@@ -770,18 +788,19 @@ namespace Hypvmng
                                         catch (Exception ex)
                                         {
                                             Logger.WriteLogLine("Failed to remove physical disk");
-                                            return 41;
+                                            nRetCode = 41;
+                                            goto cleanup;
                                         }
                                     }
                                 }
-                                // These early returns skip the cleanup at the end of the method. A
-                                // removal ends here with 0.
+                                // A removal ends here with 0, or 40 when nothing matched, and goes
+                                // on to the cleanup at the end of the method.
                                 if (!bFound)
                                 {
                                     Logger.WriteLogLine("No device could be found to remove");
-                                    return 40;
+                                    nRetCode = 40;
                                 }
-                                return 0;
+                                goto cleanup;
                             }
                             else
                             {
@@ -805,7 +824,11 @@ namespace Hypvmng
                                 nRetCode = 3;
                             }
                         }
-                        else if ((UInt32)outParams["ReturnValue"] == 0)
+                        else if ((UInt32)outParams["ReturnValue"] != 0)
+                        {
+                            nRetCode = 3;
+                        }
+                        if (0 == nRetCode)
                         {
                             Console.WriteLine("---------------------------------------");
                             if (1 == gbDiskVars.wmiType)
@@ -817,13 +840,9 @@ namespace Hypvmng
                                 vsmsDefineSystem = new ManagementObject(((string[])outParams["ResultingResourceSettings"])[0]);
                             }
                         }
-                        else
-                        {
-                            nRetCode = 3;
-                        }
 
                         // add virtual disk file to disk
-                        if (strVirtualDiskFile.Length > 0)
+                        if (0 == nRetCode && strVirtualDiskFile.Length > 0)
                         {
                             if (inParams != null)
                             {
@@ -900,7 +919,7 @@ namespace Hypvmng
                 }
             }
 
-            // cleanup
+        cleanup:
             if (inParams != null)
             {
                 inParams.Dispose();
@@ -917,6 +936,18 @@ namespace Hypvmng
             {
                 vsmsEmulatedIDEController.Dispose();
             }
+            if (outParams != null)
+            {
+                outParams.Dispose();
+            }
+            if (vsmsOldSystem != null)
+            {
+                vsmsOldSystem.Dispose();
+            }
+            if (vsmsDefineSystem != null)
+            {
+                vsmsDefineSystem.Dispose();
+            }
 
             Logger.WriteLogLine("Finish AddVirtualDisk");
             return nRetCode;
@@ -924,7 +955,7 @@ namespace Hypvmng
         /// <summary>
         /// This swaps the first two entries of BootSourceOrder and writes the settings back. It
         /// needs at least two boot sources: with fewer, the index throws, and the catch only logs
-        /// it. Entries after the second are left null in the new array.
+        /// it. Entries after the second keep their places.
         /// </summary>
         static void SetGeneration2BootOrder(ManagementObject vm, GlobalVars gbDiskVars)
         {
@@ -936,7 +967,7 @@ namespace Hypvmng
                     string[] bootorder = (string[])settings["BootSourceOrder"];
 
                     //1. Describe the new boot order - flip the order
-                    string[] bootOrder2 = new string[bootorder.Length];
+                    string[] bootOrder2 = (string[])bootorder.Clone();
                     bootOrder2[0] = bootorder[1];
                     bootOrder2[1] = bootorder[0];
 
@@ -1058,6 +1089,7 @@ namespace Hypvmng
                             if (!Utility.JobCompleted(outParams, gbVars.m_MngScope))
                             {
                                 Logger.WriteLogLine("Failed to apply checkpoint");
+                                nRetCode = ErrorCodes.ErrorApplyCheckpoint;
                             }
                         }
                         else if ((UInt32)outParams["ReturnValue"] == 0)
@@ -1067,6 +1099,7 @@ namespace Hypvmng
                         else
                         {
                             Logger.WriteLogLine(string.Format("apply virtual checkpoint failed with error {0}", outParams["ReturnValue"]));
+                            nRetCode = ErrorCodes.ErrorApplyCheckpoint;
                         }
                     }
                 }

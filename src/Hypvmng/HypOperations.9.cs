@@ -1010,8 +1010,8 @@ namespace Hypvmng
                 return nStatus;
             }
 
-            // The target memory is passed as an empty string.
-            nStatus = SetVmRamSize(targetComputer, strNewRam, objVariables, bUseDynamicMemory, strMinRam, strMaxRam, "");
+            // The target memory buffer keeps its default.
+            nStatus = SetVmRamSize(targetComputer, strNewRam, objVariables, bUseDynamicMemory, strMinRam, strMaxRam);
             
             return nStatus;
         }

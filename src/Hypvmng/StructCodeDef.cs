@@ -5,7 +5,7 @@ namespace Hypvmng
 {
     /// <summary>
     /// Error codes returned by this library. 0 is success and all failures are positive, which is
-    /// why callers test for hr &gt; 0. Codes 35 to 39 are not defined.
+    /// why callers test for hr &gt; 0. Codes 38 and 39 are not defined.
     /// </summary>
     public static class ErrorCodes
     {
@@ -47,6 +47,9 @@ namespace Hypvmng
         public const int ErrorExportCheckPoint = 32;
         public const int ErrorGetReferencePoints = 33;
         public const int ErrorCompleteDiskOperation = 34;
+        public const int ErrorSetVmCpu = 35;
+        public const int ErrorApplyCheckpoint = 36;
+        public const int ErrorRemoveNetworkAdapter = 37;
         public const int ErrorNoDeviceFound = 40;
 
         public const int ErrorRemoveDisk = 41;

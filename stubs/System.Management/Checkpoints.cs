@@ -116,6 +116,7 @@ namespace System.Management
                 var system = snapshot == null ? null : SystemOf(snapshot);
                 var current = system == null ? null : SettingsOf(system);
                 if (current == null || current == snapshot) return InvalidParameter;
+                if (Convert.ToUInt16(system["EnabledState"]) == 2) return 32775; // invalid state: the VM is running
                 foreach (var d in DevicesOf(current)) c.Ns.Remove(d);
                 current.CopyFrom(snapshot, keptSettings);
                 CopyDevices(snapshot, current);

@@ -29,6 +29,17 @@ namespace System.Management
             Out["Job"] = job.FullPath;
             return 4096;
         }
+
+        /// <summary>Answers through a Msvm_ConcreteJob that ended in the Exception state, as the host's failed jobs do.</summary>
+        public uint Failed(string description)
+        {
+            uint started = Job();
+            var job = Ns.Resolve((string)Out["Job"]);
+            job["JobState"] = (ushort)10;
+            job["ErrorCode"] = (ushort)32768;
+            job["ErrorDescription"] = description;
+            return started;
+        }
     }
 
     internal delegate uint HostHandler(HostCall call);

@@ -186,6 +186,13 @@ namespace System.Management
                     var given = CimXml.Parse(text);
                     var stored = ByInstanceId(c.Ns, (string)given["InstanceID"]);
                     if (stored == null) return InvalidParameter;
+                    // Dynamic memory needs minimum <= startup <= maximum; a VM gets no more processors than the host has.
+                    if (stored.Is("Msvm_MemorySettingData") && Equals(given["DynamicMemoryEnabled"], true) && !(Convert.ToUInt64(given["Reservation"]) <= Convert.ToUInt64(given["VirtualQuantity"])
+                        && Convert.ToUInt64(given["VirtualQuantity"]) <= Convert.ToUInt64(given["Limit"])))
+                        return c.Failed("The minimum memory must not exceed the startup memory, nor the startup memory the maximum.");
+                    var host = c.Ns.Machine.Ns("root\\cimv2")?.OfClass("Win32_ComputerSystem").FirstOrDefault();
+                    if (stored.Is("Msvm_ProcessorSettingData") && host != null && Convert.ToUInt64(given["VirtualQuantity"]) > Convert.ToUInt64(host["NumberOfLogicalProcessors"]))
+                        return c.Failed("The virtual machine cannot have more processors than the host.");
                     stored.CopyFrom(given, "ResourceType");
                     changed.Add(stored.FullPath);
                 }
@@ -204,7 +211,7 @@ namespace System.Management
                     added.Add(AddDevice(settings, device).FullPath);
                 }
                 c.Out["ResultingResourceSettings"] = added.ToArray();
-                return 0;
+                return c.Job(settings);
             });
             Reg(VSMS, "RemoveResourceSettings", "ResourceSettings:reference[]", "Job:reference", c =>
             {
