@@ -162,14 +162,16 @@ namespace Hypvmng.Tests
             // On this machine the drive-letter paths name entries of the working directory. Under
             // MONO_IOMAP, Directory.Exists reads such a name as it is, while removing a folder
             // maps its backslashes to folders; a link joins the two spellings of one folder.
-            Directory.CreateDirectory("C:/ClusterStorage/Volume3/Windows/Temp");
-            Process.Start(new ProcessStartInfo("ln", "-sfn C:/ClusterStorage/Volume3/Windows \"C:\\ClusterStorage\\Volume3\\Windows\"") { UseShellExecute = false }).WaitForExit();
+            Directory.CreateDirectory("C:/ClusterStorage/Volume3/Windows/Temp/NJ/rzm_cache");
+            Directory.CreateDirectory("C:/ClusterStorage/Volume3/Windows/System32");
+            Process.Start(new ProcessStartInfo("ln", "-sfn C:/ClusterStorage/Volume3/Windows/Temp/NJ/rzm_cache \"C:\\ClusterStorage\\Volume3\\Windows\\Temp\\NJ\\rzm_cache\"") { UseShellExecute = false }).WaitForExit();
             Directory.CreateDirectory(@"C:\ClusterStorage\Volume3\Data");
             Directory.CreateDirectory(@"c:\windows\temp\NJ\rzm_cache");
             File.WriteAllText("a.xml", "x");
             File.Move("a.xml", Path.Combine(@"c:\windows\temp\NJ\rzm_cache", "a.xml"));
             HypOperations.DeleteAllTempCacheFiles();
-            Assert.False(Directory.Exists(@"C:\ClusterStorage\Volume3\Windows"));
+            Assert.False(Directory.Exists(@"C:\ClusterStorage\Volume3\Windows\Temp\NJ\rzm_cache"));
+            Assert.True(Directory.Exists("C:/ClusterStorage/Volume3/Windows/System32"));
             Assert.True(Directory.Exists(@"C:\ClusterStorage\Volume3\Data"));
             Assert.Empty(Directory.GetFiles(@"c:\windows\temp\NJ\rzm_cache"));
         }

@@ -50,6 +50,10 @@ namespace Hypvmng.Tests
             Assert.Equal(2, wmiVersion);
             Assert.Equal(new[] { "External Switch", "Internal Switch" }, switches);
             Assert.Equal(new[] { "C:(214748364800)", "D:(1649267441664)", "C:\\ClusterStorage\\Volume1\\(912680550400)", "E:(536870912000)", "F:(107374182400)" }, volumes);
+            // An empty optical drive has no file system; the volumes after it are still listed.
+            Assert.Equal(0, HypOperations.GetSystemInformation(Solo, Domain, User, Password, out name, out model, out manufacturer, out domain, out family,
+                out memory, out cpus, out hypervisor, out wmiVersion, out osVersion, out switches, out volumes));
+            Assert.Equal(new[] { "C:(64424509440)" }, volumes);
         }
 
         [Fact]

@@ -142,7 +142,7 @@ namespace Hypvmng
                    ManagementObjectSearcher searchDisktoPartition = new ManagementObjectSearcher(m_GlobalVars.m_ClusterScope, queryDisktoPartition);
                    ManagementObjectCollection moCsvPartitionResults =  searchCSVtoPartition.Get();
                    ManagementObjectCollection moDiskPartitionResults = searchDisktoPartition.Get();
-                   // Any failure here drops the remaining volume entries without a log line, while
+                   // Any failure here drops the remaining volume entries with a log line, while
                    // the rest of the file is still written.
                    try
                    {
@@ -183,9 +183,9 @@ namespace Hypvmng
                            file.WriteLine(string.Format("<CSV_Total>{0}</CSV_Total>",count)); 
                        }
                    }
-                   catch(Exception )
+                   catch(Exception ex)
                    {
-                       
+                       Logger.WriteLogLine("Failed to list the cluster shared volumes " + ex.Message);
                    }
                }
                else
@@ -199,7 +199,8 @@ namespace Hypvmng
                    // Each exchange item is a separate XML fragment. The Name value selects a
                    // property and the Data value holds its contents. Every lookup below is wrapped
                    // in its own try, so one failing lookup does not stop the others.
-                   foreach (string strItem in (String[])obj["GuestIntrinsicExchangeItems"])
+                   // A machine that is off or has no integration services reports no items.
+                   foreach (string strItem in (String[])obj["GuestIntrinsicExchangeItems"] ?? new string[0])
                    {
                        try
                        {
@@ -437,14 +438,13 @@ namespace Hypvmng
                        Logger.WriteLogLine("Path found in configuration data root - " + cacheLocation);
                        
                        // Any path containing \CLUSTERSTORAGE\ marks the machine as clustered. The
-                       // path is cut to its first 25 characters, for example
-                       // "C:\ClusterStorage\Volume1" from "C:\ClusterStorage\Volume1\VMs\x". A
-                       // path shorter than 25 characters throws here, and the handler below skips
-                       // the rest of this section.
+                       // path is cut after its volume folder, for example
+                       // "C:\ClusterStorage\Volume10" from "C:\ClusterStorage\Volume10\VMs\x".
                        if (cacheLocation.ToUpper().Contains("\\CLUSTERSTORAGE\\"))
                        {
                            bIsCluster = true;
-                           cacheLocation = cacheLocation.Substring(0, 25);
+                           int nVolumeEnd = cacheLocation.IndexOf('\\', cacheLocation.ToUpper().IndexOf("\\CLUSTERSTORAGE\\") + "\\CLUSTERSTORAGE\\".Length);
+                           cacheLocation = nVolumeEnd < 0 ? cacheLocation : cacheLocation.Substring(0, nVolumeEnd);
                            Logger.WriteLogLine("Cluster volume detected at CSV path - " + cacheLocation);
                        }
 
@@ -539,18 +539,18 @@ namespace Hypvmng
                                    }
 
                                     // When an entry has no HostResource, or any step throws, the
-                                    // disk number is not increased. Its opening tag may already
-                                    // have been written, though, and its closing tag is then
-                                    // missing.
+                                    // disk number is not increased. An entry without HostResource
+                                    // throws before its opening tag is written.
                                     foreach (ManagementObject epoNewEPort in managementObjects)
                                    {
                                        try
                                        {
                                            var hostResource = (String[])epoNewEPort["HostResource"];
-                                           file.WriteLine(string.Format("<virtualDisk{0}>", strVirtualDiskNum));
                                            // Only '&' is escaped in the path, so a path containing
                                            // '<' still breaks the XML.
-                                           file.WriteLine(string.Format("<path>{0}</path>", hostResource[0].Replace("&","&amp;")));
+                                           string strPathLine = string.Format("<path>{0}</path>", hostResource[0].Replace("&","&amp;"));
+                                           file.WriteLine(string.Format("<virtualDisk{0}>", strVirtualDiskNum));
+                                           file.WriteLine(strPathLine);
                                            file.WriteLine(string.Format("<InstanceId>{0}</InstanceId>", epoNewEPort["InstanceId"]));
                                            var hostResoruce = (String[])epoNewEPort["HostResource"];
                                            Console.WriteLine(hostResource[0]);
@@ -623,7 +623,7 @@ namespace Hypvmng
                {
                    ManagementObject settingData = null;
                    // Settings are fetched again on their own, so a failure above does not prevent
-                   // the memory and processor dump. A failure here skips both without a log line.
+                   // the memory and processor dump. A failure here skips both with a log line.
                    settingData = Utility.GetVirtualMachineSettings(computer);
                    ManagementObjectCollection MsvmMemorySettingData = settingData.GetRelated("Msvm_MemorySettingData");
                    Logger.WriteLogLine("Dump Msvm_MemorySettingData");
@@ -644,9 +644,9 @@ namespace Hypvmng
                        file.WriteLine("</Msvm_ProcessorSettingData>\r\n");
                    }
                }
-               catch (System.Exception)
+               catch (System.Exception ex)
                {
-
+                   Logger.WriteLogLine("Failed to dump the memory and processor settings " + ex.Message);
                }
 
                ManagementObjectCollection mngSnapshotCollection = null;
@@ -850,8 +850,10 @@ namespace Hypvmng
                            try
                            {
                                var hostResource = (String[])epoNewEPort["HostResource"];
+                               // An entry without HostResource throws here, before its opening tag.
+                               string strPathLine = string.Format("<path>{0}</path>", hostResource[0].Replace("&","&amp;"));
                                file.WriteLine(string.Format("<virtualDisk{0}>", virtualDisk));
-                               file.WriteLine(string.Format("<path>{0}</path>", hostResource[0].Replace("&","&amp;")));
+                               file.WriteLine(strPathLine);
                                file.WriteLine(string.Format("<InstanceID>{0}</InstanceID>", epoNewEPort["InstanceID"]));
                                file.WriteLine(string.Format("</virtualDisk{0}>", virtualDisk));
                                virtualDisk++;
@@ -909,8 +911,9 @@ namespace Hypvmng
         }
 
         /// <summary>
-        /// Deletes the entire Windows folder under C:\ClusterStorage\Volume0 through Volume29, not
-        /// just the cache subfolder, and then deletes the files in the local rzm_cache folder.
+        /// Deletes the Windows\Temp\NJ\rzm_cache folder that MoveFileToCSVLocation fills under
+        /// C:\ClusterStorage\Volume0 through Volume29, and then deletes the files in the local
+        /// rzm_cache folder.
         /// </summary>
         public static void DeleteAllTempCacheFiles()
         {
@@ -921,7 +924,7 @@ namespace Hypvmng
                 // later volumes are left untouched.
                 for (int i=0; i < 30; i++)
                 {
-                    string strTemp = string.Format(@"C:\ClusterStorage\Volume{0}\Windows", i);
+                    string strTemp = string.Format(@"C:\ClusterStorage\Volume{0}\Windows\Temp\NJ\rzm_cache", i);
                     Logger.WriteLogLine("Checking cache " + strTemp);
                     if (System.IO.Directory.Exists(strTemp))
                     {

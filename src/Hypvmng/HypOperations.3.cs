@@ -228,7 +228,7 @@ namespace Hypvmng
                 {
                     try
                     {
-                        ManagementObject diskInfo = new ManagementObject(service["Antecedent"].ToString());
+                        ManagementObject diskInfo = new ManagementObject(gVars.m_RootScope, new ManagementPath(service["Antecedent"].ToString()), null);
                         Logger.WriteLogLine(string.Format("antecedent - {0}", service.ToString()));
                         // DiskIndex is a uint in WMI; the cast widens it before comparing with the
                         // int disk number.
@@ -474,6 +474,7 @@ namespace Hypvmng
                             // Assigned non-existing character.
                             // Make sure Disk number..
                             driveLetter = "";
+                            bool bLetterAssigned = false;
                             // Find available mount point character. 
                             for (char c = 'B'; c <= 'Z'; c++)
                             {
@@ -506,6 +507,7 @@ namespace Hypvmng
                                         // loop cannot pick the same one; mountvol runs as a
                                         // separate remote process, so success is not known here.
                                         allocateVolumes += driveLetter;
+                                        bLetterAssigned = true;
                                         break;
                                     }
                                     catch (Exception exloop)
@@ -514,6 +516,10 @@ namespace Hypvmng
                                     }
                                 }
                             }
+                            // A volume that got no letter (its path is too short, or no letter is
+                            // free) has nothing to check or remove.
+                            if (!bLetterAssigned)
+                                continue;
                             // Check with this if there is still a mount point assigned
                             string strFindQuery = string.Format("Select * from Win32_LogicalDisk where DeviceID=\"{0}\"", driveLetter);
                             Logger.WriteLogLine(strFindQuery);
@@ -942,9 +948,8 @@ namespace Hypvmng
                     ManagementObjectSearcher volumeSearcher = new ManagementObjectSearcher(gVars.m_RootScope, new ObjectQuery(strQuery));
                     foreach (ManagementObject mobj in volumeSearcher.Get())
                     {
-                        // A volume with no file system throws here, which ends the whole volume
-                        // loop through the outer catch, so later volumes are not listed.
-                        string s = mobj["FileSystem"].ToString();
+                        // A volume with no file system reads as empty and is not listed.
+                        string s = Convert.ToString(mobj["FileSystem"]);
                         Logger.WriteLogLine(s);
                         // CSV volumes are listed by name because they have no drive letter. Types
                         // 2–4 (removable, local, network) with free space count. A CSV volume with

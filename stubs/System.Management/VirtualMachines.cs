@@ -154,7 +154,7 @@ namespace System.Management
                     "Key-Value Pair Exchange", ("HostExchangeItems", new string[0]), ("Enabled", true)));
                 var kvp = New(c.Ns, "Msvm_KvpExchangeComponent", ("CreationClassName", "Msvm_KvpExchangeComponent", true),
                     ("DeviceID", "Microsoft:" + guid + "\\Kvp", true), ("SystemCreationClassName", "Msvm_ComputerSystem", true), ("SystemName", guid, true),
-                    ("ElementName", "Key-Value Pair Exchange", false), ("GuestIntrinsicExchangeItems", new string[0], false));
+                    ("ElementName", "Key-Value Pair Exchange", false), ("GuestIntrinsicExchangeItems", (string[])null, false)); // no guest has reported yet
                 c.Ns.Associate("Msvm_SystemDevice", "GroupComponent", system, "PartComponent", kvp);
                 c.Ns.Associate("Msvm_ElementSettingData", "ManagedElement", kvp, "SettingData", kvpSettings);
                 var export = New(c.Ns, "Msvm_VirtualSystemExportSettingData", ("InstanceID", "Microsoft:" + guid + "\\Export", true),
