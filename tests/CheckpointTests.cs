@@ -142,6 +142,7 @@ namespace Hypvmng.Tests
             Assert.Empty(HostJobTests.HostObjects("root\\virtualization\\v2", "SELECT * FROM Msvm_PlannedComputerSystem"));
 
             Assert.Equal(42, HypOperations.ImportVM(Local, "", "", "", dir + "/missing.xml", "D:\\Imported\\Snapshots", "E", "vm-missing", "Internal Switch", 2, out _));
+            Assert.Equal(ErrorCodes.vmImportError, HypOperations.ImportVM(Local, "", "", "", definition, "Snapshots", "E", "vm-unrooted", "Internal Switch", 2, out _));
         }
 
         [Fact]

@@ -203,6 +203,11 @@ namespace Hypvmng.Tests
             GlobalVars session = SessionManager.FindSession(Local);
             Assert.Equal(0, Msvm_Migration.GetMigrationCapabilities(ref session));
             Assert.Equal(7, Msvm_Migration.MigrateVMStorage(Local, "", "", "", "no-such-vm", "", target, true, out job));
+            // A migration job that fails is no progress.
+            VirtualMachineTests.CreateVm("vm-migrate2");
+            Assert.Equal(0, HypOperations.AttachVirtualDisk("vm-migrate2", "", Vhd("migrate.vhdx"), "IDE 0", 0));
+            Assert.Equal(0, Msvm_Migration.MigrateVMStorage(Local, "", "", "", "vm-migrate2", "", target, true, out job));
+            Assert.Equal(-3, Msvm_Migration.MigrateVMStorageProgress(Local, "", "", "", job));
         }
     }
 }

@@ -513,9 +513,8 @@ namespace Hypvmng
                                       bool isConnection = false)
         {
             Logger.WriteLogLine("GetDiskSettings");
-            // The placeholders are written literally, because no arguments are passed to fill
-            // them.
-            Logger.WriteLogLine("Parameters n16ResourceType{0}  strResourceSubType{1} strPDisk{2} strPControll{3} strChannel{4}");
+            Logger.WriteLogLine(string.Format("Parameters n16ResourceType{0}  strResourceSubType{1} strPDisk{2} strPControll{3} strChannel{4}",
+                n16ResourceType, strResourceSubType, strPDisk, strPControll, strChannel));
             string strEmbededInstance = string.Empty;
 
             ManagementPath resourceAllocationSettingDataPath = new ManagementPath("Msvm_ResourceAllocationSettingData");

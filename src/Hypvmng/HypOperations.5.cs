@@ -327,9 +327,9 @@ namespace Hypvmng
                 if ((UInt32)outParams["ReturnValue"] == Constants.WMI_JOB_STATUS_STARTED)
                 {
 
-                    // When the import runs as a job, the planned system is not read back. None of
-                    // the renaming, path fixing or realizing below runs on this path, and 0 is
-                    // returned.
+                    // When the import runs as a job, the planned system is read back once the job
+                    // has completed, and the renaming, path fixing and realizing below run as for
+                    // an import that completed at once.
                     if (Utility.JobCompleted(outParams, gbVars.m_MngScope) == true)
                     {
                         Logger.WriteLogLine("Completed job ImportSystemDefinition");
@@ -346,12 +346,11 @@ namespace Hypvmng
                     Logger.WriteLogLine("Started ImportSystemDefinition");
                     nRes = 0;
                 }
-                else
                 {
-                    if ((UInt32)outParams["ReturnValue"] == Constants.WMI_SUCCESS)
+                    if ((UInt32)outParams["ReturnValue"] == Constants.WMI_SUCCESS || (UInt32)outParams["ReturnValue"] == Constants.WMI_JOB_STATUS_STARTED)
                     {
                         Logger.WriteLogLine("Completed ImportSystemDefinition");
-                        ManagementObject objPlannedSystem = new ManagementObject(outParams["ImportedSystem"].ToString());
+                        ManagementObject objPlannedSystem = new ManagementObject(gbVars.m_MngScope, new ManagementPath(outParams["ImportedSystem"].ToString()), null);
                         ManagementObject importedSystem = objPlannedSystem;
 
                         // strVmName is read but not used further.
@@ -375,7 +374,7 @@ namespace Hypvmng
                             // The configuration and swap folders are set to the parent of the
                             // snapshot folder. For example, "D:\VM\Snapshots" gives "D:\VM". A
                             // folder with no backslash makes Substring throw, and the outer catch
-                            // then ends the import.
+                            // then ends the import with vmImportError.
                             string parentFolder = strSnapshotFolder.Substring(0, strSnapshotFolder.LastIndexOf("\\"));
                             Logger.WriteLogLine("Parent: " + parentFolder);
                             try
@@ -520,9 +519,7 @@ namespace Hypvmng
                             Logger.WriteLogLine("");
                             destoryPlannedSystem(ref gbVars, objPlannedSystem);
                         }
-                        // Returns 0 even when validation or realization failed. The outcome shows
-                        // only in the log.
-                        nRes = 0;
+                        // The result of validation or realization is returned.
                     }
                     else
                     {
@@ -535,8 +532,9 @@ namespace Hypvmng
             } // try 
             catch (Exception exc)
             {
-                // An exception keeps the last nRes, which can be 0.
+                // An exception ends the import with vmImportError.
                 Logger.WriteLogLine(exc.ToString());
+                nRes = ErrorCodes.vmImportError;
             } // catch 
             if (inParams != null) { inParams.Dispose(); }
             if (outParams != null) { outParams.Dispose(); }

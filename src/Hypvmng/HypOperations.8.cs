@@ -768,9 +768,14 @@ namespace Hypvmng
                 {
                     inParamsT = gblVar.m_virtualSystemService.GetMethodParameters("GetVirtualSystemImportSettingData");
                     inParamsT["ImportDirectory"] = strPathToSsFolder;
-                    // For wmiType 1 the parameters are taken for GetVirtualSystemImportSettingData
-                    // but the call made is ImportSystemDefinition.
-                    outParamsT = gblVar.m_virtualSystemService.InvokeMethod("ImportSystemDefinition", inParamsT, null);
+                    // For wmiType 1 the import setting data read from the folder is passed, with
+                    // that folder, to ImportVirtualSystemEx.
+                    outParamsT = gblVar.m_virtualSystemService.InvokeMethod("GetVirtualSystemImportSettingData", inParamsT, null);
+                    string strImportSettingData = ((ManagementBaseObject)outParamsT["ImportSettingData"]).GetText(TextFormat.CimDtd20);
+                    inParamsT = gblVar.m_virtualSystemService.GetMethodParameters("ImportVirtualSystemEx");
+                    inParamsT["ImportDirectory"] = strPathToSsFolder;
+                    inParamsT["ImportSettingData"] = strImportSettingData;
+                    outParamsT = gblVar.m_virtualSystemService.InvokeMethod("ImportVirtualSystemEx", inParamsT, null);
                     if ((uint)outParamsT["ReturnValue"] == 4096)
                     {
                         if (Utility.JobCompleted(outParamsT, gblVar.m_MngScope) == false)
@@ -779,10 +784,15 @@ namespace Hypvmng
                             result = 18;
                         }
                     }
+                    else if ((uint)0 != (uint)outParamsT["ReturnValue"])
+                    {
+                        result = 18;
+                    }
                 }
                 catch(Exception)
                 {
                     Logger.WriteLogLine("StcImportFromXml Exception thrown.(v1)");
+                    result = 18;
                 }
             }
 
@@ -810,25 +820,28 @@ namespace Hypvmng
                             result = 18;
                         }
                     }
-                    else if ((uint)0 == (uint)outParamsT["ReturnValue"])
+                    else if ((uint)0 != (uint)outParamsT["ReturnValue"])
+                    {
+                        result = 18;
+                    }
+                    // An import whose job completed goes on like one that completed at once.
+                    if (0 == result)
                     {
                         Logger.WriteLogLine( "ImportSystemDefinition for VM succeeded" );
                         // The imported system is a planned system that RealizePlannedSystem below
                         // turns into a real machine.
-                        ManagementObject importedSystem = new ManagementObject(outParamsT["ImportedSystem"].ToString());
+                        ManagementObject importedSystem = new ManagementObject(gblVar.m_MngScope, new ManagementPath(outParamsT["ImportedSystem"].ToString()), null);
 
 // workaround code for when import adds missing check point and then throws exception
 
 		        Logger.WriteLogLine("Verify VSS created check points.");
                     ManagementObjectCollection snapShotCollection;
                     // Checkpoints of type Missing or Recovery left behind by the import are
-                    // removed before the planned system is realized.
-                    Utility.GetVirtualSystemSnapshot( importedSystem, "", out snapShotCollection, false, gblVar.wmiType);
-
-                    // The collection is read once, so all five passes walk the same objects and
-                    // try to destroy the same checkpoints again.
+                    // removed before the planned system is realized. The collection is read again
+                    // on each of the five passes, so a destroyed checkpoint is not destroyed again.
                     for (int i = 0; i < 5; i++)
                     {
+                        Utility.GetVirtualSystemSnapshot( importedSystem, "", out snapShotCollection, false, gblVar.wmiType);
                         foreach (ManagementObject mo in snapShotCollection)
                         {
                             Logger.WriteLogLine( string.Format( "Found CheckPoint{0}, of type - {1}.", mo["ElementName"], mo["VirtualSystemType"] ) );
@@ -879,8 +892,7 @@ namespace Hypvmng
 
                         Logger.WriteLogLine( "Realizing planned imported config" );
                         inParams = gblVar.m_virtualSystemService.GetMethodParameters("RealizePlannedSystem");
-                        // Only an asynchronous return of 4096 counts here; any other value,
-                        // including 0, sets result to 18. A failed job is only logged.
+                        // A failed job or a return other than 0 or 4096 sets result to 18.
                         inParams["PlannedSystem"] = importedSystem.Path;
                         outParams = gblVar.m_virtualSystemService.InvokeMethod("RealizePlannedSystem", inParams, null);
         
@@ -889,13 +901,14 @@ namespace Hypvmng
                             if (Utility.JobCompleted(outParams, gblVar.m_MngScope) == false)
                             {
                                 Logger.WriteLogLine( "RealizePlannedSystem for VM failed" );
+                                result = 18;
                             }
                             else
                             {
                                 Logger.WriteLogLine( "RealizePlannedSystem for VM succeeded" );
                             }
                         }
-                        else
+                        else if ((uint)0 != (uint)outParams["ReturnValue"])
                         {
                             result = 18;
                         }
@@ -904,10 +917,11 @@ namespace Hypvmng
                 catch (Exception error)
                 {
                     Logger.WriteLogLine("StcImportFromXml Exception thrown.(v2)");            
-                    // Exceptions during import are logged after a one-second pause and do not
-                    // change result.
+                    // Exceptions during import are logged after a one-second pause and set result
+                    // to 18.
                     System.Threading.Thread.Sleep(1000);
                     Logger.WriteLogLine(error.ToString());
+                    result = 18;
                 
                 }
             }

@@ -74,7 +74,7 @@ namespace Hypvmng
 
             ManagementObject inst = null;
 
-            // If CreateInstance throws, the exception is dropped and inst stays null, so the first
+            // If CreateInstance throws, the exception is logged and inst stays null, so the first
             // property assignment below throws a NullReferenceException.
             try
             {
@@ -82,7 +82,7 @@ namespace Hypvmng
             }
             catch (Exception e)
             {
-                e.ToString();
+                Logger.WriteLogLine(e.ToString());
             }
 
             if (wmiSystemClassV2 == wmiType)
@@ -155,8 +155,9 @@ namespace Hypvmng
         }
 
         /// <summary>
-        /// Writes each property as an XML-like element, escaping only '&amp;'. A property whose
-        /// Value is null throws inside the try and is skipped without notice.
+        /// Writes each property as an XML-like element, escaping '&amp;', '&lt;' and '&gt;' in its
+        /// value. A property whose Value is null throws inside the try and is skipped without
+        /// notice.
         /// </summary>
         static void WriteOutProps(ref StreamWriter outputFile, ref PropertyDataCollection properties)
         {
@@ -164,7 +165,7 @@ namespace Hypvmng
             {
                 try
                 {
-                    outputFile.WriteLine($"<{property.Name.Replace("&", "&amp;")}>{property.Value.ToString().Replace("&", "&amp;")}</{property.Name.Replace("&", "&amp;")}>");
+                    outputFile.WriteLine($"<{property.Name.Replace("&", "&amp;")}>{property.Value.ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;")}</{property.Name.Replace("&", "&amp;")}>");
                 }
                 catch (Exception) { }
             }

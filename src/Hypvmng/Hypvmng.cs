@@ -14,6 +14,8 @@ namespace Hypvmng
 	public static class Logger
 	{
 	    private static string m_strLogFile;
+        // One line is written, and the file rotated, by one thread at a time.
+        private static readonly object m_LogLock = new object();
         
         public static void SetLogFile(string strNewLogFile)
         {
@@ -40,8 +42,11 @@ namespace Hypvmng
 
                 // Rotation runs before the append, so the new line always goes into the fresh file
                 // once the old one has been moved aside.
-                PurgeLog();
-                File.AppendAllText(m_strLogFile, DateTime.Now.ToString("MM-dd-yyyy HH:mm:ss     ") + strNewLogLine + Environment.NewLine);
+                lock (m_LogLock)
+                {
+                    PurgeLog();
+                    File.AppendAllText(m_strLogFile, DateTime.Now.ToString("MM-dd-yyyy HH:mm:ss     ") + strNewLogLine + Environment.NewLine);
+                }
             }
             catch (Exception)
             {

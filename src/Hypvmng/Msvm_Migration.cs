@@ -108,11 +108,9 @@ namespace Hypvmng
             mObj.Get();
 
             jobState = (UInt16)mObj[Msvm_ConcreteJob.JobState];
-            // The Exception state still reports the job's percentage, so callers cannot tell it
-            // apart from a running job by this value.
+            // A job that ended in the Exception state is one of the other states and gives -3.
             if ((JobState)jobState == JobState.Starting ||
-                (JobState)jobState == JobState.Running ||
-                (JobState)jobState == JobState.Exception)
+                (JobState)jobState == JobState.Running)
             {
                 progress = (UInt16)mObj[Msvm_ConcreteJob.PercentComplete];
             }
@@ -291,6 +289,7 @@ namespace Hypvmng
                     catch (Exception ex)
                     {
                         Logger.WriteLogLine(ex.ToString());
+                        hr = (int)ErrorCodes.ErrorMigrateStrorage;
                     }
 
                     if (moveInputParam != null) moveInputParam.Dispose();

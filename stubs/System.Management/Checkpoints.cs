@@ -251,7 +251,7 @@ namespace System.Management
                     if (parent != null) device["Parent"] = parent.FullPath;
                 }
                 c.Out["ImportedSystem"] = planned.FullPath;
-                return 0;
+                return c.Job(planned);
             });
             Reg(VSMS, "ValidatePlannedSystem", "PlannedSystem:reference", "Job:reference", c =>
             {

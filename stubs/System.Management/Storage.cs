@@ -110,6 +110,8 @@ namespace System.Management
                     string from = ((string[])stored["HostResource"])?.FirstOrDefault(), to = ((string[])given["HostResource"])?.FirstOrDefault();
                     if (from != null && to != null && File.Exists(HostFile(from)))
                     {
+                        if (!string.Equals(from, to, StringComparison.OrdinalIgnoreCase) && File.Exists(HostFile(to)))
+                            return c.Failed("The destination file exists already.");
                         MoveHostFile(from, to);
                         var vhd = ReadVhd(to);
                         if (vhd != null) { vhd["Path"] = to; WriteVhd(vhd); }
