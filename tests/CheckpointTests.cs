@@ -49,6 +49,10 @@ namespace Hypvmng.Tests
             Assert.Equal((8UL << 30).ToString(), list[1].lstSnapshotVirtualDisk.Single().strDiskSize);
             Assert.Equal(dir + "/vm-cp.vhdx", list[1].lstSnapshotVirtualDisk.Single().strVirtualDisk);
             Assert.EndsWith(".avhdx", list[0].lstSnapshotVirtualDisk.Single().strVirtualDisk);
+            // A machine without disks lists its checkpoints too.
+            string diskless = VirtualMachineTests.CreateVm("vm-nodisk");
+            string empty = Checkpoint("vm-nodisk", "empty", 2);
+            Assert.Contains(Checkpoints("vm-nodisk", diskless), c => c.strCheckpointID == empty);
 
             Assert.Equal(0, HypOperations.GetCheckPointObject("vm-cp", "", recovery, Local, "", "", "", out ManagementObject found));
             Assert.Equal("Microsoft:Hyper-V:Snapshot:Recovery", found["VirtualSystemType"]);
@@ -112,6 +116,8 @@ namespace Hypvmng.Tests
             Assert.Contains("Microsoft:" + second, definition);
             // The disks of the running state and of the exported checkpoint are copied.
             Assert.Equal(2, Directory.GetFiles(export + "/Virtual Hard Disks", "vm-backup_*.avhdx").Length);
+            // The host's export job fails on a folder that holds this machine's export already.
+            Assert.Equal((int)ErrorCode.ERR_FAILED_TO_EXPORT_CP, HypOperations.VmExportVmBackupCheckpoint("vm-backup", "", second, point.srtInstanceID, export, Local, "", "", ""));
         }
 
         /// <summary>Exports a VM with a recovery checkpoint and returns the definition file.</summary>

@@ -83,12 +83,13 @@ namespace Hypvmng
                         }
 
                         // 4096 means the request started an asynchronous job, so completion is
-                        // awaited. A failed delete is only printed, and result stays 0.
+                        // awaited. A failed delete sets ErrorDeleteCheckpoint.
                         if ((uint)outParams["ReturnValue"] == 4096)
                         {
                             if (Utility.JobCompleted(outParams, gblVar.m_MngScope) == false)
                             {
                                 Console.WriteLine("Failed to delete checkpoint");
+                                result = ErrorCodes.ErrorDeleteCheckpoint;
                             }
                         }
                         else if ((uint)0 == (uint)outParams["ReturnValue"])
@@ -98,6 +99,7 @@ namespace Hypvmng
                         else
                         {
                             Console.WriteLine("delete virtual checkpoint snapshot failed with error {0}", outParams["ReturnValue"]);
+                            result = ErrorCodes.ErrorDeleteCheckpoint;
                         }
                     }
                 }
@@ -236,9 +238,10 @@ namespace Hypvmng
                         // long, the length of a UUID in text form.
                         if (guestInfo.strGuestUUID.Length >= 36 )
                         {
-                            // This result overwrites the running result, so an earlier 16 from
-                            // another guest can be replaced by the last value.
-                            result = GetVmInformationExt(ref guestInfo, mo);
+                            // An earlier 16 from another guest is kept.
+                            int nExtResult = GetVmInformationExt(ref guestInfo, mo);
+                            if (0 == result)
+                                result = nExtResult;
 
                             Logger.WriteLogLine("strCpuLimit:" + guestInfo.strCpuLimit);
                             Logger.WriteLogLine("strCpuReservation:" + guestInfo.strCpuReservation);
@@ -421,9 +424,9 @@ namespace Hypvmng
                                         lstDiskInfo.Add(vmDiskInfo);
                                     }
                                 }
-                                catch
+                                catch (Exception ex)
                                 {
-
+                                    Logger.WriteLogLine(ex.ToString());
                                 }
                             }
                         }
@@ -577,17 +580,19 @@ namespace Hypvmng
             vmCurrentCheckPointData.lstSnapshotVirtualDisk = lstCurrentDiskInfo; 
 
             // The current state is matched to a checkpoint by comparing the path of the first disk
-            // only, so both lists must hold at least one disk or indexing [0] throws.
+            // only; an entry without disks matches nothing.
             for (int count = 0; count < lstCheckPoints.Count; count++)
             {
-                if (vmCurrentCheckPointData.lstSnapshotVirtualDisk[0].strVirtualDisk == lstCheckPoints[count].lstSnapshotVirtualDisk[0].strVirtualDisk)
+                if (vmCurrentCheckPointData.lstSnapshotVirtualDisk.Count > 0 && lstCheckPoints[count].lstSnapshotVirtualDisk.Count > 0 &&
+                    vmCurrentCheckPointData.lstSnapshotVirtualDisk[0].strVirtualDisk == lstCheckPoints[count].lstSnapshotVirtualDisk[0].strVirtualDisk)
                 {
                     vmCurrentCheckPointData.strCheckpointID = lstCheckPoints[count].strCheckpointID;
                     vmCurrentCheckPointData.strCheckpointDate = lstCheckPoints[count].strCheckpointDate;
                     vmCurrentCheckPointData.strCheckpointName = lstCheckPoints[count].strCheckpointName + "--NJCURRENTNJ-";
-                    // Removing an element while counting upward shifts the next element into this
-                    // index, so the entry right after a match is skipped.
+                    // Removing an element shifts the next element into this index, so the index
+                    // steps back to check it too.
                     lstCheckPoints.RemoveAt(count);
+                    count--;
                 }
             }
 

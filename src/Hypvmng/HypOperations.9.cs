@@ -188,12 +188,14 @@ namespace Hypvmng
 
                             outParams = objVariables.m_virtualSystemService.InvokeMethod("ExportSystemDefinition", inParams, null);
                             // A return value of 0x1000 means the method started an asynchronous
-                            // job, and JobCompleted waits on it. A failed job is only left
-                            // unlogged; nStatus is not changed in that case.
+                            // job, and JobCompleted waits on it. A failed job sets
+                            // ERR_FAILED_TO_EXPORT_CP.
                             if (((uint)outParams["ReturnValue"]) == 0x1000)
                             {
                                 if (Utility.JobCompleted(outParams, objVariables.m_MngScope))
                                     Logger.WriteLogLine("VmExportVmBackupCheckpoint Task Completed");
+                                else
+                                    nStatus = (int)ErrorCode.ERR_FAILED_TO_EXPORT_CP;
                             }
                             else if (((uint)outParams["ReturnValue"]) == 0)
                             {
@@ -344,6 +346,11 @@ namespace Hypvmng
                                         // ERR_CP_CONVERT.
                                         refPointInfo.lstVirtualDiskIdentifiers = new List<string>((string[])resPoint["VirtualDiskIdentifiers"]);// string[] array
                                         refPointInfo.ResilientChangeTrackingIdentifiers = new List<string>((string[])resPoint["ResilientChangeTrackingIdentifiers"]);// string[] array
+                                    }
+                                    else
+                                    {
+                                        Logger.WriteLogLine("ConvertVmBackupCheckpoint Task Failed");
+                                        nStatus = (int)ErrorCode.ERR_CP_CONVERT;
                                     }
                                 }
                                 else if (((uint)outParams["ReturnValue"]) == 0)
@@ -643,9 +650,9 @@ namespace Hypvmng
                     ManagementObjectCollection virtualMachineSnapshots;
                     ManagementObject virtualSystemSnapshot = null;
                     virtualSystemSnapshot = Utility.GetVirtualSystemSnapshot(virtualMachine, "", out virtualMachineSnapshots, true, objVariables.wmiType);
-                    // On the synchronous path, the full InstanceID is returned instead of the
-                    // 36-character slice, and no disks are listed.
-                    outStrCheckPointId = virtualSystemSnapshot["InstanceID"].ToString();
+                    // On the synchronous path, the same 36-character slice is returned, and no
+                    // disks are listed.
+                    outStrCheckPointId = virtualSystemSnapshot["InstanceID"].ToString().Substring(10, 36);
                     if (null != virtualSystemSnapshot)
                         virtualSystemSnapshot.Dispose();
                 }
@@ -879,6 +886,7 @@ namespace Hypvmng
                 {
                     Logger.WriteLogLine("ModifyVirtualSystem Exception thrown");
                     Logger.WriteLogLine(ex.ToString());
+                    return ErrorCodes.ErrorGetVmSettings;
                 }
             }
             if (2 == gbVars.wmiType)
@@ -888,8 +896,9 @@ namespace Hypvmng
                 inParameters["SystemSettings"] = virtualMachineSettings.GetText(TextFormat.CimDtd20);
                 outParameters = gbVars.m_virtualSystemService.InvokeMethod("ModifySystemSettings", inParameters, null);
             }
-            // For wmiType other than 1 or 2, outParameters is null and this cast throws. The method
-            // otherwise always returns 0, whatever the result.
+            // For wmiType other than 1 or 2, outParameters is null and this cast throws. A failed
+            // v1 call returns ErrorGetVmSettings; otherwise the method returns 0, whatever the
+            // result.
             if (((uint)outParameters["ReturnValue"]) == 0x1000)
             {
                 if (!Utility.JobCompleted(outParameters, gbVars.m_MngScope))
@@ -957,6 +966,7 @@ namespace Hypvmng
             rezoommountProc.Start();
             procId = rezoommountProc.Id;
             Logger.WriteLogLine(string.Format("The rezoommount procid is {0}", rezoommountProc.Id));
+            rezoommountProc.Dispose();
 
             return (procId);
         }

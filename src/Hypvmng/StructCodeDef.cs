@@ -5,7 +5,7 @@ namespace Hypvmng
 {
     /// <summary>
     /// Error codes returned by this library. 0 is success and all failures are positive, which is
-    /// why callers test for hr &gt; 0. Codes 38 and 39 are not defined.
+    /// why callers test for hr &gt; 0. Code 39 is not defined.
     /// </summary>
     public static class ErrorCodes
     {
@@ -50,6 +50,7 @@ namespace Hypvmng
         public const int ErrorSetVmCpu = 35;
         public const int ErrorApplyCheckpoint = 36;
         public const int ErrorRemoveNetworkAdapter = 37;
+        public const int ErrorDeleteCheckpoint = 38;
         public const int ErrorNoDeviceFound = 40;
 
         public const int ErrorRemoveDisk = 41;

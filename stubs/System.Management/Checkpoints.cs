@@ -183,7 +183,9 @@ namespace System.Management
                     .All(p => keys.Contains(CimPath.Canonical((string)p.Value)))).ToList();
                 foreach (var i in items.Concat(assocs)) doc.Append(CimXml.Write(i));
                 doc.Append("</DEFINITION>");
-                File.WriteAllText(InFolder(HostFile(dir + "\\Virtual Machines\\" + system["Name"] + ".xml")), doc.ToString());
+                string definition = HostFile(dir + "\\Virtual Machines\\" + system["Name"] + ".xml");
+                if (File.Exists(definition)) return c.Failed("The folder holds an export of this machine already.");
+                File.WriteAllText(InFolder(definition), doc.ToString());
                 if (!Equals(options["CopyVmStorage"], false))
                     foreach (var disk in items.Where(i => i.Is("Msvm_StorageAllocationSettingData")))
                     {
