@@ -40,6 +40,14 @@ namespace Hypvmng.Tests
         }
 
         [Fact]
+        public void RemoteSessionNeedsBothNamespaces()
+        {
+            Assert.Equal(14, iScsiOperator.IscsiGetPortalalList(Host, Domain, User, "wrong", out _));
+            // A domain the NTLM authority rejects is retried without it, for root\WMI as well.
+            Assert.Equal(0, iScsiOperator.IscsiGetPortalalList(Host, "OTHER", User, Password, out _));
+        }
+
+        [Fact]
         public void TargetLogsInWithItsDisksAndLogsOut()
         {
             Assert.Equal(0, iScsiOperator.IscsiAddTargetPortal(Local, "", "", "", "ROOT\\ISCSIPRT\\0000_0", PortalAddress, 3260, true));

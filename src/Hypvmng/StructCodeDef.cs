@@ -78,6 +78,7 @@ namespace Hypvmng
         public const int ErrorIscisiGetTargetDisks = 205;
         public const int ErrorIscisiGetPortalList = 206;
         public const int ErrorIscisiAddPortalItem = 207;
+        public const int ErrorIscisiRemovePortalItem = 208;
         #endregion
     }
 

@@ -205,8 +205,8 @@ namespace ISCSI
 
 		    path = String.Format("\\\\{0}\\root\\Microsoft\\Windows\\Storage", strTargetMachine);
 
-            // Connection failures are not reported to the caller. nRet is never changed, so the
-            // method always returns 0, and a failed scope surfaces later when it is used.
+            // A scope that still fails after its retries makes the method return
+            // ErrorGetHypervApi, so no broken session is kept.
             bool bConnected = false;
 
             try
@@ -221,18 +221,18 @@ namespace ISCSI
             }
 
             path = String.Format("\\\\{0}\\root\\WMI", strTargetMachine);
-            // The flag is reset here, so the fallbacks below run only when the root\WMI connection
-            // fails, whatever happened with the Storage namespace.
-            bConnected = false;
+            // The root\WMI connection has its own flag, so the fallbacks below retry the Storage
+            // namespace when it failed, and root\WMI is retried after them.
+            bool bWmiConnected = false;
             try
             {
                 gbVars.m_storageWmi = new ManagementScope(path, options);
                 gbVars.m_storageWmi.Connect();
-                bConnected = true;
+                bWmiConnected = true;
             }
             catch (Exception )
             {
-                bConnected = false;
+                bWmiConnected = false;
             }
 
             if (!bConnected)
@@ -283,11 +283,35 @@ namespace ISCSI
                 {
                     gbVars.m_storageScope = new ManagementScope(path, options);
                     gbVars.m_storageScope.Connect();
+                    bConnected = true;
                 }
                 catch (Exception )
                 {
                     bConnected = false;
                 }
+            }
+
+            // root\WMI is retried without the NTLM authority, as the Storage namespace is.
+            if (!bWmiConnected && !bLocal)
+            {
+                path = String.Format("\\\\{0}\\root\\WMI", strTargetMachine);
+                options.Authority = "";
+                try
+                {
+                    gbVars.m_storageWmi = new ManagementScope(path, options);
+                    gbVars.m_storageWmi.Connect();
+                    bWmiConnected = true;
+                }
+                catch (Exception )
+                {
+                    bWmiConnected = false;
+                }
+            }
+
+            if (!bConnected || !bWmiConnected)
+            {
+                Logger.WriteLogLine("Cannot connect to the iSCSI namespaces of " + strTargetMachine);
+                nRet = ErrorCodes.ErrorGetHypervApi;
             }
         };
         return nRet;
@@ -370,6 +394,7 @@ namespace ISCSI
 					}
 					catch (Exception ex)
 					{
+                        nRet = ErrorCodes.ErrorIscisiRemovePortalItem;
                         Logger.WriteLogLine(string.Format("Exception Remove portal :{0}", ex.ToString()));
                     }
 					portal.Dispose();
@@ -673,8 +698,10 @@ namespace ISCSI
                         try
                         {
                             Logger.WriteLogLine("invoke Logout");
-                            // Logout's ReturnValue is read but does not change nRet.
+                            // A non-zero ReturnValue of Logout sets 204.
                             int nReturn = Convert.ToInt32(iSCSISessionItem.InvokeMethod("Logout", inParams, null).Properties["ReturnValue"].Value.ToString());
+                            if (nReturn != 0)
+                                nRet = 204;
 
                             break;
                         }
@@ -736,9 +763,10 @@ namespace ISCSI
                             Logger.WriteLogLine(iSCSISessionItem["SessionId"].ToString());
                             Logger.WriteLogLine(iSCSISessionItem["InitiatorName"].ToString());
                             Logger.WriteLogLine(iSCSISessionItem["TargetName"].ToString());
-                            Logger.WriteLogLine(iSCSISessionItem["Devices"].ToString());
+                            Logger.WriteLogLine(Convert.ToString(iSCSISessionItem["Devices"]));
 
-                            ManagementBaseObject[] baseObjects = (ManagementBaseObject[])iSCSISessionItem["Devices"];
+                            // A session that has no devices yet reports none (null).
+                            ManagementBaseObject[] baseObjects = (ManagementBaseObject[])iSCSISessionItem["Devices"] ?? new ManagementBaseObject[0];
 
                             Logger.WriteLogLine(string.Format("There are {0} devices found ", baseObjects.Count()));
                             // A session with no devices yet triggers another pass while fewer than
@@ -754,15 +782,15 @@ namespace ISCSI
                             }
                             foreach (ManagementBaseObject mbo in baseObjects)
                             {
-                                // A device without a LegacyName is not ready yet, so any partial
-                                // list is discarded and the whole session is read again. On the
-                                // tenth pass the wait ends, and that device's number is still
-                                // added.
-                                if (mbo["LegacyName"].ToString().Length == 0)
+                                // A device without a LegacyName (empty or null) is not ready yet,
+                                // so any partial list is discarded and the whole session is read
+                                // again. On the tenth pass the wait ends, and the list is kept with
+                                // that device's number added; a null name then gives 205.
+                                if (Convert.ToString(mbo["LegacyName"]).Length == 0)
                                 {
-                                    tempListDisks.Clear();
                                     if (nReCount < 10)
                                     {
+                                        tempListDisks.Clear();
                                         Thread.Sleep(500);
                                         bReQuery = true;
                                         break;
