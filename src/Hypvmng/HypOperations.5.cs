@@ -876,6 +876,7 @@ namespace Hypvmng
  
  
             test.Save(strFile, System.Drawing.Imaging.ImageFormat.Png); 
+            test.Dispose();
              
         }
         /// <summary>

@@ -62,6 +62,8 @@ namespace Hypvmng
 
                 PropertyDataCollection props = vmCap.Properties;
                 Logger.PrintProps(ref props);
+                queryCollection.Dispose();
+                searcher.Dispose();
             }
             catch (Exception)
             {
