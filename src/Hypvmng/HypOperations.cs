@@ -401,23 +401,22 @@ namespace Hypvmng
                 vmManagementObject = Utility.GetVirtualMachineSettings(computer);
                 // Only the first related memory setting is read. A null property throws, and the
                 // shared catch then skips the processor settings too.
-                foreach (ManagementObject cpuSetting in vmManagementObject.GetRelated("Msvm_MemorySettingData"))
+                foreach (ManagementObject memSetting in vmManagementObject.GetRelated("Msvm_MemorySettingData"))
                 {
-                    pExtInfo.strMemDynamicMemoryEnabled = cpuSetting["DynamicMemoryEnabled"].ToString();
-                    pExtInfo.strMemTargetMemoryBuffer = cpuSetting["TargetMemoryBuffer"].ToString();
-                    pExtInfo.strMemVirtualQuantity = cpuSetting["VirtualQuantity"].ToString();
-                    pExtInfo.strMemWeight = cpuSetting["Weight"].ToString();
-                    pExtInfo.strMemLimit = cpuSetting["Limit"].ToString();
+                    pExtInfo.strMemDynamicMemoryEnabled = memSetting["DynamicMemoryEnabled"].ToString();
+                    pExtInfo.strMemTargetMemoryBuffer = memSetting["TargetMemoryBuffer"].ToString();
+                    pExtInfo.strMemVirtualQuantity = memSetting["VirtualQuantity"].ToString();
+                    pExtInfo.strMemWeight = memSetting["Weight"].ToString();
+                    pExtInfo.strMemLimit = memSetting["Limit"].ToString();
                     break;
                 }
 
-                // Only the first processor setting is read. The loop variable is named memSetting,
-                // but it holds Msvm_ProcessorSettingData.
-                foreach (ManagementObject memSetting in vmManagementObject.GetRelated("Msvm_ProcessorSettingData"))
+                // Only the first processor setting is read.
+                foreach (ManagementObject cpuSetting in vmManagementObject.GetRelated("Msvm_ProcessorSettingData"))
                 {
-                    pExtInfo.strCpuVirtualQuantity = memSetting["VirtualQuantity"].ToString();
-                    pExtInfo.strCpuLimit = memSetting["Limit"].ToString();
-                    pExtInfo.strCpuReservation = memSetting["Reservation"].ToString();
+                    pExtInfo.strCpuVirtualQuantity = cpuSetting["VirtualQuantity"].ToString();
+                    pExtInfo.strCpuLimit = cpuSetting["Limit"].ToString();
+                    pExtInfo.strCpuReservation = cpuSetting["Reservation"].ToString();
                     break;
                 }
             }
