@@ -477,13 +477,13 @@ namespace Hypvmng
                                false
                                );
 
-                if( 1 == objVariables.wmiType)
+                if( wmiSystemClassV1 == objVariables.wmiType)
                 {
                     inParams = objVariables.m_virtualSystemService.GetMethodParameters("CreateVirtualSystemSnapshot");
                     inParams["SourceSystem"] = virtualMachine.Path.Path;
                     outParams = objVariables.m_virtualSystemService.InvokeMethod("CreateVirtualSystemSnapshot", inParams, null);
                 }
-                if(2 == objVariables.wmiType)
+                if(wmiSystemClassV2 == objVariables.wmiType)
                 {
                     try
                     {
@@ -562,7 +562,7 @@ namespace Hypvmng
                         // taken to be the one just created.
                         virtualSystemSnapshot = Utility.GetVirtualSystemSnapshot(virtualMachine, "", out virtualMachineSnapshots, true, objVariables.wmiType);
 
-                        if (1 == objVariables.wmiType && strChekpointName.Length > 0)
+                        if (wmiSystemClassV1 == objVariables.wmiType && strChekpointName.Length > 0)
                         {
                             inParams = objVariables.m_virtualSystemService.GetMethodParameters("ModifyVirtualSystem");
                             virtualSystemSnapshot["ElementName"] = strChekpointName;// label
@@ -570,7 +570,7 @@ namespace Hypvmng
                             inParams["ComputerSystem"] = virtualMachine.Path.Path;
                             outParams = objVariables.m_virtualSystemService.InvokeMethod("ModifyVirtualSystem", inParams, null);
                         }
-                        if (2 == objVariables.wmiType && strChekpointName.Length > 0)
+                        if (wmiSystemClassV2 == objVariables.wmiType && strChekpointName.Length > 0)
                         {
                             inParams = objVariables.m_virtualSystemService.GetMethodParameters("ModifySystemSettings");
                             virtualSystemSnapshot["ElementName"] = strChekpointName;// label
@@ -581,7 +581,7 @@ namespace Hypvmng
                         // Checkpoint Id
                         outStrCheckPointId = virtualSystemSnapshot["InstanceID"].ToString().Substring(10, 36);
                         // Virtual Disks
-                        if(1 == objVariables.wmiType)
+                        if(wmiSystemClassV1 == objVariables.wmiType)
                         {
                             foreach (ManagementObject vmItems in
                                 virtualMachineSetting.GetRelated(
@@ -606,7 +606,7 @@ namespace Hypvmng
                                 }
                             }
                         }
-                        if(2 == objVariables.wmiType)
+                        if(wmiSystemClassV2 == objVariables.wmiType)
                         {
                             foreach (ManagementObject vmItems in
                                 virtualMachineSetting.GetRelated(
@@ -721,7 +721,7 @@ namespace Hypvmng
             ManagementBaseObject outParams = null;
 
             // Create VM
-            if (1 == objVariables.wmiType)
+            if (wmiSystemClassV1 == objVariables.wmiType)
             {
                 inParams= objVariables.m_virtualSystemService.GetMethodParameters("DefineVirtualSystem");
                 inParams["SystemsettingData"] = HypOperations.GetVirtualSystemGlobalSettingDataInstance(objVariables.m_MngScope, inStrVmName, strNotes, nVer, objVariables.wmiType, strConfigPath, false);
@@ -730,7 +730,7 @@ namespace Hypvmng
                 Logger.WriteLogLine("DefineVirtualSystem started");
                 outParams = objVariables.m_virtualSystemService.InvokeMethod("DefineVirtualSystem", inParams, null);
             }
-            if( 2 == objVariables.wmiType)
+            if( wmiSystemClassV2 == objVariables.wmiType)
             {
                 inParams = objVariables.m_virtualSystemService.GetMethodParameters("DefineSystem");
                 inParams["SystemSettings"] = HypOperations.GetVirtualSystemGlobalSettingDataInstance(objVariables.m_MngScope, inStrVmName, strNotes, nVer, objVariables.wmiType,strConfigPath, nEnbSecureBoot);
@@ -747,10 +747,10 @@ namespace Hypvmng
                 if (Utility.JobCompleted(outParams, objVariables.m_MngScope))
                 {
                     Logger.WriteLogLine(string.Format("Completed creating the VM"));
-                    if (1 == objVariables.wmiType)
+                    if (wmiSystemClassV1 == objVariables.wmiType)
                         vm = new ManagementObject((string)outParams["DefinedSystem"]);
 
-                    if ( 2 == objVariables.wmiType)
+                    if ( wmiSystemClassV2 == objVariables.wmiType)
                         vm = new ManagementObject((string)outParams["ResultingSystem"]);
                 }
                 else
@@ -763,9 +763,9 @@ namespace Hypvmng
             else if (((uint)outParams["ReturnValue"]) == 0)
             {
                 Logger.WriteLogLine(string.Format("Completed creating the VM"));
-                if (1 == objVariables.wmiType)
+                if (wmiSystemClassV1 == objVariables.wmiType)
                     vm = new ManagementObject((string)outParams["DefinedSystem"]);
-                if (2 == objVariables.wmiType)
+                if (wmiSystemClassV2 == objVariables.wmiType)
                     vm = new ManagementObject((string)outParams["ResultingSystem"]);
             }
             else
@@ -799,7 +799,7 @@ namespace Hypvmng
             else
             {
                 // set VM NOTES 
-                if (1 == objVariables.wmiType)
+                if (wmiSystemClassV1 == objVariables.wmiType)
                 {
                     SetVmNotes(virtualMachine, strNotes, objVariables);
                 }
@@ -872,7 +872,7 @@ namespace Hypvmng
             ManagementBaseObject inParameters = null;
             ManagementBaseObject outParameters = null;
             
-            if (1 == gbVars.wmiType)
+            if (wmiSystemClassV1 == gbVars.wmiType)
             {
                 try
                 {
@@ -889,7 +889,7 @@ namespace Hypvmng
                     return ErrorCodes.ErrorGetVmSettings;
                 }
             }
-            if (2 == gbVars.wmiType)
+            if (wmiSystemClassV2 == gbVars.wmiType)
             {
                 virtualMachineSettings["Notes"] = new string[] { strNotes };
                 inParameters = gbVars.m_virtualSystemService.GetMethodParameters("ModifySystemSettings");

@@ -68,14 +68,14 @@ namespace Hypvmng
                         // wmiType selects the WMI namespace version: 1 uses
                         // RemoveVirtualSystemSnapshot on the system service, 2 uses
                         // DestroySnapshot on the snapshot service.
-                        if (1 == gblVar.wmiType)
+                        if (wmiSystemClassV1 == gblVar.wmiType)
                         {
                             inParams = gblVar.m_virtualSystemService.GetMethodParameters("RemoveVirtualSystemSnapshot");
                             inParams["SnapshotSettingData"] = checkPointObject.Path.Path;
                             outParams = gblVar.m_virtualSystemService.InvokeMethod("RemoveVirtualSystemSnapshot", inParams, null);
                         }
 
-                        if (2 == gblVar.wmiType)
+                        if (wmiSystemClassV2 == gblVar.wmiType)
                         {
                             inParams = gblVar.m_virtualSystemSnapshotService.GetMethodParameters("DestroySnapshot");
                             inParams["AffectedSnapshot"] = checkPointObject.Path.Path;
@@ -383,7 +383,7 @@ namespace Hypvmng
                         vmCheckPointData.strCheckpointID = strSSUUID;
                         vmCheckPointData.strCheckpointDate = mo["CreationTime"].ToString();
 
-                        if (1 == gblVar.wmiType)
+                        if (wmiSystemClassV1 == gblVar.wmiType)
                         {
                             // wmiType 1 reads disks from resource allocation data filtered by
                             // subtype; wmiType 2 reads them from storage allocation data. Only
@@ -431,7 +431,7 @@ namespace Hypvmng
                             }
                         }
 
-                        if (2 == gblVar.wmiType)
+                        if (wmiSystemClassV2 == gblVar.wmiType)
                         {
                             foreach (ManagementObject hdd in mo.GetRelated("Msvm_StorageAllocationSettingData", "Msvm_VirtualSystemSettingDataComponent", null, null, null, null, false, null))
                             {
@@ -501,7 +501,7 @@ namespace Hypvmng
 
             Logger.WriteLogLine(string.Format("-NJCURRENTNJ- UUID {0}", vmCurrentCheckPointData.strCheckpointID));
 
-            if (1 == gblVar.wmiType)
+            if (wmiSystemClassV1 == gblVar.wmiType)
             {
                 foreach (ManagementObject hdd in vmCurrentSetting.GetRelated("Msvm_ResourceAllocationSettingData", "", null, null, null, null, false, null))
                 {
@@ -540,7 +540,7 @@ namespace Hypvmng
                 }
             }
 
-            if (2 == gblVar.wmiType)
+            if (wmiSystemClassV2 == gblVar.wmiType)
             {
                 foreach (ManagementObject hdd in vmCurrentSetting.GetRelated("Msvm_StorageAllocationSettingData", "Msvm_VirtualSystemSettingDataComponent", null, null, null, null, false, null))
                 {
@@ -767,7 +767,7 @@ namespace Hypvmng
             ManagementBaseObject inParamsT = null;
             ManagementBaseObject outParamsT = null;
 
-            if ( 1 == gblVar.wmiType)
+            if ( wmiSystemClassV1 == gblVar.wmiType)
             {
                 try
                 {
@@ -801,7 +801,7 @@ namespace Hypvmng
                 }
             }
 
-            if (2 == gblVar.wmiType)
+            if (wmiSystemClassV2 == gblVar.wmiType)
             {
                 try
                 {

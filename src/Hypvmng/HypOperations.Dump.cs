@@ -345,7 +345,7 @@ namespace Hypvmng
                // wmiType picks the settings class. With 1, lookup failures are ignored and the
                // collection stays null. With 2, GetRelated is not guarded, so a failure ends the
                // whole dump.
-               if (1 == m_GlobalVars.wmiType)
+               if (wmiSystemClassV1 == m_GlobalVars.wmiType)
                {
                    try
                    {
@@ -357,7 +357,7 @@ namespace Hypvmng
                }
 
                // Here  to Call GetRelated
-               if (2 == m_GlobalVars.wmiType)
+               if (wmiSystemClassV2 == m_GlobalVars.wmiType)
                {
                    // Follows only the Msvm_SettingsDefineState association.
                    mngSettingDataCollection = computer.GetRelated(
@@ -427,7 +427,7 @@ namespace Hypvmng
                        
                        // The cache root comes from ExternalDataRoot under wmiType 1 and from
                        // ConfigurationDataRoot otherwise.
-                       if (1 == m_GlobalVars.wmiType)
+                       if (wmiSystemClassV1 == m_GlobalVars.wmiType)
                        {
                            cacheLocation = obj["ExternalDataRoot"].ToString();
                        }
@@ -471,7 +471,7 @@ namespace Hypvmng
                                    ManagementObject ideController = null;
                                    // Controller subtype names differ between the two wmiType
                                    // schemas. Each IDE bus address (0, 1) is looked up separately.
-                                   if (m_GlobalVars.wmiType == 2)
+                                   if (m_GlobalVars.wmiType == wmiSystemClassV2)
                                    {
                                        ideController = Utility.GetResourceAllocationsettingDataMsd(settingData, 5, "Microsoft:Hyper-V:Emulated IDE Controller", "", "0", true);
                                    }
@@ -488,7 +488,7 @@ namespace Hypvmng
                                        file.WriteLine("</IDE_CONTROLER_0>");
                                    }
 
-                                   if (m_GlobalVars.wmiType == 2)
+                                   if (m_GlobalVars.wmiType == wmiSystemClassV2)
                                    {
                                        ideController = Utility.GetResourceAllocationsettingDataMsd(settingData, 5, "Microsoft:Hyper-V:Emulated IDE Controller", "", "1", true);
                                    }
@@ -509,7 +509,7 @@ namespace Hypvmng
                                    // found, so the numbers in ParallelSCSIHBA2_n can have gaps.
                                    for (uint controllerIndex = 0; controllerIndex < (uint)4; controllerIndex++)
                                    {
-                                       if (m_GlobalVars.wmiType ==2 )
+                                       if (m_GlobalVars.wmiType ==wmiSystemClassV2 )
                                        {
                                            ideController = Utility.GetResourceAllocationsettingDataMsd(
                                                                   settingData,
@@ -671,7 +671,7 @@ namespace Hypvmng
                    {
                        // Under wmiType 1, SettingType 3 marks the current state, which is written
                        // as currentPoint and does not use a checkpoint number.
-                       if ((1 == m_GlobalVars.wmiType) && (moSnapshot["SettingType"].ToString().Equals("3")))
+                       if ((wmiSystemClassV1 == m_GlobalVars.wmiType) && (moSnapshot["SettingType"].ToString().Equals("3")))
                        {
                            file.WriteLine("\r\n<currentPoint>");
                            WriteOutProps(ref file, ref properties);
@@ -690,7 +690,7 @@ namespace Hypvmng
                        int virtualDisk = 0;
                        ManagementObject ideController;
 
-                       if (1 == m_GlobalVars.wmiType)
+                       if (wmiSystemClassV1 == m_GlobalVars.wmiType)
                        {
                            // wmiType 1 lists the checkpoint's disks through resource allocation
                            // data with these subtypes. The path comes from Connection, but the
@@ -771,7 +771,7 @@ namespace Hypvmng
                            file.WriteLine(string.Format("<VirtualDiskNum>{0}</VirtualDiskNum>\r\n", virtualDisk));
                        }
 
-                       if (m_GlobalVars.wmiType == 2)
+                       if (m_GlobalVars.wmiType == wmiSystemClassV2)
                        {
                            ideController = Utility.GetResourceAllocationsettingDataMsd(moSnapshot, 5, "Microsoft:Hyper-V:Emulated IDE Controller", "", "0", true);
                        }
@@ -787,7 +787,7 @@ namespace Hypvmng
                            file.WriteLine("</IDE_CONTROLER_0>");
                        }
 
-                       if (m_GlobalVars.wmiType == 2)
+                       if (m_GlobalVars.wmiType == wmiSystemClassV2)
                        {
                            ideController = Utility.GetResourceAllocationsettingDataMsd(moSnapshot, 5, "Microsoft:Hyper-V:Emulated IDE Controller", "", "1", true);
                        }
@@ -805,7 +805,7 @@ namespace Hypvmng
 
                        for (uint controllerIndex = 0; controllerIndex < 4; controllerIndex++)
                        {
-                           if (m_GlobalVars.wmiType == 2)
+                           if (m_GlobalVars.wmiType == wmiSystemClassV2)
                            {
                                 ideController = Utility.GetResourceAllocationsettingDataMsd(
                                                       moSnapshot,

@@ -849,7 +849,7 @@ namespace Hypvmng
                 {
                     // wmiType 1 uses the older virtualization namespace, whose presence implies a
                     // hypervisor; otherwise HypervisorPresent is read.
-                    if (1 == gVars.wmiType)
+                    if (wmiSystemClassV1 == gVars.wmiType)
                     {
                         bIsHypervisor = true;
                     }
@@ -1029,7 +1029,7 @@ namespace Hypvmng
             strQuery = "select * from Msvm_VirtualEthernetSwitch";
             // Generation 1 WMI names the switch class Msvm_VirtualSwitch; newer namespaces use
             // Msvm_VirtualEthernetSwitch.
-            if (1 == gvEtherNet.wmiType)
+            if (wmiSystemClassV1 == gvEtherNet.wmiType)
             {
                 strQuery = "select * from Msvm_VirtualSwitch";
             }

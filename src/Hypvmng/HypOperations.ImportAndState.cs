@@ -747,7 +747,7 @@ namespace Hypvmng
             }
             objSettings = Utility.GetVirtualMachineSettings(objComputer);
             // Create new RAId
-            if (1 == gbVars.wmiType)
+            if (wmiSystemClassV1 == gbVars.wmiType)
             {
                 // is Windows 8 
                 Logger.WriteLogLine("Calling AddVirtualSystemResources");
@@ -760,7 +760,7 @@ namespace Hypvmng
             }
             // A wmiType other than 1 or 2 leaves outParams null, and reading ReturnValue then
             // throws.
-            if (2 == gbVars.wmiType)
+            if (wmiSystemClassV2 == gbVars.wmiType)
             {
                 // is windows 8.1
                 Logger.WriteLogLine("Get GetResourceAllocationSettingData");
@@ -1070,14 +1070,14 @@ namespace Hypvmng
             else
             {
                 // Both WMI generations use the same RequestStateChange call on the machine object.
-                if (1 == gbVars.wmiType)
+                if (wmiSystemClassV1 == gbVars.wmiType)
                 {
                     // is Windows 8 
                     inParams = gbVars.m_virtualSystemService.GetMethodParameters("RequestStateChange");
                     inParams["RequestedState"] = nNewState;
                     outParams = objVM.InvokeMethod("RequestStateChange", inParams, null);
                 }
-                if (2 == gbVars.wmiType)
+                if (wmiSystemClassV2 == gbVars.wmiType)
                 {
                     // is blue or V.next code
                     inParams = gbVars.m_virtualSystemService.GetMethodParameters("RequestStateChange");

@@ -33,7 +33,7 @@ namespace Hypvmng
                 // wmiType selects the WMI API. 1 uses the older ModifyVirtualSystemResources call,
                 // which takes the computer system path. 2 uses ModifyResourceSettings, which takes
                 // only the edited settings.
-                if (1 == gbVars.wmiType)
+                if (wmiSystemClassV1 == gbVars.wmiType)
                 {
                     // With VirtualQuantity, Limit and Reservation all set to the same value, the
                     // machine gets a fixed amount of memory. For example, "2048" gives exactly
@@ -51,7 +51,7 @@ namespace Hypvmng
                     outParams = gbVars.m_virtualSystemService.InvokeMethod("ModifyVirtualSystemResources", inParams, null);
                 }
 
-                if (2 == gbVars.wmiType)
+                if (wmiSystemClassV2 == gbVars.wmiType)
                 {
                     // Dynamic memory is only configured on the wmiType 2 path.
                     if (bUseDynamicMemory)
@@ -184,7 +184,7 @@ namespace Hypvmng
                 ManagementObject processorData = Utility.GetFirstObjectFromCollection(processorSettings, false);
                 ManagementBaseObject inParams = null;
                 ManagementBaseObject outParams = null;
-                if (1 == gbVars.wmiType)
+                if (wmiSystemClassV1 == gbVars.wmiType)
                 {
                     // The count is written unchanged as VirtualQuantity. The value is not checked
                     // against the host's processor limits here.
@@ -195,7 +195,7 @@ namespace Hypvmng
                     outParams = gbVars.m_virtualSystemService.InvokeMethod("ModifyVirtualSystemResources", inParams, null);
                 }
 
-                if (2 == gbVars.wmiType)
+                if (wmiSystemClassV2 == gbVars.wmiType)
                 {
                     processorData["VirtualQuantity"] = strCpuCount;
                     inParams = gbVars.m_virtualSystemService.GetMethodParameters("ModifyResourceSettings");
@@ -226,7 +226,7 @@ namespace Hypvmng
             string[] conection = new string[] { strPDisk };
 
             phydisksettingdata["ResourceType"] = (ushort)22;
-            if (1 == gbDiskVars.wmiType)
+            if (wmiSystemClassV1 == gbDiskVars.wmiType)
             {
                 phydisksettingdata["ResourceSubType"] = "Microsoft Physical Disk Drive";
                 // The older API names the slot on the controller "Address". The newer one names it
@@ -235,7 +235,7 @@ namespace Hypvmng
                 phydisksettingdata["Address"] = strChannel;
             }
 
-            if (2 == gbDiskVars.wmiType)
+            if (wmiSystemClassV2 == gbDiskVars.wmiType)
             {
                 phydisksettingdata["ResourceSubType"] = "Microsoft:Hyper-V:Physical Disk Drive";
                 phydisksettingdata["AddressOnParent"] = strChannel;
@@ -323,12 +323,12 @@ namespace Hypvmng
                 // strCtrlParentPath holds the index of the controller among controllers of the
                 // same type. The same index string "0" selects IDE 0 here and SCSI 0 further down.
                 strCtrlParentPath = "0";
-                if (1 == gbVars.wmiType)
+                if (wmiSystemClassV1 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingData(virtualMachine,
                         5, "Microsoft Emulated IDE Controller", "", strCtrlParentPath, true);
                 }
-                if (2 == gbVars.wmiType)
+                if (wmiSystemClassV2 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingData(virtualMachine,
                         5, "Microsoft:Hyper-V:Emulated IDE Controller", "", strCtrlParentPath, true);
@@ -339,12 +339,12 @@ namespace Hypvmng
             {
                 Logger.WriteLogLine("FIND IDE 1");
                 strCtrlParentPath = "1";
-                if (1 == gbVars.wmiType)
+                if (wmiSystemClassV1 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingData(virtualMachine,
                         5, "Microsoft Emulated IDE Controller", "", strCtrlParentPath, true);
                 }
-                if (2 == gbVars.wmiType)
+                if (wmiSystemClassV2 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingData(virtualMachine,
                         5, "Microsoft:Hyper-V:Emulated IDE Controller", "", strCtrlParentPath, true);
@@ -360,13 +360,13 @@ namespace Hypvmng
                 Logger.WriteLogLine("FIND SCSI 0");
                 strCtrlParentPath = "0";
 
-                if (1 == gbVars.wmiType)
+                if (wmiSystemClassV1 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingDataMsd(servicesettings,
                         6, "Microsoft Synthetic SCSI Controller",
                         "", strCtrlParentPath, false);
                 }
-                if (2 == gbVars.wmiType)
+                if (wmiSystemClassV2 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingDataMsd(servicesettings,
                         6, "Microsoft:Hyper-V:Synthetic SCSI Controller",
@@ -380,13 +380,13 @@ namespace Hypvmng
                 Logger.WriteLogLine("FIND SCSI 1");
                 strCtrlParentPath = "1";
 
-                if (1 == gbVars.wmiType)
+                if (wmiSystemClassV1 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingDataMsd(servicesettings,
                         6, "Microsoft Synthetic SCSI Controller",
                         "", strCtrlParentPath, false);
                 }
-                if (2 == gbVars.wmiType)
+                if (wmiSystemClassV2 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingDataMsd(servicesettings,
                         6, "Microsoft:Hyper-V:Synthetic SCSI Controller",
@@ -400,13 +400,13 @@ namespace Hypvmng
                 Logger.WriteLogLine("FIND SCSI 2");
                 strCtrlParentPath = "2";
 
-                if (1 == gbVars.wmiType)
+                if (wmiSystemClassV1 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingDataMsd(servicesettings,
                         6, "Microsoft Synthetic SCSI Controller",
                         "", strCtrlParentPath, false);
                 }
-                if (2 == gbVars.wmiType)
+                if (wmiSystemClassV2 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingDataMsd(servicesettings,
                         6, "Microsoft:Hyper-V:Synthetic SCSI Controller",
@@ -420,13 +420,13 @@ namespace Hypvmng
                 Logger.WriteLogLine("FIND SCSI 3");
                 strCtrlParentPath = "3";
 
-                if (1 == gbVars.wmiType)
+                if (wmiSystemClassV1 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingDataMsd(servicesettings,
                         6, "Microsoft Synthetic SCSI Controller",
                         "", strCtrlParentPath, false);
                 }
-                if (2 == gbVars.wmiType)
+                if (wmiSystemClassV2 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingDataMsd(servicesettings,
                         6, "Microsoft:Hyper-V:Synthetic SCSI Controller",
@@ -453,7 +453,7 @@ namespace Hypvmng
             // Step 1: add disk settings with "Add..."
             //
 
-            if (1 == gbVars.wmiType)
+            if (wmiSystemClassV1 == gbVars.wmiType)
             {
                 // sinnvoller name waere hier "AddVirtualSystemResourceSettings"
                 Logger.WriteLogLine("Prepare AddVirtualSystemResources");
@@ -468,7 +468,7 @@ namespace Hypvmng
                 inParams["TargetSystem"] = virtualMachine.Path.Path;
                 outParams = gbVars.m_virtualSystemService.InvokeMethod("AddVirtualSystemResources", inParams, null);
             }
-            if (2 == gbVars.wmiType)
+            if (wmiSystemClassV2 == gbVars.wmiType)
             {
                 Logger.WriteLogLine("Prepare AddResourceSettings");
                 servicesettings = Utility.GetVirtualMachineSettings(virtualMachine);
@@ -501,14 +501,14 @@ namespace Hypvmng
                 PropertyDataCollection pdc = outParams.Properties;
 
                 System.Console.WriteLine("---------------------------------------");
-                if (1 == gbVars.wmiType)
+                if (wmiSystemClassV1 == gbVars.wmiType)
                 {
                     // The two APIs return the created setting under different output names:
                     // NewResources on the older one, ResultingResourceSettings on the newer one.
                     // Only the first entry is used, because exactly one setting was added.
                     verifiedVhdObject = new ManagementObject(((string[])outParams["NewResources"])[0]);
                 }
-                if (2 == gbVars.wmiType)
+                if (wmiSystemClassV2 == gbVars.wmiType)
                 {
                     verifiedVhdObject = new System.Management.ManagementObject(((string[])outParams["ResultingResourceSettings"])[0]);
                 }
@@ -523,7 +523,7 @@ namespace Hypvmng
                 if (inParams != null)
                     inParams.Dispose();
 
-                if (1 == gbVars.wmiType)
+                if (wmiSystemClassV1 == gbVars.wmiType)
                 {
                     inParams = gbVars.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                     // The image setting uses the drive created in step 1 as its parent, not the
@@ -536,7 +536,7 @@ namespace Hypvmng
                 }
 
 
-                if (2 == gbVars.wmiType)
+                if (wmiSystemClassV2 == gbVars.wmiType)
                 {
                     Logger.WriteLogLine("Setting up AddResourceSettings, " + strVirtualDiskFile);
 
@@ -628,13 +628,13 @@ namespace Hypvmng
             if (strContoller.Equals("IDE 0", StringComparison.InvariantCultureIgnoreCase))
             {
                 strCtrlParentPath = "0";
-                if (1 == gbVars.wmiType)
+                if (wmiSystemClassV1 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingData(virtualMachine,
                         5, "Microsoft Emulated IDE Controller", "", strCtrlParentPath, true);
 
                 }
-                if (2 == gbVars.wmiType)
+                if (wmiSystemClassV2 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingData(virtualMachine,
                         5, "Microsoft:Hyper-V:Emulated IDE Controller", "", strCtrlParentPath, true);
@@ -644,13 +644,13 @@ namespace Hypvmng
             else if (strContoller.Equals("IDE 1", StringComparison.InvariantCultureIgnoreCase))
             {
                 strCtrlParentPath = "1";
-                if (1 == gbVars.wmiType)
+                if (wmiSystemClassV1 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingData(virtualMachine,
                         5, "Microsoft Emulated IDE Controller", "", strCtrlParentPath, true);
 
                 }
-                if (2 == gbVars.wmiType)
+                if (wmiSystemClassV2 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingData(virtualMachine,
                         5, "Microsoft:Hyper-V:Emulated IDE Controller", "", strCtrlParentPath, true);
@@ -660,14 +660,14 @@ namespace Hypvmng
             else if (strContoller.Equals("SCSI 0", StringComparison.InvariantCultureIgnoreCase))
             {
                 strCtrlParentPath = "0";
-                if (1 == gbVars.wmiType)
+                if (wmiSystemClassV1 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingData(virtualMachine,
                         6, "Microsoft Synthetic SCSI Controller",
                         "", strCtrlParentPath, false);
 
                 }
-                if (2 == gbVars.wmiType)
+                if (wmiSystemClassV2 == gbVars.wmiType)
                 {
                     controller = Utility.GetResourceAllocationsettingData(virtualMachine,
                         6, "Microsoft:Hyper-V:Synthetic SCSI Controller",
@@ -703,7 +703,7 @@ namespace Hypvmng
             }
 
 
-            if (1 == gbVars.wmiType)
+            if (wmiSystemClassV1 == gbVars.wmiType)
             {
                 inParams = gbVars.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                 // For 1000 an optical drive setting is added to the slot. Any other number
@@ -718,7 +718,7 @@ namespace Hypvmng
                 inParams["TargetSystem"] = virtualMachine.Path.Path;
                 outParams = gbVars.m_virtualSystemService.InvokeMethod("AddVirtualSystemResources", inParams, null);
             }
-            if (2 == gbVars.wmiType)
+            if (wmiSystemClassV2 == gbVars.wmiType)
             {
                 System.Management.ManagementObject serviceSetting = Utility.GetVirtualMachineSettings(virtualMachine);
 

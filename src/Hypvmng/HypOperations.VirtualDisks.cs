@@ -85,12 +85,12 @@ namespace Hypvmng
                     // wmiType 1 uses class names without the "Microsoft:Hyper-V:" prefix, and
                     // wmiType 2 uses the prefixed names. Any other value finds no controller and
                     // the method returns 2.
-                    if (1 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV1 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(gbVmController, Resource_IDE_Controller,
                             "Microsoft Emulated IDE Controller", "", strControllerLun, true);
                     }
-                    if (2 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV2 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(gbVmController, Resource_IDE_Controller,
                                                     "Microsoft:Hyper-V:Emulated IDE Controller", "", strControllerLun, true);
@@ -100,12 +100,12 @@ namespace Hypvmng
                 {
                     Logger.WriteLogLine("FIND IDE 1");
                     strControllerLun = "1";
-                    if (1 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV1 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(gbVmController, Resource_IDE_Controller,
                                                     "Microsoft Emulated IDE Controller", "", strControllerLun, true);
                     }
-                    if (2 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV2 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(gbVmController, Resource_IDE_Controller,
                                                     "Microsoft:Hyper-V:Emulated IDE Controller", "", strControllerLun, true);
@@ -118,12 +118,12 @@ namespace Hypvmng
 
                     Logger.WriteLogLine("FIND SCSI 0");
                     strControllerLun = "0";
-                    if (1 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV1 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingDataMsd(vsmsOldSystem, Resource_SCSI_Controller,
                                                     "Microsoft Synthetic SCSI Controller", "", strControllerLun, false);
                     }
-                    if (2 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV2 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingDataMsd(vsmsOldSystem, Resource_SCSI_Controller,
                                                     "Microsoft:Hyper-V:Synthetic SCSI Controller", "", strControllerLun, false);
@@ -136,12 +136,12 @@ namespace Hypvmng
 
                     Logger.WriteLogLine("FIND SCSI 1");
                     strControllerLun = "1";
-                    if (1 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV1 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingDataMsd(vsmsOldSystem, Resource_SCSI_Controller,
                                                     "Microsoft Synthetic SCSI Controller", "", strControllerLun, false);
                     }
-                    if (2 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV2 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingDataMsd(vsmsOldSystem, Resource_SCSI_Controller,
                                                     "Microsoft:Hyper-V:Synthetic SCSI Controller", "", strControllerLun, false);
@@ -154,12 +154,12 @@ namespace Hypvmng
 
                     Logger.WriteLogLine("FIND SCSI 2");
                     strControllerLun = "2";
-                    if (1 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV1 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingDataMsd(vsmsOldSystem, Resource_SCSI_Controller,
                                                     "Microsoft Synthetic SCSI Controller", "", strControllerLun, false);
                     }
-                    if (2 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV2 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingDataMsd(vsmsOldSystem, Resource_SCSI_Controller,
                                                     "Microsoft:Hyper-V:Synthetic SCSI Controller", "", strControllerLun, false);
@@ -172,12 +172,12 @@ namespace Hypvmng
 
                     Logger.WriteLogLine("FIND SCSI 3");
                     strControllerLun = "3";
-                    if (1 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV1 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingDataMsd(vsmsOldSystem, Resource_SCSI_Controller,
                                                     "Microsoft Synthetic SCSI Controller", "", strControllerLun, false);
                     }
-                    if (2 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV2 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingDataMsd(vsmsOldSystem, Resource_SCSI_Controller,
                                                     "Microsoft:Hyper-V:Synthetic SCSI Controller", "", strControllerLun, false);
@@ -218,7 +218,7 @@ namespace Hypvmng
                     if (0 == nRetCode)
                     {
                         // Set disk path and add resource
-                        if (1 == gbDiskVars.wmiType)
+                        if (wmiSystemClassV1 == gbDiskVars.wmiType)
                         {
                             inParams = gbDiskVars.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                             if (1000 == nPhyHardDiskNum)
@@ -248,7 +248,7 @@ namespace Hypvmng
                             inParams["TargetSystem"] = gbVmController.Path.Path;
                             outParams = gbDiskVars.m_virtualSystemService.InvokeMethod("AddVirtualSystemResources", inParams, null);
                         }
-                        if (2 == gbDiskVars.wmiType)
+                        if (wmiSystemClassV2 == gbDiskVars.wmiType)
                         {
                             Logger.WriteLogLine("Prepare AddResourceSettings");
                             // The settings are read again just before the call, because
@@ -302,14 +302,14 @@ namespace Hypvmng
                         if (0 == nRetCode)
                         {
                             Console.WriteLine("---------------------------------------");
-                            if (1 == gbDiskVars.wmiType)
+                            if (wmiSystemClassV1 == gbDiskVars.wmiType)
                             {
                                 // vsmsDefineSystem is set once the first call has succeeded, at once
                                 // or through its job. If it failed, the virtual-hard-disk step
                                 // below is skipped.
                                 vsmsDefineSystem = new ManagementObject(((string[])outParams["NewResources"])[0]);
                             }
-                            if (2 == gbDiskVars.wmiType)
+                            if (wmiSystemClassV2 == gbDiskVars.wmiType)
                             {
                                 vsmsDefineSystem = new ManagementObject(((string[])outParams["ResultingResourceSettings"])[0]);
                             }
@@ -324,7 +324,7 @@ namespace Hypvmng
                             }
 
                             // Set disk path and add resource
-                            if (1 == gbDiskVars.wmiType)
+                            if (wmiSystemClassV1 == gbDiskVars.wmiType)
                             {
                                 inParams = gbDiskVars.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                                 if (1000 == nPhyHardDiskNum)
@@ -356,7 +356,7 @@ namespace Hypvmng
                                 inParams["TargetSystem"] = gbVmController.Path.Path;
                                 outParams = gbDiskVars.m_virtualSystemService.InvokeMethod("AddVirtualSystemResources", inParams, null);
                             }
-                            if (2 == gbDiskVars.wmiType)
+                            if (wmiSystemClassV2 == gbDiskVars.wmiType)
                             {
                                 Logger.WriteLogLine("Setting up AddResourceSettings, " + strVirtualDiskFile);
                                 inParams = gbDiskVars.m_virtualSystemService.GetMethodParameters("AddResourceSettings");
@@ -388,7 +388,7 @@ namespace Hypvmng
                         }
                         // Boot order is only changed on wmiType 2 hosts. This runs even when an
                         // earlier step failed, as long as nRetCode was 0 when this block began.
-                        if (2 == gbDiskVars.wmiType)
+                        if (wmiSystemClassV2 == gbDiskVars.wmiType)
                         {
                             SetGeneration2BootOrder(gbVmController, gbDiskVars);
                         }
@@ -499,12 +499,12 @@ namespace Hypvmng
                 {
                     Logger.WriteLogLine("FIND IDE 0");
                     strControllerLun = "0";
-                    if (1 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV1 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(gbVmController, Resource_IDE_Controller,
                             "Microsoft Emulated IDE Controller", "", strControllerLun, true);
                     }
-                    if (2 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV2 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(gbVmController, Resource_IDE_Controller,
                                                     "Microsoft:Hyper-V:Emulated IDE Controller", "", strControllerLun, true);
@@ -514,12 +514,12 @@ namespace Hypvmng
                 {
                     Logger.WriteLogLine("FIND IDE 1");
                     strControllerLun = "1";
-                    if (1 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV1 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(gbVmController, Resource_IDE_Controller,
                                                     "Microsoft Emulated IDE Controller", "", strControllerLun, true);
                     }
-                    if (2 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV2 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(gbVmController, Resource_IDE_Controller,
                                                     "Microsoft:Hyper-V:Emulated IDE Controller", "", strControllerLun, true);
@@ -532,12 +532,12 @@ namespace Hypvmng
 
                     Logger.WriteLogLine("FIND SCSI 0");
                     strControllerLun = "0";
-                    if (1 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV1 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingDataMsd(vsmsOldSystem, Resource_SCSI_Controller,
                                                     "Microsoft Synthetic SCSI Controller", "", strControllerLun, false);
                     }
-                    if (2 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV2 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingDataMsd(vsmsOldSystem, Resource_SCSI_Controller,
                                                     "Microsoft:Hyper-V:Synthetic SCSI Controller", "", strControllerLun, false);
@@ -550,12 +550,12 @@ namespace Hypvmng
 
                     Logger.WriteLogLine("FIND SCSI 1");
                     strControllerLun = "1";
-                    if (1 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV1 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingDataMsd(vsmsOldSystem, Resource_SCSI_Controller,
                                                     "Microsoft Synthetic SCSI Controller", "", strControllerLun, false);
                     }
-                    if (2 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV2 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingDataMsd(vsmsOldSystem, Resource_SCSI_Controller,
                                                     "Microsoft:Hyper-V:Synthetic SCSI Controller", "", strControllerLun, false);
@@ -568,12 +568,12 @@ namespace Hypvmng
 
                     Logger.WriteLogLine("FIND SCSI 2");
                     strControllerLun = "2";
-                    if (1 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV1 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingDataMsd(vsmsOldSystem, Resource_SCSI_Controller,
                                                     "Microsoft Synthetic SCSI Controller", "", strControllerLun, false);
                     }
-                    if (2 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV2 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingDataMsd(vsmsOldSystem, Resource_SCSI_Controller,
                                                     "Microsoft:Hyper-V:Synthetic SCSI Controller", "", strControllerLun, false);
@@ -586,12 +586,12 @@ namespace Hypvmng
 
                     Logger.WriteLogLine("FIND SCSI 3");
                     strControllerLun = "3";
-                    if (1 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV1 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingDataMsd(vsmsOldSystem, Resource_SCSI_Controller,
                                                     "Microsoft Synthetic SCSI Controller", "", strControllerLun, false);
                     }
-                    if (2 == gbDiskVars.wmiType)
+                    if (wmiSystemClassV2 == gbDiskVars.wmiType)
                     {
                         vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingDataMsd(vsmsOldSystem, Resource_SCSI_Controller,
                                                     "Microsoft:Hyper-V:Synthetic SCSI Controller", "", strControllerLun, false);
@@ -615,7 +615,7 @@ namespace Hypvmng
                 {
                     // When removing on a wmiType 2 host, no host physical disk is looked up, so
                     // PhyHardDiskObj stays null. A wmiType 1 host adds the disk and needs it.
-                    if (1000 != nPhyHardDiskNum && -1 != nPhyHardDiskNum && !(bRemoveDisk && 2 == gbDiskVars.wmiType))
+                    if (1000 != nPhyHardDiskNum && -1 != nPhyHardDiskNum && !(bRemoveDisk && wmiSystemClassV2 == gbDiskVars.wmiType))
                     {
                         Logger.WriteLogLine("Set physical disk");
                         PhyHardDiskObj = Utility.GetSystemDisk(nPhyHardDiskNum, gbDiskVars.m_MngScope);
@@ -628,7 +628,7 @@ namespace Hypvmng
                     if (0 == nRetCode)
                     {
                         // Set disk path and add resource
-                        if (1 == gbDiskVars.wmiType)
+                        if (wmiSystemClassV1 == gbDiskVars.wmiType)
                         {
                             inParams = gbDiskVars.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                             if (1000 == nPhyHardDiskNum)
@@ -658,7 +658,7 @@ namespace Hypvmng
                             inParams["TargetSystem"] = gbVmController.Path.Path;
                             outParams = gbDiskVars.m_virtualSystemService.InvokeMethod("AddVirtualSystemResources", inParams, null);
                         }
-                        if (2 == gbDiskVars.wmiType)
+                        if (wmiSystemClassV2 == gbDiskVars.wmiType)
                         {
 
                             Logger.WriteLogLine("Prepare AddResourceSettings");
@@ -831,11 +831,11 @@ namespace Hypvmng
                         if (0 == nRetCode)
                         {
                             Console.WriteLine("---------------------------------------");
-                            if (1 == gbDiskVars.wmiType)
+                            if (wmiSystemClassV1 == gbDiskVars.wmiType)
                             {
                                 vsmsDefineSystem = new ManagementObject(((string[])outParams["NewResources"])[0]);
                             }
-                            if (2 == gbDiskVars.wmiType)
+                            if (wmiSystemClassV2 == gbDiskVars.wmiType)
                             {
                                 vsmsDefineSystem = new ManagementObject(((string[])outParams["ResultingResourceSettings"])[0]);
                             }
@@ -850,7 +850,7 @@ namespace Hypvmng
                             }
 
                             // Set disk path and add resource
-                            if (1 == gbDiskVars.wmiType)
+                            if (wmiSystemClassV1 == gbDiskVars.wmiType)
                             {
                                 inParams = gbDiskVars.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                                 if (1000 == nPhyHardDiskNum)
@@ -882,7 +882,7 @@ namespace Hypvmng
                                 inParams["TargetSystem"] = gbVmController.Path.Path;
                                 outParams = gbDiskVars.m_virtualSystemService.InvokeMethod("AddVirtualSystemResources", inParams, null);
                             }
-                            if (2 == gbDiskVars.wmiType)
+                            if (wmiSystemClassV2 == gbDiskVars.wmiType)
                             {
                                 Logger.WriteLogLine("Setting up AddResourceSettings, " + strVirtualDiskFile);
                                 inParams = gbDiskVars.m_virtualSystemService.GetMethodParameters("AddResourceSettings");
@@ -911,7 +911,7 @@ namespace Hypvmng
                             }
                         }
 
-                        if (2 == gbDiskVars.wmiType)
+                        if (wmiSystemClassV2 == gbDiskVars.wmiType)
                         {
                             SetGeneration2BootOrder(gbVmController, gbDiskVars);
                         }
@@ -1063,7 +1063,7 @@ namespace Hypvmng
                     else
                     {
                         // apply snapshot
-                        if (1 == gbVars.wmiType)
+                        if (wmiSystemClassV1 == gbVars.wmiType)
                         {
                             Logger.WriteLogLine("Calling ApplyVirtualSystemSnapshot");
                             inParams = gbVars.m_virtualSystemService.GetMethodParameters("ApplyVirtualSystemSnapshot");
@@ -1073,7 +1073,7 @@ namespace Hypvmng
                             // Execute the method
                             outParams = gbVars.m_virtualSystemService.InvokeMethod("ApplyVirtualSystemSnapshot", inParams, null);
                         }
-                        if (2 == gbVars.wmiType)
+                        if (wmiSystemClassV2 == gbVars.wmiType)
                         {
                             Logger.WriteLogLine("Calling ApplySnapshot");
                             inParams = gbVars.m_virtualSystemSnapshotService.GetMethodParameters("ApplySnapshot");
