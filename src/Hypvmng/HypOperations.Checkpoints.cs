@@ -44,7 +44,7 @@ namespace Hypvmng
 
             if (null == vmObj)
             {
-                result = 7;
+                result = ErrorCodes.ErrorFindVm;
             }
             else
             {
@@ -61,7 +61,7 @@ namespace Hypvmng
                     if (null == checkPointObject)
                     {
                         // 15 means the VM was found but no checkpoint carries the given UUID.
-                        result = 15;
+                        result = ErrorCodes.ErrorGetCheckpoint;
                     }
                     else
                     {
@@ -152,7 +152,7 @@ namespace Hypvmng
             {
                 if (4 == result)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 if ( 100 == result)
                 {
@@ -169,14 +169,14 @@ namespace Hypvmng
             GlobalVars gblVar = SessionManager.FindSession(strTargetMachine);
             if ( null == gblVar)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             ManagementObjectCollection vmObj = Utility.GetAllComputers(gblVar.m_MngScope);
 
             if (null == vmObj)
             {
-                result = 17;
+                result = ErrorCodes.ErrorFindZeroVm;
                 return result;
             }
 
@@ -277,7 +277,7 @@ namespace Hypvmng
                 catch (Exception )
                 {
                     Logger.WriteLogLine("Something bad happened");
-                    result = 16;
+                    result = ErrorCodes.ErrorGeneralException;
                 }
             }
 
@@ -310,7 +310,7 @@ namespace Hypvmng
             {
                 if (4 == result)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 if (100 == result)
                 {
@@ -325,14 +325,14 @@ namespace Hypvmng
             GlobalVars gblVar = SessionManager.FindSession(strTargetMachine);
             if (null == gblVar)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             // 7 means no virtual machine matched the given name and UUID.
             ManagementObject vmObj = Utility.GetTargetComputer(strVmName, gblVar.m_MngScope, strVMIdGuid, false);
             if (vmObj == null)
             {
-                result = 7;
+                result = ErrorCodes.ErrorFindVm;
                 return result;
             }
 
@@ -695,7 +695,7 @@ namespace Hypvmng
             {
                 if (4 == result)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 if (100 == result)
                 {
@@ -710,14 +710,14 @@ namespace Hypvmng
             GlobalVars gblVar = SessionManager.FindSession(strTargetMachine);
             if (null == gblVar)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
 
             ManagementObject vmObj = Utility.GetTargetComputer(strVmName, gblVar.m_MngScope, strVMIdGuid, false);
             if (vmObj == null)
             {
-                result = 7;
+                result = ErrorCodes.ErrorFindVm;
                 return result;
             }
 
@@ -786,18 +786,18 @@ namespace Hypvmng
                         if (Utility.JobCompleted(outParamsT, gblVar.m_MngScope) == false)
                         {
                             Logger.WriteLogLine( "Failed to ImportSystemDefinition for VM" );
-                            result = 18;
+                            result = ErrorCodes.ErrorImportSystemDef;
                         }
                     }
                     else if ((uint)0 != (uint)outParamsT["ReturnValue"])
                     {
-                        result = 18;
+                        result = ErrorCodes.ErrorImportSystemDef;
                     }
                 }
                 catch(Exception)
                 {
                     Logger.WriteLogLine("StcImportFromXml Exception thrown.(v1)");
-                    result = 18;
+                    result = ErrorCodes.ErrorImportSystemDef;
                 }
             }
 
@@ -822,12 +822,12 @@ namespace Hypvmng
                         if (Utility.JobCompleted(outParamsT, gblVar.m_MngScope) == false)
                         {
                             Logger.WriteLogLine( "Failed to ImportSystemDefinition for VM" );
-                            result = 18;
+                            result = ErrorCodes.ErrorImportSystemDef;
                         }
                     }
                     else if ((uint)0 != (uint)outParamsT["ReturnValue"])
                     {
-                        result = 18;
+                        result = ErrorCodes.ErrorImportSystemDef;
                     }
                     // An import whose job completed goes on like one that completed at once.
                     if (0 == result)
@@ -906,7 +906,7 @@ namespace Hypvmng
                             if (Utility.JobCompleted(outParams, gblVar.m_MngScope) == false)
                             {
                                 Logger.WriteLogLine( "RealizePlannedSystem for VM failed" );
-                                result = 18;
+                                result = ErrorCodes.ErrorImportSystemDef;
                             }
                             else
                             {
@@ -915,7 +915,7 @@ namespace Hypvmng
                         }
                         else if ((uint)0 != (uint)outParams["ReturnValue"])
                         {
-                            result = 18;
+                            result = ErrorCodes.ErrorImportSystemDef;
                         }
                     }
                 }
@@ -926,7 +926,7 @@ namespace Hypvmng
                     // to 18.
                     System.Threading.Thread.Sleep(1000);
                     Logger.WriteLogLine(error.ToString());
-                    result = 18;
+                    result = ErrorCodes.ErrorImportSystemDef;
                 
                 }
             }

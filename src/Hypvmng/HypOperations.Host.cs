@@ -18,7 +18,7 @@ namespace Hypvmng
             if (strFolderPath != null && (strFolderPath.IndexOf('"') >= 0 || strFolderPath.IndexOf('%') >= 0))
             {
                 // Invalid parameter
-                return 21;
+                return ErrorCodes.ErrorStartProcess;
             }
             SplitAuthInfo(ref strUserName, ref strDomain);
             System.Threading.Thread.Sleep(100);
@@ -67,7 +67,7 @@ namespace Hypvmng
                 // no session is found.
                 if (4 == nRetVal)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 else
                 {
@@ -85,7 +85,7 @@ namespace Hypvmng
             GlobalVars gVars = SessionManager.FindSession(strTargetMachine);
             if (gVars == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
             // Each entry has the form Name-[Path]; shares without a path give Name-[].
             string strQuery = "select * from win32_share";
@@ -197,7 +197,7 @@ namespace Hypvmng
             {
                 if (4 == nRetVal)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 else
                 {
@@ -213,7 +213,7 @@ namespace Hypvmng
             GlobalVars gVars = SessionManager.FindSession(strTargetMachine);
             if (gVars == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
             // Must run before the query below so that volumes on the disk have drive letters and
             // show up in Win32_LogicalDiskToPartition.
@@ -297,7 +297,7 @@ namespace Hypvmng
             {
                 if (4 == nRetVal)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 else
                 {
@@ -313,13 +313,13 @@ namespace Hypvmng
             GlobalVars gVars = SessionManager.FindSession(strTargetMachine);
             if (gVars == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
             // Cluster details need a connected cluster scope; 19 is returned when the host has
             // none (the session leaves m_ClusterScope null then).
             if (gVars.m_ClusterScope == null || gVars.m_ClusterScope.IsConnected == false)
             {
-                return 19;
+                return ErrorCodes.ErrorNotInCluster;
             }
             ObjectQuery NodeQuery = new ObjectQuery("SELECT * FROM \tMSCluster_Cluster");
             ManagementObjectSearcher NodeSearcher = new ManagementObjectSearcher(gVars.m_ClusterScope, NodeQuery);
@@ -774,7 +774,7 @@ namespace Hypvmng
             {
                 if (4 == nRetVal)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 else
                 {
@@ -790,7 +790,7 @@ namespace Hypvmng
             GlobalVars gVars = SessionManager.FindSession(strTargetMachine);
             if (gVars == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             Logger.WriteLogLine("GetEthernetSwitchs");
@@ -1017,7 +1017,7 @@ namespace Hypvmng
             {
                 Logger.WriteLogLine("EXCEPTION : HypOperations::GetSystemInformation");
                 Logger.WriteLogLine(ex.Message);
-                nRetVal = 16;
+                nRetVal = ErrorCodes.ErrorGeneralException;
             }
             Logger.WriteLogLine("End HypOperations::GetSystemInformation");
             return nRetVal;
@@ -1094,7 +1094,7 @@ namespace Hypvmng
             {
                 Logger.WriteLogLine("1st failed to connect to [" + strCimv2 + "]");
                 Logger.WriteLogLine("1st details..." + ex2.Message);
-                return 28;
+                return ErrorCodes.ErrorConnectRootScope;
             }
             return 0;
         }

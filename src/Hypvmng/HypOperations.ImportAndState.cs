@@ -39,7 +39,7 @@ namespace Hypvmng
                     else
                     {
                         Logger.WriteLogLine("Failed to ValidatePlannedSystem");
-                        ret = 50;
+                        ret = ErrorCodes.validatePlannedSystemFailed;
                     }
                 }
                 else if ((UInt32)outParams["ReturnValue"] == Constants.WMI_SUCCESS)
@@ -50,13 +50,13 @@ namespace Hypvmng
                 else
                 {
                     Logger.WriteLogLine(string.Format("ValidatePlannedSystem Error  [{0}]", outParams["ReturnValue"]));
-                    ret = 50;
+                    ret = ErrorCodes.validatePlannedSystemFailed;
                 }
             } // try 
             catch (Exception exc)
             {
                 Logger.WriteLogLine(exc.ToString());
-                ret = 50;
+                ret = ErrorCodes.validatePlannedSystemFailed;
             } // catch 
             if (inParams != null) { inParams.Dispose(); }
             if (outParams != null) { outParams.Dispose(); }
@@ -293,7 +293,7 @@ namespace Hypvmng
             {
                 if (4 == nRes)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 else
                 {
@@ -611,7 +611,7 @@ namespace Hypvmng
                         Logger.WriteLogLine("Service Start operation:" + strService);
                         if(service["State"].ToString().Equals("Running", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            return 25;
+                            return ErrorCodes.ErrorServiceAlreadyStarted;
                         }
                         outParams = service.InvokeMethod("StartService", null, null);
                     }
@@ -620,7 +620,7 @@ namespace Hypvmng
                         Logger.WriteLogLine("Service Stop operation:" + strService);
                         if (service["State"].ToString().Equals("Stopped", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            return 26;
+                            return ErrorCodes.ErrorServiceAlreadyStopped;
                         }
                         outParams = service.InvokeMethod("StopService", null, null);
                     }
@@ -644,7 +644,7 @@ namespace Hypvmng
                                 nCount++;
                                 if (nCount == 10)
                                 {
-                                    ret = 27;
+                                    ret = ErrorCodes.ErrorServiceOperation;
                                     Logger.WriteLogLine("The stop operation timed out");
                                     break;
                                 }
@@ -680,7 +680,7 @@ namespace Hypvmng
                                 nCount++;
                                 if (nCount == 10)
                                 {
-                                    ret = 27;
+                                    ret = ErrorCodes.ErrorServiceOperation;
                                     Logger.WriteLogLine("The stop operation timed out");
                                     break;
                                 }
@@ -697,7 +697,7 @@ namespace Hypvmng
                             nCount++;
                             if (nCount == 10)
                             {
-                                ret = 27;
+                                ret = ErrorCodes.ErrorServiceOperation;
                                 Logger.WriteLogLine("The start operation timed out");
                                 break;
                             }
@@ -708,7 +708,7 @@ namespace Hypvmng
                     else
                     {
                         Logger.WriteLogLine("operation returned error:" + outParams["ReturnValue"]?.ToString());
-                        ret = 27;
+                        ret = ErrorCodes.ErrorServiceOperation;
                         break;
                     }
 
@@ -718,7 +718,7 @@ namespace Hypvmng
             catch(Exception ex)
             {
                 Logger.WriteLogLine("Service operation exception:" + ex.ToString());
-                return 27;
+                return ErrorCodes.ErrorServiceOperation;
             }
             Logger.WriteLogLine("End ServiceOperation");
             return ret;
@@ -742,7 +742,7 @@ namespace Hypvmng
             objComputer = Utility.GetTargetComputer(strVmName, gbVars.m_MngScope, strIdGuid, false);
             if (objComputer == null)
             {
-                ret = 2;
+                ret = ErrorCodes.ErrorGetContoller;
                 return ret;
             }
             objSettings = Utility.GetVirtualMachineSettings(objComputer);
@@ -782,7 +782,7 @@ namespace Hypvmng
 
                 if (Utility.JobCompleted(outParams, gbVars.m_MngScope) == false)
                 {
-                    ret = 6;
+                    ret = ErrorCodes.ErrorCreateSCSICtrl;
                 }
             }
             else if ((UInt32)outParams["ReturnValue"] == Constants.WMI_SUCCESS)
@@ -791,7 +791,7 @@ namespace Hypvmng
             }
             else
             {
-                ret = 6;
+                ret = ErrorCodes.ErrorCreateSCSICtrl;
             }
             Logger.WriteLogLine("Clean up for AddSCSIController");
             if (objSettings != null) { objSettings.Dispose(); }
@@ -894,7 +894,7 @@ namespace Hypvmng
             {
                 if (4 == nRes)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 else
                 {
@@ -911,7 +911,7 @@ namespace Hypvmng
             GlobalVars gbVars = SessionManager.FindSession(strTargetMachine);
             if (gbVars == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
 
@@ -983,7 +983,7 @@ namespace Hypvmng
             {
                 if (4 == ret)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 else
                 {
@@ -1000,7 +1000,7 @@ namespace Hypvmng
             GlobalVars gbVars = SessionManager.FindSession(strTargetMachine);
             if (gbVars == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
             // Get the Target VM
             ManagementObject objVM = Utility.GetTargetComputer(inStrVmName, gbVars.m_MngScope, inStrIdGuid, false);
@@ -1040,7 +1040,7 @@ namespace Hypvmng
             {
                 if (4 == ret)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 else
                 {
@@ -1057,7 +1057,7 @@ namespace Hypvmng
             GlobalVars gbVars = SessionManager.FindSession(strTargetMachine);
             if (gbVars == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
 
@@ -1065,7 +1065,7 @@ namespace Hypvmng
             ManagementObject objVM = Utility.GetTargetComputer(inStrVmName, gbVars.m_MngScope, inStrIdGuid, false);
             if (objVM == null)
             {
-                ret = 7;
+                ret = ErrorCodes.ErrorFindVm;
             }
             else
             {
@@ -1093,7 +1093,7 @@ namespace Hypvmng
                     }
                     else
                     {
-                        ret = 11;
+                        ret = ErrorCodes.ErrorChangeState;
                     }
                 }
                 else if ((UInt32)outParams["ReturnValue"] == Constants.WMI_SUCCESS)
@@ -1102,7 +1102,7 @@ namespace Hypvmng
                 }
                 else
                 {
-                    ret = 11;
+                    ret = ErrorCodes.ErrorChangeState;
                 }
             }
             if (inParams != null) { inParams.Dispose(); }

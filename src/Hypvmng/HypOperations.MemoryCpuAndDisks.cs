@@ -140,7 +140,7 @@ namespace Hypvmng
                 // returned when no session can be found afterwards.
                 if (4 == errorCode)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 else if (100 == errorCode)
                 {
@@ -156,7 +156,7 @@ namespace Hypvmng
             GlobalVars gbvars = SessionManager.FindSession(strTargetMachine);
             if (gbvars == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             ManagementObject virtualMachine = Utility.GetTargetComputer(inStrVmName, gbvars.m_MngScope, inStrIdGuid, false);
@@ -286,7 +286,7 @@ namespace Hypvmng
             {
                 if (4 == errorCode)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 else if (100 == errorCode)
                 {
@@ -301,7 +301,7 @@ namespace Hypvmng
             GlobalVars gbVars = SessionManager.FindSession("");
             if (gbVars == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             // Error code 7 means the machine was not found. Code 2 means the controller name is
@@ -309,7 +309,7 @@ namespace Hypvmng
             virtualMachine = Utility.GetTargetComputer(inStrVmName, gbVars.m_MngScope, inStrIdGuid, false);
             if (virtualMachine == null)
             {
-                errorCode = 7;
+                errorCode = ErrorCodes.ErrorFindVm;
                 goto Cleanup;
             }
 
@@ -436,7 +436,7 @@ namespace Hypvmng
             else
             {
                 Logger.WriteLogLine("NO Controller set");
-                errorCode = 2;
+                errorCode = ErrorCodes.ErrorGetContoller;
                 goto Cleanup;
             }
             
@@ -445,7 +445,7 @@ namespace Hypvmng
             if (controller == null)
             {
                 Logger.WriteLogLine("No Controller found");
-                errorCode = 2;
+                errorCode = ErrorCodes.ErrorGetContoller;
                 goto Cleanup;
             }
 
@@ -489,12 +489,12 @@ namespace Hypvmng
             {
                 if (!Utility.JobCompleted(outParams, gbVars.m_MngScope))
                 {
-                    errorCode = 3;
+                    errorCode = ErrorCodes.ErrorSetPhyDisk;
                 }
             }
             else if ((UInt32)(outParams["ReturnValue"]) != 0)
             {
-                errorCode = 3;
+                errorCode = ErrorCodes.ErrorSetPhyDisk;
             }
             if (0 == errorCode)
             {
@@ -555,12 +555,12 @@ namespace Hypvmng
                 {
                     if (!Utility.JobCompleted(outParams, gbVars.m_MngScope))
                     {
-                        errorCode = 3;
+                        errorCode = ErrorCodes.ErrorSetPhyDisk;
                     }
                 }
                 else if ((UInt32)(outParams["ReturnValue"]) != 0)
                 {
-                    errorCode = 3;
+                    errorCode = ErrorCodes.ErrorSetPhyDisk;
                 }
             }
 
@@ -617,7 +617,7 @@ namespace Hypvmng
             virtualMachine = Utility.GetTargetComputer(inStrVmName, gbVars.m_MngScope, inStrIdGuid, true);
             if (virtualMachine == null)
             {
-                errorCode = 7;
+                errorCode = ErrorCodes.ErrorFindVm;
                 goto Cleanup;
             }
 
@@ -678,13 +678,13 @@ namespace Hypvmng
 
             else
             {
-                errorCode = 2;
+                errorCode = ErrorCodes.ErrorGetContoller;
                 goto Cleanup;
             }
 
             if (controller == null)
             {
-                errorCode = 2;
+                errorCode = ErrorCodes.ErrorGetContoller;
                 goto Cleanup;
             }
 
@@ -697,7 +697,7 @@ namespace Hypvmng
                 if (phyHdObject == null)
                 {
                     // Code 5 means no host disk with that number was found.
-                    errorCode = 5;
+                    errorCode = ErrorCodes.ErrorGetPhyDisk;
                     goto Cleanup;
                 }
             }
@@ -740,13 +740,13 @@ namespace Hypvmng
             {
                 if (!Utility.JobCompleted(outParams, gbVars.m_MngScope))
                 {
-                    errorCode = 3;
+                    errorCode = ErrorCodes.ErrorSetPhyDisk;
                     System.Windows.Forms.MessageBox.Show("error");
                 }
             }
             else if ((UInt32)(outParams["ReturnValue"]) != 0)
             {
-                errorCode = 3;
+                errorCode = ErrorCodes.ErrorSetPhyDisk;
                 System.Windows.Forms.MessageBox.Show("error");
             }
 
@@ -789,7 +789,7 @@ namespace Hypvmng
             {
                 if (4 == errorCode)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 else if (100 == errorCode)
                 {
@@ -804,7 +804,7 @@ namespace Hypvmng
             GlobalVars gbVars = SessionManager.FindSession(strTargetMachine);
             if (gbVars == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
             try
             {
@@ -893,7 +893,7 @@ namespace Hypvmng
                             Logger.WriteLogLine("**Exception occured :" + ex.ToString());
                             // An exception for the matching disk sets code 34 and the loop goes
                             // on. No other disk has the same number, so the method ends with 34.
-                            errorCode = 34;
+                            errorCode = ErrorCodes.ErrorCompleteDiskOperation;
                         }
                     }
                 }
@@ -901,7 +901,7 @@ namespace Hypvmng
             catch (Exception ex)
             {
                 Logger.WriteLogLine("**Exception occured :" + ex.ToString());
-                errorCode = 34;
+                errorCode = ErrorCodes.ErrorCompleteDiskOperation;
             }
             Logger.WriteLogLine("PhysicalDiskOperation End");
             // If no disk has the given number, the session result is returned, which is normally
@@ -928,7 +928,7 @@ namespace Hypvmng
             {
                 if (4 == errorCode)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 else if (100 == errorCode)
                 {
@@ -943,7 +943,7 @@ namespace Hypvmng
             GlobalVars gbVars = SessionManager.FindSession(strTargetMachine);
             if (gbVars == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             switches = GetEthernetSwitchs(gbVars);

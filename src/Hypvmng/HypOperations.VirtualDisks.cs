@@ -46,7 +46,7 @@ namespace Hypvmng
             {
                 if (4 == nRetCode)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 else if (100 == nRetCode)
                 {
@@ -63,14 +63,14 @@ namespace Hypvmng
             GlobalVars gbDiskVars = SessionManager.FindSession(strTargetMachine);
             if (null == gbDiskVars)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             // Get target VM object
             gbVmController = Utility.GetTargetComputer(inStrVmName, gbDiskVars.m_MngScope, inStrIdGuid, false);
             if (null == gbVmController)
             {
-                nRetCode = 7;
+                nRetCode = ErrorCodes.ErrorFindVm;
             }
             else
             {
@@ -186,7 +186,7 @@ namespace Hypvmng
                 else
                 {
                     Logger.WriteLogLine("NO Controller set");
-                    nRetCode = 2;
+                    nRetCode = ErrorCodes.ErrorGetContoller;
                 }
 
                 // Code 2 is only set here when no earlier branch has already set an error, so "NO
@@ -196,7 +196,7 @@ namespace Hypvmng
                     if (0 == nRetCode)
                     {
                         Logger.WriteLogLine("No Controller found");
-                        nRetCode = 2;
+                        nRetCode = ErrorCodes.ErrorGetContoller;
                     }
                 }
                 else
@@ -211,7 +211,7 @@ namespace Hypvmng
                         PhyHardDiskObj = Utility.GetSystemDisk(nPhyHardDiskNum, gbDiskVars.m_MngScope);
                         if (null == PhyHardDiskObj)
                         {
-                            nRetCode = 5;
+                            nRetCode = ErrorCodes.ErrorGetPhyDisk;
                         }
                     }
 
@@ -292,12 +292,12 @@ namespace Hypvmng
                         {
                             if (!Utility.JobCompleted(outParams, gbDiskVars.m_MngScope))
                             {
-                                nRetCode = 3;
+                                nRetCode = ErrorCodes.ErrorSetPhyDisk;
                             }
                         }
                         else if ((UInt32)outParams["ReturnValue"] != 0)
                         {
-                            nRetCode = 3;
+                            nRetCode = ErrorCodes.ErrorSetPhyDisk;
                         }
                         if (0 == nRetCode)
                         {
@@ -378,12 +378,12 @@ namespace Hypvmng
                             {
                                 if (!Utility.JobCompleted(outParams, gbDiskVars.m_MngScope))
                                 {
-                                    nRetCode = 3;
+                                    nRetCode = ErrorCodes.ErrorSetPhyDisk;
                                 }
                             }
                             else if ((UInt32)outParams["ReturnValue"] != 0)
                             {
-                                nRetCode = 3;
+                                nRetCode = ErrorCodes.ErrorSetPhyDisk;
                             }
                         }
                         // Boot order is only changed on wmiType 2 hosts. This runs even when an
@@ -469,7 +469,7 @@ namespace Hypvmng
             {
                 if (4 == nRetCode)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 else if (100 == nRetCode)
                 {
@@ -483,14 +483,14 @@ namespace Hypvmng
             GlobalVars gbDiskVars = SessionManager.FindSession(strTargetMachine);
             if (null == gbDiskVars)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             // Get target VM object
             gbVmController = Utility.GetTargetComputer(inStrVmName, gbDiskVars.m_MngScope, inStrIdGuid, false);
             if (null == gbVmController)
             {
-                nRetCode = 7;
+                nRetCode = ErrorCodes.ErrorFindVm;
             }
             else
             {
@@ -600,7 +600,7 @@ namespace Hypvmng
                 else
                 {
                     Logger.WriteLogLine("NO Controller set");
-                    nRetCode = 2;
+                    nRetCode = ErrorCodes.ErrorGetContoller;
                 }
 
                 if (null == vsmsEmulatedIDEController)
@@ -608,7 +608,7 @@ namespace Hypvmng
                     if (0 == nRetCode)
                     {
                         Logger.WriteLogLine("No Controller found");
-                        nRetCode = 2;
+                        nRetCode = ErrorCodes.ErrorGetContoller;
                     }
                 }
                 else
@@ -621,7 +621,7 @@ namespace Hypvmng
                         PhyHardDiskObj = Utility.GetSystemDisk(nPhyHardDiskNum, gbDiskVars.m_MngScope);
                         if (null == PhyHardDiskObj)
                         {
-                            nRetCode = 5;
+                            nRetCode = ErrorCodes.ErrorGetPhyDisk;
                         }
                     }
 
@@ -788,7 +788,7 @@ namespace Hypvmng
                                         catch (Exception ex)
                                         {
                                             Logger.WriteLogLine("Failed to remove physical disk");
-                                            nRetCode = 41;
+                                            nRetCode = ErrorCodes.ErrorRemoveDisk;
                                             goto cleanup;
                                         }
                                     }
@@ -798,7 +798,7 @@ namespace Hypvmng
                                 if (!bFound)
                                 {
                                     Logger.WriteLogLine("No device could be found to remove");
-                                    nRetCode = 40;
+                                    nRetCode = ErrorCodes.ErrorNoDeviceFound;
                                 }
                                 goto cleanup;
                             }
@@ -821,12 +821,12 @@ namespace Hypvmng
                         {
                             if (!Utility.JobCompleted(outParams, gbDiskVars.m_MngScope))
                             {
-                                nRetCode = 3;
+                                nRetCode = ErrorCodes.ErrorSetPhyDisk;
                             }
                         }
                         else if ((UInt32)outParams["ReturnValue"] != 0)
                         {
-                            nRetCode = 3;
+                            nRetCode = ErrorCodes.ErrorSetPhyDisk;
                         }
                         if (0 == nRetCode)
                         {
@@ -902,12 +902,12 @@ namespace Hypvmng
                             {
                                 if (!Utility.JobCompleted(outParams, gbDiskVars.m_MngScope))
                                 {
-                                    nRetCode = 3;
+                                    nRetCode = ErrorCodes.ErrorSetPhyDisk;
                                 }
                             }
                             else if ((UInt32)outParams["ReturnValue"] != 0)
                             {
-                                nRetCode = 3;
+                                nRetCode = ErrorCodes.ErrorSetPhyDisk;
                             }
                         }
 
@@ -1015,7 +1015,7 @@ namespace Hypvmng
             {
                 if (4 == nRetCode)
                 {
-                    return 14;
+                    return ErrorCodes.ErrorConnection;
                 }
                 else if (100 == nRetCode)
                 {
@@ -1029,14 +1029,14 @@ namespace Hypvmng
             GlobalVars gbVars = SessionManager.FindSession(strTargetMachine);
             if (null == gbVars)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
             // Get target VM object
             ManagementObject gbVmController = Utility.GetTargetComputer(inStrVmName, gbVars.m_MngScope, inStrIdGuid, false);
             if (null == gbVmController)
             {
-                nRetCode = 7;
+                nRetCode = ErrorCodes.ErrorFindVm;
             }
             else
             {
@@ -1058,7 +1058,7 @@ namespace Hypvmng
                 {
                     if (null == snap)
                     {
-                        nRetCode = 15;
+                        nRetCode = ErrorCodes.ErrorGetCheckpoint;
                     }
                     else
                     {

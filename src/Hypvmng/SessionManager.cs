@@ -33,7 +33,7 @@ namespace Hypvmng
             {
                 bExist = true;
                 if (!forceConnect)
-                    return (int)ErrorCodes.ErrorSessionAlreadyExists;
+                    return ErrorCodes.ErrorSessionAlreadyExists;
             }
 
             string _strUsername = strUsername;
@@ -65,7 +65,7 @@ namespace Hypvmng
             // this is adding for re-open same session for same machine
             if (bExist)
             {
-                return (int)ErrorCodes.ErrorSessionAlreadyExists; 
+                return ErrorCodes.ErrorSessionAlreadyExists; 
             }
 
             // The session id is the target machine string, so lookups in FindSession match it

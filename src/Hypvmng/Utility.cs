@@ -11,9 +11,9 @@ namespace Hypvmng
     /// </summary>
     public static class Utility
     {
-        public const int DRVMNG_S_OK = 0;
-        public const int DRVMNG_E_WRONG_USER_LOGON = 14;
-        public const int DRVMNG_E_VM_NOT_FOUND = 7;
+        public const int DRVMNG_S_OK = ErrorCodes.NoError;
+        public const int DRVMNG_E_WRONG_USER_LOGON = ErrorCodes.ErrorConnection;
+        public const int DRVMNG_E_VM_NOT_FOUND = ErrorCodes.ErrorFindVm;
 
         public const int MSVM_SUPPORT_VM_WMI_V1 = 1;
         public const int MSVM_SUPPORT_VM_WMI_V2 = 2;

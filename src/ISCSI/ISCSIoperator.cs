@@ -333,7 +333,7 @@ namespace ISCSI
 		// Session code 4 is reported to callers as 14.
 		if (nRet == 0x04)
 		{
-		    return 14;
+		    return ErrorCodes.ErrorConnection;
 		}
 		else if (nRet == 0x64)
 		{
@@ -347,7 +347,7 @@ namespace ISCSI
 
             if (gbVars == null)
             {
-                return 14;
+                return ErrorCodes.ErrorConnection;
             }
 
 			if (bAddRemove)
@@ -365,7 +365,7 @@ namespace ISCSI
 				}
 				catch (Exception ex)
 				{
-					nRet = 207;
+					nRet = ErrorCodes.ErrorIscisiAddPortalItem;
 					Logger.WriteLogLine(string.Format("Exception AddTargetPortal :{0}", ex.ToString()));
 				}
 				if (inParams != null)
@@ -461,7 +461,7 @@ namespace ISCSI
             {
 		if (nRet == 0x04)
 		{
-		    return 14;
+		    return ErrorCodes.ErrorConnection;
 		}
 		else if (nRet == 0x64)
 		{
@@ -474,7 +474,7 @@ namespace ISCSI
             GlobalVars gbVars = SessionManager.FindSession(strTargetMachine);
             if (gbVars == null)
             {
-		return 14;
+		return ErrorCodes.ErrorConnection;
             }
 
         m_strQuery = "SELECT * FROM MSFT_iSCSITargetPortal";
@@ -501,7 +501,7 @@ namespace ISCSI
             }
             catch (Exception ex)
             {
-		nRet = 206;
+		nRet = ErrorCodes.ErrorIscisiGetPortalList;
                 Logger.WriteLogLine(String.Format("Exception GetPortalList :{0}", ex.ToString()));
             }
             lstPortals = tempListPortal;
@@ -557,7 +557,7 @@ namespace ISCSI
             {
 		if (nRet == 0x04)
 		{
-		    return 14;
+		    return ErrorCodes.ErrorConnection;
 		}
 		else if (nRet == 0x64)
 		{
@@ -570,7 +570,7 @@ namespace ISCSI
             GlobalVars gbVars = SessionManager.FindSession(strTargetMachine);
             if (gbVars == null)
             {
-		return 14;
+		return ErrorCodes.ErrorConnection;
             }
 
             ManagementObject portal = GetOnePortalItem(gbVars, strPortalName);
@@ -579,7 +579,7 @@ namespace ISCSI
             lstPortalTargets = tempListPortalTargets;
             if (portal == null)
             {
-                return 200;
+                return ErrorCodes.ErrorIscisiPotalNotFound;
             }
 
 
@@ -626,7 +626,7 @@ namespace ISCSI
                 }
                 catch (Exception ex)
                 {
-                    nRet = 202;
+                    nRet = ErrorCodes.ErrorIscisiRefreshTargetList;
                     Logger.WriteLogLine(String.Format("Exception Refresh Targets :{0}", ex.ToString()));
                 }
             }
@@ -653,7 +653,7 @@ namespace ISCSI
             {
 		if (nRet == 0x04)
 		{
-		    return 14;
+		    return ErrorCodes.ErrorConnection;
 		}
 		else if (nRet == 0x64)
 		{
@@ -666,7 +666,7 @@ namespace ISCSI
             GlobalVars gbVars = SessionManager.FindSession(strTargetMachine);
             if (gbVars == null)
             {
-		return 14;
+		return ErrorCodes.ErrorConnection;
             }
 
 
@@ -675,7 +675,7 @@ namespace ISCSI
             if (target == null)
             {
                 nPhyDiskNums = tempListDisks;
-                return 201;
+                return ErrorCodes.ErrorIscisiTargetNotFound;
             }
 
 	    ManagementBaseObject inParams = null;
@@ -701,13 +701,13 @@ namespace ISCSI
                             // A non-zero ReturnValue of Logout sets 204.
                             int nReturn = Convert.ToInt32(iSCSISessionItem.InvokeMethod("Logout", inParams, null).Properties["ReturnValue"].Value.ToString());
                             if (nReturn != 0)
-                                nRet = 204;
+                                nRet = ErrorCodes.ErrorIscisiLogoutTarget;
 
                             break;
                         }
                         catch (Exception ex)
                         {
-                            nRet = 204;
+                            nRet = ErrorCodes.ErrorIscisiLogoutTarget;
                             Logger.WriteLogLine(String.Format("Exception Logout Target :{0}", ex.ToString()));
                             break;
                         }
@@ -732,7 +732,7 @@ namespace ISCSI
                 }
                 catch (Exception ex)
                 {
-                    nRet = 203;
+                    nRet = ErrorCodes.ErrorIscisiConnectTarget;
                     Logger.WriteLogLine(String.Format("Exception ConnectToTarget :{0}", ex.ToString()));
                 }
 
@@ -805,7 +805,7 @@ namespace ISCSI
                                 }
                                 catch (Exception)
                                 {
-                                    nRet = 205;
+                                    nRet = ErrorCodes.ErrorIscisiGetTargetDisks;
                                 }
                             }
                             // Only the first matching session is examined in each pass.
