@@ -84,7 +84,7 @@ namespace Hypvmng
 
                         // 4096 means the request started an asynchronous job, so completion is
                         // awaited. A failed delete sets ErrorDeleteCheckpoint.
-                        if ((uint)outParams["ReturnValue"] == 4096)
+                        if ((uint)outParams["ReturnValue"] == ReturnCode.Started)
                         {
                             if (Utility.JobCompleted(outParams, gblVar.m_MngScope) == false)
                             {
@@ -781,7 +781,7 @@ namespace Hypvmng
                     inParamsT["ImportDirectory"] = strPathToSsFolder;
                     inParamsT["ImportSettingData"] = strImportSettingData;
                     outParamsT = gblVar.m_virtualSystemService.InvokeMethod("ImportVirtualSystemEx", inParamsT, null);
-                    if ((uint)outParamsT["ReturnValue"] == 4096)
+                    if ((uint)outParamsT["ReturnValue"] == ReturnCode.Started)
                     {
                         if (Utility.JobCompleted(outParamsT, gblVar.m_MngScope) == false)
                         {
@@ -817,7 +817,7 @@ namespace Hypvmng
     
                     Logger.WriteLogLine("Checking return value for funtion ImportSystemDefinition");
 
-                    if ((uint)outParamsT["ReturnValue"] == 4096)
+                    if ((uint)outParamsT["ReturnValue"] == ReturnCode.Started)
                     {
                         if (Utility.JobCompleted(outParamsT, gblVar.m_MngScope) == false)
                         {
@@ -859,7 +859,7 @@ namespace Hypvmng
                                 inParams["AffectedSnapshot"] = mo.Path.Path;
                                 outParams = gblVar.m_virtualSystemSnapshotService.InvokeMethod("DestroySnapshot", inParams, null);
             
-                                if ((uint)outParams["ReturnValue"] == 4096)
+                                if ((uint)outParams["ReturnValue"] == ReturnCode.Started)
                                 {
                                     if (Utility.JobCompleted(outParams, gblVar.m_MngScope))
                                     {
@@ -901,7 +901,7 @@ namespace Hypvmng
                         inParams["PlannedSystem"] = importedSystem.Path;
                         outParams = gblVar.m_virtualSystemService.InvokeMethod("RealizePlannedSystem", inParams, null);
         
-                        if ((uint)outParams["ReturnValue"] == 4096)
+                        if ((uint)outParams["ReturnValue"] == ReturnCode.Started)
                         {
                             if (Utility.JobCompleted(outParams, gblVar.m_MngScope) == false)
                             {

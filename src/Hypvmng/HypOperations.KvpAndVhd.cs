@@ -250,7 +250,7 @@ namespace Hypvmng
 
             // 4096 means the call became a job; success is decided only after JobCompleted; 0 is
             // immediate success and any other value maps to 1.
-            if ((uint)outParams.Properties["ReturnValue"].Value == 4096u)
+            if ((uint)outParams.Properties["ReturnValue"].Value == ReturnCode.Started)
             {
                 if (Utility.JobCompleted(outParams, gVarTemp.m_MngScope))
                 {
@@ -350,7 +350,7 @@ namespace Hypvmng
                 outParams = gVarTemp.m_hostInstance.InvokeMethod("AddKvpItems", methodParams, null);
             }
 
-            if ((uint)outParams.Properties["ReturnValue"].Value == 4096u)
+            if ((uint)outParams.Properties["ReturnValue"].Value == ReturnCode.Started)
             {
                 if (Utility.JobCompleted(outParams, gVarTemp.m_MngScope))
                 {
@@ -480,7 +480,7 @@ namespace Hypvmng
 
             // 4096 means the service started an asynchronous job; the result is known only after
             // JobCompleted waits on it.
-            if ((uint)outParams.Properties["ReturnValue"].Value == 4096u)
+            if ((uint)outParams.Properties["ReturnValue"].Value == ReturnCode.Started)
             {
                 if (Utility.JobCompleted(outParams, gVarTemp.m_MngScope))
                 {
@@ -599,7 +599,7 @@ namespace Hypvmng
                 outparams = gVarTemp.m_imageManagementSystemService.InvokeMethod("SetParentVirtualHardDisk", inparams, null);
             }
 
-            if ((uint)outparams.Properties["ReturnValue"].Value == 4096u)
+            if ((uint)outparams.Properties["ReturnValue"].Value == ReturnCode.Started)
             {
                 if (!Utility.JobCompleted(outparams, gVarTemp.m_MngScope))
                 {
@@ -829,7 +829,7 @@ namespace Hypvmng
                     inParams = gVarTemp.m_imageManagementSystemService.GetMethodParameters("GetVirtualHardDiskSettingData");
                     inParams["Path"] = strFileParentPath;
                     outParams = gVarTemp.m_imageManagementSystemService.InvokeMethod("GetVirtualHardDiskSettingData", inParams, null);
-                    if ((uint)outParams.Properties["ReturnValue"].Value == 4096u)
+                    if ((uint)outParams.Properties["ReturnValue"].Value == ReturnCode.Started)
                     {
                         if (!Utility.JobCompleted(outParams, gVarTemp.m_MngScope))
                         {
@@ -926,7 +926,7 @@ namespace Hypvmng
                 outParams = gVarTemp.m_imageManagementSystemService.InvokeMethod("CreateVirtualHardDisk", inParams, null);
             }
             Logger.WriteLogLine("Check on CreateVirtualHardDisk progress");
-            if ((uint)outParams.Properties["ReturnValue"].Value == 4096u)
+            if ((uint)outParams.Properties["ReturnValue"].Value == ReturnCode.Started)
             {
                 if (!Utility.JobCompleted(outParams, gVarTemp.m_MngScope))
                 {

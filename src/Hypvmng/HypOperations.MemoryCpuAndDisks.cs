@@ -110,7 +110,7 @@ namespace Hypvmng
 
             // ReturnValue 4096 means the service started an asynchronous job. JobCompleted waits
             // on that job. A failed job or any other non-zero value returns ErrorSetVmMemory.
-            if ((UInt32)(outParams["ReturnValue"]) == 4096)
+            if ((UInt32)(outParams["ReturnValue"]) == ReturnCode.Started)
             {
                 if (!Utility.JobCompleted(outParams, gbVars.m_MngScope))
                 {
@@ -203,7 +203,7 @@ namespace Hypvmng
                     outParams = gbVars.m_virtualSystemService.InvokeMethod("ModifyResourceSettings", inParams, null);
                 }
                 // A rejected count or a failed job returns ErrorSetVmCpu.
-                if ((UInt32)outParams["ReturnValue"] == 4096 ? !Utility.JobCompleted(outParams, gbVars.m_MngScope) : (UInt32)outParams["ReturnValue"] != 0)
+                if ((UInt32)outParams["ReturnValue"] == ReturnCode.Started ? !Utility.JobCompleted(outParams, gbVars.m_MngScope) : (UInt32)outParams["ReturnValue"] != 0)
                 {
                     Logger.WriteLogLine(string.Format("Error setting CPU count, code {0}", outParams["ReturnValue"]));
                     return ErrorCodes.ErrorSetVmCpu;
@@ -485,7 +485,7 @@ namespace Hypvmng
 
             // The new drive's path is read once the call has succeeded, at once (0) or through its
             // job (4096). If it failed, step 2 is skipped.
-            if ((UInt32)(outParams["ReturnValue"]) == 4096)
+            if ((UInt32)(outParams["ReturnValue"]) == ReturnCode.Started)
             {
                 if (!Utility.JobCompleted(outParams, gbVars.m_MngScope))
                 {
@@ -551,7 +551,7 @@ namespace Hypvmng
 
 
                 // A failure in step 2 sets code 3 but leaves the drive from step 1 on the machine.
-                if ((UInt32)(outParams["ReturnValue"]) == 4096)
+                if ((UInt32)(outParams["ReturnValue"]) == ReturnCode.Started)
                 {
                     if (!Utility.JobCompleted(outParams, gbVars.m_MngScope))
                     {
@@ -736,7 +736,7 @@ namespace Hypvmng
 
             // A failure shows a modal message box besides setting code 3. An interactive desktop
             // is needed, or the call blocks until the box is closed.
-            if ((UInt32)(outParams["ReturnValue"]) == 4096)
+            if ((UInt32)(outParams["ReturnValue"]) == ReturnCode.Started)
             {
                 if (!Utility.JobCompleted(outParams, gbVars.m_MngScope))
                 {

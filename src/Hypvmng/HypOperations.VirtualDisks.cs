@@ -288,7 +288,7 @@ namespace Hypvmng
                         }
 
                         // wait for job to complete or pass
-                        if ((UInt32)outParams["ReturnValue"] == 4096)
+                        if ((UInt32)outParams["ReturnValue"] == ReturnCode.Started)
                         {
                             if (!Utility.JobCompleted(outParams, gbDiskVars.m_MngScope))
                             {
@@ -374,7 +374,7 @@ namespace Hypvmng
                             }
 
                             // wait for job to complete or pass
-                            if ((UInt32)outParams["ReturnValue"] == 4096)
+                            if ((UInt32)outParams["ReturnValue"] == ReturnCode.Started)
                             {
                                 if (!Utility.JobCompleted(outParams, gbDiskVars.m_MngScope))
                                 {
@@ -817,7 +817,7 @@ namespace Hypvmng
                         }
 
                         // wait for job to complete or pass
-                        if ((UInt32)outParams["ReturnValue"] == 4096)
+                        if ((UInt32)outParams["ReturnValue"] == ReturnCode.Started)
                         {
                             if (!Utility.JobCompleted(outParams, gbDiskVars.m_MngScope))
                             {
@@ -898,7 +898,7 @@ namespace Hypvmng
                             }
 
                             // wait for job to complete or pass
-                            if ((UInt32)outParams["ReturnValue"] == 4096)
+                            if ((UInt32)outParams["ReturnValue"] == ReturnCode.Started)
                             {
                                 if (!Utility.JobCompleted(outParams, gbDiskVars.m_MngScope))
                                 {
@@ -1000,8 +1000,6 @@ namespace Hypvmng
         public static int VmApplyCheckpoint(string inStrVmName, string inStrIdGuid, string strChekpointUUIID,
             String strTargetMachine, String strDomain, String strUsername, String strPassword)
         {
-            const UInt32 Job_Started = 4096;
-
             Logger.WriteLogLine("VmApplyCheckpoint");
 
             int nRetCode = 0;
@@ -1084,7 +1082,7 @@ namespace Hypvmng
                         }
 
                         // wait for job to complete or pass
-                        if ((UInt32)outParams["ReturnValue"] == Job_Started)
+                        if ((UInt32)outParams["ReturnValue"] == ReturnCode.Started)
                         {
                             if (!Utility.JobCompleted(outParams, gbVars.m_MngScope))
                             {
