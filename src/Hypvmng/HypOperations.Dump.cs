@@ -27,16 +27,16 @@ namespace Hypvmng
             SplitAuthInfo(ref strUsername, ref strDomain);
 
            Int32 ret = 0;
-           GlobalVars m_GlobalVars = new GlobalVars();
+           GlobalVars gbVars = new GlobalVars();
            
            // Any positive value means no usable scope, so the method stops before any file is
            // opened.
-           ret = GetManageObjectAndScope(strTargetMachine, strDomain, strUsername, strPassword, ref m_GlobalVars, false);
+           ret = GetManageObjectAndScope(strTargetMachine, strDomain, strUsername, strPassword, ref gbVars, false);
            if (ret > 0)
            {
                return ret;
            }
-           ManagementObjectCollection computerCollection = Utility.GetAllComputers(m_GlobalVars.m_MngScope);
+           ManagementObjectCollection computerCollection = Utility.GetAllComputers(gbVars.m_MngScope);
            bool bIsCluster = false;
            string cacheLocation = "";
            foreach (ManagementObject computer in computerCollection)
@@ -128,7 +128,7 @@ namespace Hypvmng
 
                // Cluster mode is decided once from the cluster scope's connection state (none on a
                // host without cluster), so every file in this run gets the same iscluster value.
-               if (m_GlobalVars.m_ClusterScope != null && m_GlobalVars.m_ClusterScope.IsConnected)
+               if (gbVars.m_ClusterScope != null && gbVars.m_ClusterScope.IsConnected)
                {
                    file.WriteLine("<iscluster>true</iscluster>");
                    
@@ -138,8 +138,8 @@ namespace Hypvmng
                    // equal (case ignored), and that disk's Number is then written.
                    ObjectQuery queryCSVtoPartition = new ObjectQuery("SELECT * FROM MSCluster_ClusterSharedVolumeToPartition");
                    ObjectQuery queryDisktoPartition = new ObjectQuery("SELECT * FROM MSCluster_DiskToDiskPartition");
-                   ManagementObjectSearcher searchCSVtoPartition = new ManagementObjectSearcher(m_GlobalVars.m_ClusterScope, queryCSVtoPartition);
-                   ManagementObjectSearcher searchDisktoPartition = new ManagementObjectSearcher(m_GlobalVars.m_ClusterScope, queryDisktoPartition);
+                   ManagementObjectSearcher searchCSVtoPartition = new ManagementObjectSearcher(gbVars.m_ClusterScope, queryCSVtoPartition);
+                   ManagementObjectSearcher searchDisktoPartition = new ManagementObjectSearcher(gbVars.m_ClusterScope, queryDisktoPartition);
                    ManagementObjectCollection moCsvPartitionResults =  searchCSVtoPartition.Get();
                    ManagementObjectCollection moDiskPartitionResults = searchDisktoPartition.Get();
                    // Any failure here drops the remaining volume entries with a log line, while
@@ -152,15 +152,15 @@ namespace Hypvmng
                            ManagementObject moGroupComponent = null;
                            ManagementObject moPartComponent = null;
 
-                           moGroupComponent = new ManagementObject(m_GlobalVars.m_ClusterScope, new ManagementPath(moResult["GroupComponent"].ToString()), null);
-                           moPartComponent = new ManagementObject(m_GlobalVars.m_ClusterScope, new ManagementPath(moResult["PartComponent"].ToString()), null);
+                           moGroupComponent = new ManagementObject(gbVars.m_ClusterScope, new ManagementPath(moResult["GroupComponent"].ToString()), null);
+                           moPartComponent = new ManagementObject(gbVars.m_ClusterScope, new ManagementPath(moResult["PartComponent"].ToString()), null);
                      
                            foreach (ManagementObject moPartResult in moDiskPartitionResults)
                            {
                                ManagementObject moPartGroupComponent = null;
 
-                               moPartGroupComponent = new ManagementObject(m_GlobalVars.m_ClusterScope, new ManagementPath(moPartResult["GroupComponent"].ToString()), null);
-                               ManagementObject moPartPartComponent1 = new ManagementObject(m_GlobalVars.m_ClusterScope, new ManagementPath(moPartResult["PartComponent"].ToString()), null);
+                               moPartGroupComponent = new ManagementObject(gbVars.m_ClusterScope, new ManagementPath(moPartResult["GroupComponent"].ToString()), null);
+                               ManagementObject moPartPartComponent1 = new ManagementObject(gbVars.m_ClusterScope, new ManagementPath(moPartResult["PartComponent"].ToString()), null);
                               
                               
                                // A nested scan over both tables, so the cost grows with volumes
@@ -345,7 +345,7 @@ namespace Hypvmng
                // wmiType picks the settings class. With 1, lookup failures are ignored and the
                // collection stays null. With 2, GetRelated is not guarded, so a failure ends the
                // whole dump.
-               if (wmiSystemClassV1 == m_GlobalVars.wmiType)
+               if (wmiSystemClassV1 == gbVars.wmiType)
                {
                    try
                    {
@@ -356,8 +356,7 @@ namespace Hypvmng
                    }
                }
 
-               // Here  to Call GetRelated
-               if (wmiSystemClassV2 == m_GlobalVars.wmiType)
+               if (wmiSystemClassV2 == gbVars.wmiType)
                {
                    // Follows only the Msvm_SettingsDefineState association.
                    mngSettingDataCollection = computer.GetRelated(
@@ -427,7 +426,7 @@ namespace Hypvmng
                        
                        // The cache root comes from ExternalDataRoot under wmiType 1 and from
                        // ConfigurationDataRoot otherwise.
-                       if (wmiSystemClassV1 == m_GlobalVars.wmiType)
+                       if (wmiSystemClassV1 == gbVars.wmiType)
                        {
                            cacheLocation = obj["ExternalDataRoot"].ToString();
                        }
@@ -450,7 +449,7 @@ namespace Hypvmng
 
                        WriteOutProps(ref file, ref properties);
 
-                       int strVirtualDiskNum = 0;
+                       int nVirtualDiskNum = 0;
                        {
                            ManagementObject settingData = null;
                            // Disks and controllers come from GetVirtualMachineSettings(computer)
@@ -468,50 +467,50 @@ namespace Hypvmng
                                                                                     false,
                                                                                     null);
                                {
-                                   ManagementObject ideController = null;
+                                   ManagementObject controller = null;
                                    // Controller subtype names differ between the two wmiType
                                    // schemas. Each IDE bus address (0, 1) is looked up separately.
-                                   if (m_GlobalVars.wmiType == wmiSystemClassV2)
+                                   if (gbVars.wmiType == wmiSystemClassV2)
                                    {
-                                       ideController = Utility.GetResourceAllocationsettingDataMsd(settingData, 5, "Microsoft:Hyper-V:Emulated IDE Controller", "", "0", true);
+                                       controller = Utility.GetResourceAllocationsettingDataMsd(settingData, 5, "Microsoft:Hyper-V:Emulated IDE Controller", "", "0", true);
                                    }
                                    else
                                    {
-                                       ideController = Utility.GetResourceAllocationsettingDataMsd(settingData, 5, "Microsoft Emulated IDE Controller", "", "0", true);
+                                       controller = Utility.GetResourceAllocationsettingDataMsd(settingData, 5, "Microsoft Emulated IDE Controller", "", "0", true);
                                    }
 
-                                   if (null != ideController)
+                                   if (null != controller)
                                    {
                                        file.WriteLine("<IDE_CONTROLER_0>");
-                                       properties = ideController.Properties;
+                                       properties = controller.Properties;
                                        WriteOutProps(ref file, ref properties);
                                        file.WriteLine("</IDE_CONTROLER_0>");
                                    }
 
-                                   if (m_GlobalVars.wmiType == wmiSystemClassV2)
+                                   if (gbVars.wmiType == wmiSystemClassV2)
                                    {
-                                       ideController = Utility.GetResourceAllocationsettingDataMsd(settingData, 5, "Microsoft:Hyper-V:Emulated IDE Controller", "", "1", true);
+                                       controller = Utility.GetResourceAllocationsettingDataMsd(settingData, 5, "Microsoft:Hyper-V:Emulated IDE Controller", "", "1", true);
                                    }
                                    else
                                    {
-                                       ideController = Utility.GetResourceAllocationsettingDataMsd(settingData, 5, "Microsoft Emulated IDE Controller", "", "1", true);
+                                       controller = Utility.GetResourceAllocationsettingDataMsd(settingData, 5, "Microsoft Emulated IDE Controller", "", "1", true);
                                    }
                                    
-                                   if (null != ideController)
+                                   if (null != controller)
                                    {
                                        file.WriteLine("<IDE_CONTROLER_1>");
-                                       properties = ideController.Properties;
+                                       properties = controller.Properties;
                                        WriteOutProps(ref file, ref properties);
                                        file.WriteLine("</IDE_CONTROLER_1>");
                                    }
 
                                    // Probes four SCSI controller slots and writes only the ones
                                    // found, so the numbers in ParallelSCSIHBA2_n can have gaps.
-                                   for (uint controllerIndex = 0; controllerIndex < (uint)4; controllerIndex++)
+                                   for (uint controllerIndex = 0; controllerIndex < 4; controllerIndex++)
                                    {
-                                       if (m_GlobalVars.wmiType ==wmiSystemClassV2 )
+                                       if (gbVars.wmiType ==wmiSystemClassV2 )
                                        {
-                                           ideController = Utility.GetResourceAllocationsettingDataMsd(
+                                           controller = Utility.GetResourceAllocationsettingDataMsd(
                                                                   settingData,
                                                                   6,
                                                                   "Microsoft:Hyper-V:Synthetic SCSI Controller",
@@ -521,7 +520,7 @@ namespace Hypvmng
                                        }
                                        else
                                        {
-                                           ideController = Utility.GetResourceAllocationsettingDataMsd(
+                                           controller = Utility.GetResourceAllocationsettingDataMsd(
                                                                   settingData,
                                                                   6,
                                                                   "Microsoft Synthetic SCSI Controller",
@@ -529,10 +528,10 @@ namespace Hypvmng
                                                                   string.Format("{0}", controllerIndex),
                                                                   false);
                                        }
-                                       if (null != ideController)
+                                       if (null != controller)
                                        {
                                            file.WriteLine(string.Format("<ParallelSCSIHBA2_{0}>", controllerIndex));
-                                           properties = ideController.Properties;
+                                           properties = controller.Properties;
                                            WriteOutProps(ref file, ref properties);
                                            file.WriteLine(string.Format("</ParallelSCSIHBA2_{0}>", controllerIndex));
                                        }
@@ -541,21 +540,20 @@ namespace Hypvmng
                                     // When an entry has no HostResource, or any step throws, the
                                     // disk number is not increased. An entry without HostResource
                                     // throws before its opening tag is written.
-                                    foreach (ManagementObject epoNewEPort in managementObjects)
+                                    foreach (ManagementObject storageSetting in managementObjects)
                                    {
                                        try
                                        {
-                                           var hostResource = (String[])epoNewEPort["HostResource"];
+                                           var hostResource = (String[])storageSetting["HostResource"];
                                            // Only '&' is escaped in the path, so a path containing
                                            // '<' still breaks the XML.
                                            string strPathLine = string.Format("<path>{0}</path>", hostResource[0].Replace("&","&amp;"));
-                                           file.WriteLine(string.Format("<virtualDisk{0}>", strVirtualDiskNum));
+                                           file.WriteLine(string.Format("<virtualDisk{0}>", nVirtualDiskNum));
                                            file.WriteLine(strPathLine);
-                                           file.WriteLine(string.Format("<InstanceId>{0}</InstanceId>", epoNewEPort["InstanceId"]));
-                                           var hostResoruce = (String[])epoNewEPort["HostResource"];
+                                           file.WriteLine(string.Format("<InstanceId>{0}</InstanceId>", storageSetting["InstanceId"]));
                                            Console.WriteLine(hostResource[0]);
                                            VmDiskInfo diskItem;
-                                           diskItem.strInstanceUUID = epoNewEPort["InstanceID"].ToString();
+                                           diskItem.strInstanceUUID = storageSetting["InstanceID"].ToString();
                                            diskItem.strVirtualDisk = hostResource[0];
                                            diskItem.strDiskSize = "0";
                                            ManagementBaseObject getFileInfoParams = null;
@@ -564,14 +562,13 @@ namespace Hypvmng
                                            // image management service. A non-zero ReturnValue
                                            // leaves the Size element out. MaxInternalSize is
                                            // written as reported.
-                                           getFileInfoParams = m_GlobalVars.m_imageManagementSystemService.GetMethodParameters("GetVirtualHardDiskSettingData");
+                                           getFileInfoParams = gbVars.m_imageManagementSystemService.GetMethodParameters("GetVirtualHardDiskSettingData");
                                            getFileInfoParams["Path"] = diskItem.strVirtualDisk;
-                                           getFileInfoOut = m_GlobalVars.m_imageManagementSystemService.InvokeMethod("GetVirtualHardDiskSettingData", getFileInfoParams, null);
+                                           getFileInfoOut = gbVars.m_imageManagementSystemService.InvokeMethod("GetVirtualHardDiskSettingData", getFileInfoParams, null);
                                            if (getFileInfoOut != null)
                                            {
                                                if ((UInt32)getFileInfoOut["ReturnValue"] == 0)
                                                {
-                                                   PropertyDataCollection getFileInfoProps = getFileInfoOut.Properties;
                                                    XPathDocument docs = new XPathDocument(new StringReader((string)getFileInfoOut["SettingData"]));
                                                    XPathNavigator navigator = docs.CreateNavigator();
                                                     navigator = navigator.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='MaxInternalSize']");
@@ -594,8 +591,8 @@ namespace Hypvmng
                                                getFileInfoOut.Dispose();
                                            }
 
-                                           file.WriteLine(string.Format("</virtualDisk{0}>", strVirtualDiskNum));
-                                           strVirtualDiskNum++;
+                                           file.WriteLine(string.Format("</virtualDisk{0}>", nVirtualDiskNum));
+                                           nVirtualDiskNum++;
                                        }
                                        catch (System.Exception)
                                        {
@@ -603,7 +600,7 @@ namespace Hypvmng
                                        }
                                    }
 
-                                   file.WriteLine(string.Format("<VirtualDiskNum>{0}</VirtualDiskNum>\r\n", strVirtualDiskNum));
+                                   file.WriteLine(string.Format("<VirtualDiskNum>{0}</VirtualDiskNum>\r\n", nVirtualDiskNum));
                                    file.WriteLine("</VirtualSystemSettingData>\r\n");
                                    // Stops after the first settings object, so only one
                                    // VirtualSystemSettingData section is written per machine.
@@ -652,7 +649,7 @@ namespace Hypvmng
                ManagementObjectCollection mngSnapshotCollection = null;
                // Checkpoints are written in collection order and numbered from 0. totalSnapshots
                // counts only virtualSnapshot entries, never currentPoint.
-               Utility.GetVirtualSystemSnapshot(computer, "", out mngSnapshotCollection, false, m_GlobalVars.wmiType);
+               Utility.GetVirtualSystemSnapshot(computer, "", out mngSnapshotCollection, false, gbVars.wmiType);
 
                int checkpoint = 0;
 
@@ -671,7 +668,7 @@ namespace Hypvmng
                    {
                        // Under wmiType 1, SettingType 3 marks the current state, which is written
                        // as currentPoint and does not use a checkpoint number.
-                       if ((wmiSystemClassV1 == m_GlobalVars.wmiType) && (moSnapshot["SettingType"].ToString().Equals("3")))
+                       if ((wmiSystemClassV1 == gbVars.wmiType) && (moSnapshot["SettingType"].ToString().Equals("3")))
                        {
                            file.WriteLine("\r\n<currentPoint>");
                            WriteOutProps(ref file, ref properties);
@@ -688,14 +685,14 @@ namespace Hypvmng
                        }
 
                        int virtualDisk = 0;
-                       ManagementObject ideController;
+                       ManagementObject controller;
 
-                       if (wmiSystemClassV1 == m_GlobalVars.wmiType)
+                       if (wmiSystemClassV1 == gbVars.wmiType)
                        {
                            // wmiType 1 lists the checkpoint's disks through resource allocation
                            // data with these subtypes. The path comes from Connection, but the
                            // size lookup uses HostResource.
-                           foreach (ManagementObject epoNewEPort in moSnapshot.GetRelated(
+                           foreach (ManagementObject diskSetting in moSnapshot.GetRelated(
                                                        "Msvm_ResourceAllocationSettingData",
                                                        "",
                                                        null,
@@ -708,31 +705,30 @@ namespace Hypvmng
                                try
                                {
 
-                                   if (epoNewEPort["ResourceSubType"].ToString()==  "Microsoft Virtual Hard Disk" || epoNewEPort["ResourceSubType"].ToString()== "Microsoft:Hyper-V:Virtual Hard Disk")
+                                   if (diskSetting["ResourceSubType"].ToString()==  "Microsoft Virtual Hard Disk" || diskSetting["ResourceSubType"].ToString()== "Microsoft:Hyper-V:Virtual Hard Disk")
                                    {
 
-                                       var connections = (String[])epoNewEPort["Connection"];
+                                       var connections = (String[])diskSetting["Connection"];
                                        file.WriteLine(string.Format("<virtualDisk{0}>", virtualDisk));
-                                       properties = epoNewEPort.Properties;
+                                       properties = diskSetting.Properties;
                                        WriteOutProps(ref file, ref properties);
                                        file.WriteLine(string.Format("<path>{0}</path>", connections[0].Replace("&", "&amp;")));
-                                       file.WriteLine(string.Format("<InstanceID>{0}</InstanceID>", epoNewEPort["InstanceID"]));
-                                       var hostResources = (String[])epoNewEPort["HostResource"];
+                                       file.WriteLine(string.Format("<InstanceID>{0}</InstanceID>", diskSetting["InstanceID"]));
+                                       var hostResources = (String[])diskSetting["HostResource"];
                                        Console.WriteLine(hostResources[0]);
                                        VmDiskInfo diskItem;
-                                       diskItem.strInstanceUUID = epoNewEPort["InstanceID"].ToString();
+                                       diskItem.strInstanceUUID = diskSetting["InstanceID"].ToString();
                                        diskItem.strVirtualDisk = hostResources[0];
                                        diskItem.strDiskSize = "0";
                                        ManagementBaseObject getFileInfoParams = null;
                                        ManagementBaseObject getFileInfoOut = null;
-                                       getFileInfoParams = m_GlobalVars.m_imageManagementSystemService.GetMethodParameters("GetVirtualHardDiskSettingData");
+                                       getFileInfoParams = gbVars.m_imageManagementSystemService.GetMethodParameters("GetVirtualHardDiskSettingData");
                                        getFileInfoParams["Path"] = diskItem.strVirtualDisk;
-                                       getFileInfoOut = m_GlobalVars.m_imageManagementSystemService.InvokeMethod("GetVirtualHardDiskSettingData", getFileInfoParams, null);
+                                       getFileInfoOut = gbVars.m_imageManagementSystemService.InvokeMethod("GetVirtualHardDiskSettingData", getFileInfoParams, null);
                                        if (getFileInfoOut != null)
                                        {
                                            if ((UInt32)getFileInfoOut["ReturnValue"] == 0)
                                            {
-                                               PropertyDataCollection getFileInfoProps = getFileInfoOut.Properties;
                                                XPathDocument docs = new XPathDocument(new StringReader((string)getFileInfoOut["SettingData"]));
                                                XPathNavigator navigator = docs.CreateNavigator();
                                                // Get the size
@@ -771,43 +767,43 @@ namespace Hypvmng
                            file.WriteLine(string.Format("<VirtualDiskNum>{0}</VirtualDiskNum>\r\n", virtualDisk));
                        }
 
-                       if (m_GlobalVars.wmiType == wmiSystemClassV2)
+                       if (gbVars.wmiType == wmiSystemClassV2)
                        {
-                           ideController = Utility.GetResourceAllocationsettingDataMsd(moSnapshot, 5, "Microsoft:Hyper-V:Emulated IDE Controller", "", "0", true);
+                           controller = Utility.GetResourceAllocationsettingDataMsd(moSnapshot, 5, "Microsoft:Hyper-V:Emulated IDE Controller", "", "0", true);
                        }
                        else
                        {
-                           ideController = Utility.GetResourceAllocationsettingDataMsd(moSnapshot, 5, "Microsoft Emulated IDE Controller", "", "0", true);
+                           controller = Utility.GetResourceAllocationsettingDataMsd(moSnapshot, 5, "Microsoft Emulated IDE Controller", "", "0", true);
                        }
-                       if (null != ideController)
+                       if (null != controller)
                        {
                            file.WriteLine("<IDE_CONTROLER_0>");
-                           properties = ideController.Properties;
+                           properties = controller.Properties;
                            WriteOutProps(ref file, ref properties);
                            file.WriteLine("</IDE_CONTROLER_0>");
                        }
 
-                       if (m_GlobalVars.wmiType == wmiSystemClassV2)
+                       if (gbVars.wmiType == wmiSystemClassV2)
                        {
-                           ideController = Utility.GetResourceAllocationsettingDataMsd(moSnapshot, 5, "Microsoft:Hyper-V:Emulated IDE Controller", "", "1", true);
+                           controller = Utility.GetResourceAllocationsettingDataMsd(moSnapshot, 5, "Microsoft:Hyper-V:Emulated IDE Controller", "", "1", true);
                        }
                        else
                        {
-                           ideController = Utility.GetResourceAllocationsettingDataMsd(moSnapshot, 5, "Microsoft Emulated IDE Controller", "", "1", true);
+                           controller = Utility.GetResourceAllocationsettingDataMsd(moSnapshot, 5, "Microsoft Emulated IDE Controller", "", "1", true);
                        }
-                       if (null != ideController)
+                       if (null != controller)
                        {
                            file.WriteLine("<IDE_CONTROLER_1>");
-                           properties = ideController.Properties;
+                           properties = controller.Properties;
                            WriteOutProps(ref file, ref properties);
                            file.WriteLine("</IDE_CONTROLER_1>");
                        }
 
                        for (uint controllerIndex = 0; controllerIndex < 4; controllerIndex++)
                        {
-                           if (m_GlobalVars.wmiType == wmiSystemClassV2)
+                           if (gbVars.wmiType == wmiSystemClassV2)
                            {
-                                ideController = Utility.GetResourceAllocationsettingDataMsd(
+                                controller = Utility.GetResourceAllocationsettingDataMsd(
                                                       moSnapshot,
                                                       6,
                                                       "Microsoft:Hyper-V:Synthetic SCSI Controller",
@@ -818,7 +814,7 @@ namespace Hypvmng
                            else
                            {
 
-                              ideController = Utility.GetResourceAllocationsettingDataMsd(
+                              controller = Utility.GetResourceAllocationsettingDataMsd(
                                                       moSnapshot,
                                                       6,
                                                       "Microsoft Synthetic SCSI Controller",
@@ -826,10 +822,10 @@ namespace Hypvmng
                                                       string.Format("{0}",controllerIndex),
                                                       false);
                            }
-                           if (null != ideController)
+                           if (null != controller)
                            {
                                file.WriteLine(string.Format("<ParallelSCSIHBA2_{0}>", controllerIndex));
-                               properties = ideController.Properties;
+                               properties = controller.Properties;
                                WriteOutProps(ref file, ref properties);
                                file.WriteLine(string.Format("</ParallelSCSIHBA2_{0}>", controllerIndex));
                            }
@@ -837,7 +833,7 @@ namespace Hypvmng
 
                        // Storage allocation entries continue the same disk numbering, and no size
                        // is looked up for them.
-                       foreach (ManagementObject epoNewEPort in moSnapshot.GetRelated(
+                       foreach (ManagementObject storageSetting in moSnapshot.GetRelated(
                                                    "Msvm_StorageAllocationSettingData",
                                                    "Msvm_VirtualSystemSettingDataComponent",
                                                    null,
@@ -849,12 +845,12 @@ namespace Hypvmng
                        {
                            try
                            {
-                               var hostResource = (String[])epoNewEPort["HostResource"];
+                               var hostResource = (String[])storageSetting["HostResource"];
                                // An entry without HostResource throws here, before its opening tag.
                                string strPathLine = string.Format("<path>{0}</path>", hostResource[0].Replace("&","&amp;"));
                                file.WriteLine(string.Format("<virtualDisk{0}>", virtualDisk));
                                file.WriteLine(strPathLine);
-                               file.WriteLine(string.Format("<InstanceID>{0}</InstanceID>", epoNewEPort["InstanceID"]));
+                               file.WriteLine(string.Format("<InstanceID>{0}</InstanceID>", storageSetting["InstanceID"]));
                                file.WriteLine(string.Format("</virtualDisk{0}>", virtualDisk));
                                virtualDisk++;
                            }
