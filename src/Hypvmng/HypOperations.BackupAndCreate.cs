@@ -26,11 +26,11 @@ namespace Hypvmng
             int nLocalStatus = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false, false);
             if (nLocalStatus > 0)
             {
-                if (4 == nLocalStatus)
+                if (ErrorCodes.ErrorGetHypervApi == nLocalStatus)
                 {
                     return (int)ErrorCode.ERR_INVALID_CREDENTIALS;
                 }
-                else if (100 == nLocalStatus)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == nLocalStatus)
                 {
                     nLocalStatus = 0;
                 }
@@ -90,11 +90,11 @@ namespace Hypvmng
             int nLocalStatus = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false, false);
             if (nLocalStatus > 0)
             {
-                if (4 == nLocalStatus)
+                if (ErrorCodes.ErrorGetHypervApi == nLocalStatus)
                 {
                     return (int)ErrorCode.ERR_INVALID_CREDENTIALS;
                 }
-                else if (100 == nLocalStatus)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == nLocalStatus)
                 {
                     nLocalStatus = 0;
                 }
@@ -261,11 +261,11 @@ namespace Hypvmng
 
             if (nStatus > 0)
             {
-                if (4 == nStatus)
+                if (ErrorCodes.ErrorGetHypervApi == nStatus)
                 {
                     return (int)ErrorCode.ERR_INVALID_CREDENTIALS;
                 }
-                else if (100 == nStatus)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == nStatus)
                 {
                     nStatus = 0;
                 }
@@ -436,11 +436,11 @@ namespace Hypvmng
             nStatus = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false, false);
             if (nStatus > 0)
             {
-                if(4 == nStatus)
+                if(ErrorCodes.ErrorGetHypervApi == nStatus)
                 {
                     return (int)ErrorCode.ERR_INVALID_CREDENTIALS;
                 }
-                else if(100 == nStatus)
+                else if(ErrorCodes.ErrorSessionAlreadyExists == nStatus)
                 {
                     nStatus = 0;
                 }
@@ -696,11 +696,11 @@ namespace Hypvmng
             nStatus = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false, false);
             if (nStatus > 0)
             {
-                if (4 == nStatus)
+                if (ErrorCodes.ErrorGetHypervApi == nStatus)
                 {
                     return (int)ErrorCode.ERR_INVALID_CREDENTIALS;
                 }
-                else if (100 == nStatus)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == nStatus)
                 {
                     nStatus = 0;
                 }
@@ -991,11 +991,11 @@ namespace Hypvmng
             int nStatus = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false, false);
             if (nStatus > 0)
             {
-                if (4 == nStatus)
+                if (ErrorCodes.ErrorGetHypervApi == nStatus)
                 {
                     return (int)ErrorCode.ERR_INVALID_CREDENTIALS;
                 }
-                else if (100 == nStatus)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == nStatus)
                 {
                     nStatus = 0;
                 }

@@ -150,11 +150,11 @@ namespace Hypvmng
             // session; any other positive value is returned unchanged.
             if (result > 0)
             {
-                if (4 == result)
+                if (ErrorCodes.ErrorGetHypervApi == result)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
-                if ( 100 == result)
+                if ( ErrorCodes.ErrorSessionAlreadyExists == result)
                 {
                     result = 0;
                 }
@@ -308,11 +308,11 @@ namespace Hypvmng
             result = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false, false);
             if (result > 0)
             {
-                if (4 == result)
+                if (ErrorCodes.ErrorGetHypervApi == result)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
-                if (100 == result)
+                if (ErrorCodes.ErrorSessionAlreadyExists == result)
                 {
                     result = 0;
                 }
@@ -693,11 +693,11 @@ namespace Hypvmng
             result = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false, false);
             if (result > 0)
             {
-                if (4 == result)
+                if (ErrorCodes.ErrorGetHypervApi == result)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
-                if (100 == result)
+                if (ErrorCodes.ErrorSessionAlreadyExists == result)
                 {
                     result = 0;
                 }

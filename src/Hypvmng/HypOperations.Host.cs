@@ -65,7 +65,7 @@ namespace Hypvmng
             {
                 // A session result of 4 is reported to the caller as 14, the same code used when
                 // no session is found.
-                if (4 == nRetVal)
+                if (ErrorCodes.ErrorGetHypervApi == nRetVal)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
@@ -73,7 +73,7 @@ namespace Hypvmng
                 {
                     // 100 means the session exists despite a staging error, so the call goes on
                     // with 0.
-                    if (100 == nRetVal)
+                    if (ErrorCodes.ErrorSessionAlreadyExists == nRetVal)
                     {
                         // Session is initiated. Ignore the ICA staging location error here. 
                         nRetVal = 0;
@@ -134,13 +134,13 @@ namespace Hypvmng
                             false);
             if (nRetVal > 0)
             {
-                if (4 == nRetVal)
+                if (ErrorCodes.ErrorGetHypervApi == nRetVal)
                 {
                     return null;
                 }
                 else
                 {
-                    if (100 == nRetVal)
+                    if (ErrorCodes.ErrorSessionAlreadyExists == nRetVal)
                     {
                         // Session is initiated. Ignore the ICA staging location error here. 
                         nRetVal = 0;
@@ -195,13 +195,13 @@ namespace Hypvmng
                             false);
             if (nRetVal > 0)
             {
-                if (4 == nRetVal)
+                if (ErrorCodes.ErrorGetHypervApi == nRetVal)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
                 else
                 {
-                    if (100 == nRetVal)
+                    if (ErrorCodes.ErrorSessionAlreadyExists == nRetVal)
                     {
                         // Session is initiated. Ignore the ICA staging location error here. 
                         nRetVal = 0;
@@ -295,13 +295,13 @@ namespace Hypvmng
                             true);
             if (nRetVal > 0)
             {
-                if (4 == nRetVal)
+                if (ErrorCodes.ErrorGetHypervApi == nRetVal)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
                 else
                 {
-                    if (100 == nRetVal)
+                    if (ErrorCodes.ErrorSessionAlreadyExists == nRetVal)
                     {
                         // Session is initiated. Ignore the ICA staging location error here. 
                         nRetVal = 0;
@@ -772,13 +772,13 @@ namespace Hypvmng
             bWriteLog = false;
             if (nRetVal > 0)
             {
-                if (4 == nRetVal)
+                if (ErrorCodes.ErrorGetHypervApi == nRetVal)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
                 else
                 {
-                    if (100 == nRetVal)
+                    if (ErrorCodes.ErrorSessionAlreadyExists == nRetVal)
                     {
                         // Session is initiated. Ignore the ICA staging location error here. 
                         nRetVal = 0;

@@ -291,13 +291,13 @@ namespace Hypvmng
             // result is reported as -2.
             if (nRes > 0)
             {
-                if (4 == nRes)
+                if (ErrorCodes.ErrorGetHypervApi == nRes)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
                 else
                 {
-                    if (100 == nRes)
+                    if (ErrorCodes.ErrorSessionAlreadyExists == nRes)
                     {
                         nRes = 0;
                     }
@@ -892,13 +892,13 @@ namespace Hypvmng
             int nRes = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false, false);
             if (nRes > 0)
             {
-                if (4 == nRes)
+                if (ErrorCodes.ErrorGetHypervApi == nRes)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
                 else
                 {
-                    if (100 == nRes)
+                    if (ErrorCodes.ErrorSessionAlreadyExists == nRes)
                     {
                         nRes = 0;
                     }
@@ -981,13 +981,13 @@ namespace Hypvmng
             ret = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false, false);
             if (ret > 0)
             {
-                if (4 == ret)
+                if (ErrorCodes.ErrorGetHypervApi == ret)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
                 else
                 {
-                    if (100 == ret)
+                    if (ErrorCodes.ErrorSessionAlreadyExists == ret)
                     {
                         ret = 0;
                     }
@@ -1038,13 +1038,13 @@ namespace Hypvmng
             ret = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false, false);
             if (ret > 0)
             {
-                if (4 == ret)
+                if (ErrorCodes.ErrorGetHypervApi == ret)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
                 else
                 {
-                    if (100 == ret)
+                    if (ErrorCodes.ErrorSessionAlreadyExists == ret)
                     {
                         ret = 0;
                     }

@@ -68,11 +68,11 @@ namespace Hypvmng
             if (rc > 0)
             {
                 //failed to connect host
-                if (4 == rc)
+                if (ErrorCodes.ErrorGetHypervApi == rc)
                 {
                     return Utility.DRVMNG_E_WRONG_USER_LOGON;
                 }
-                else if (100 == rc)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == rc)
                 {
                     rc = Utility.DRVMNG_S_OK;
                 }
@@ -194,11 +194,11 @@ namespace Hypvmng
             if (rc > 0)
             {
                 //failed to connect host
-                if (4 == rc)
+                if (ErrorCodes.ErrorGetHypervApi == rc)
                 {
                     return Utility.DRVMNG_E_WRONG_USER_LOGON;
                 }
-                else if (100 == rc)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == rc)
                 {
                     rc = Utility.DRVMNG_S_OK;
                 }
@@ -432,11 +432,11 @@ namespace Hypvmng
             if (rc > 0)
             {
                 //failed to connect host
-                if (4 == rc)
+                if (ErrorCodes.ErrorGetHypervApi == rc)
                 {
                     return Utility.DRVMNG_E_WRONG_USER_LOGON;
                 }
-                else if (100 == rc)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == rc)
                 {
                     rc = Utility.DRVMNG_S_OK;
                 }

@@ -138,11 +138,11 @@ namespace Hypvmng
             {
                 // BeginNewSession code 4 is reported to the caller as 14. That is the same code
                 // returned when no session can be found afterwards.
-                if (4 == errorCode)
+                if (ErrorCodes.ErrorGetHypervApi == errorCode)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
-                else if (100 == errorCode)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == errorCode)
                 {
                     errorCode = 0;
                 }
@@ -284,11 +284,11 @@ namespace Hypvmng
             bWriteLog = false;
             if (errorCode > 0)
             {
-                if (4 == errorCode)
+                if (ErrorCodes.ErrorGetHypervApi == errorCode)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
-                else if (100 == errorCode)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == errorCode)
                 {
                     errorCode = 0;
                 }
@@ -787,11 +787,11 @@ namespace Hypvmng
             errorCode = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword);
             if (errorCode > 0)
             {
-                if (4 == errorCode)
+                if (ErrorCodes.ErrorGetHypervApi == errorCode)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
-                else if (100 == errorCode)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == errorCode)
                 {
                     errorCode = 0;
                 }
@@ -926,11 +926,11 @@ namespace Hypvmng
             errorCode = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword);
             if (errorCode > 0)
             {
-                if (4 == errorCode)
+                if (ErrorCodes.ErrorGetHypervApi == errorCode)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
-                else if (100 == errorCode)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == errorCode)
                 {
                     errorCode = 0;
                 }

@@ -44,11 +44,11 @@ namespace Hypvmng
             // back unchanged.
             if (0 < nRetCode)
             {
-                if (4 == nRetCode)
+                if (ErrorCodes.ErrorGetHypervApi == nRetCode)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
-                else if (100 == nRetCode)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == nRetCode)
                 {
                     nRetCode = 0;
                 }
@@ -467,11 +467,11 @@ namespace Hypvmng
             nRetCode = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false, false);
             if (0 < nRetCode)
             {
-                if (4 == nRetCode)
+                if (ErrorCodes.ErrorGetHypervApi == nRetCode)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
-                else if (100 == nRetCode)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == nRetCode)
                 {
                     nRetCode = 0;
                 }
@@ -1011,11 +1011,11 @@ namespace Hypvmng
             nRetCode = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUsername, strPassword, false, false);
             if (0 < nRetCode)
             {
-                if (4 == nRetCode)
+                if (ErrorCodes.ErrorGetHypervApi == nRetCode)
                 {
                     return ErrorCodes.ErrorConnection;
                 }
-                else if (100 == nRetCode)
+                else if (ErrorCodes.ErrorSessionAlreadyExists == nRetCode)
                 {
                     nRetCode = 0;
                 }
