@@ -523,14 +523,13 @@ namespace Hypvmng
                             // Check with this if there is still a mount point assigned
                             string strFindQuery = string.Format("Select * from Win32_LogicalDisk where DeviceID=\"{0}\"", driveLetter);
                             Logger.WriteLogLine(strFindQuery);
-                            string query = strFindQuery;
-                            ManagementObjectSearcher searcherFinder = new ManagementObjectSearcher(gVars.m_RootScope, new ObjectQuery(query));
-                            ManagementObjectCollection Collection2 = searcherFinder.Get();
-                            Logger.WriteLogLine(string.Format("{0} Win32_LogicalDisk were found", Collection2.Count));
+                            ManagementObjectSearcher searcherFinder = new ManagementObjectSearcher(gVars.m_RootScope, new ObjectQuery(strFindQuery));
+                            ManagementObjectCollection logicalDisks = searcherFinder.Get();
+                            Logger.WriteLogLine(string.Format("{0} Win32_LogicalDisk were found", logicalDisks.Count));
                             // No logical disk behind the letter means the mount did not take
                             // effect or produced nothing usable, so the letter is dismounted
                             // again.
-                            if (Collection2.Count == 0)
+                            if (logicalDisks.Count == 0)
                             {
                                 Logger.WriteLogLine("No Win32_LogicalDisk foudn, remove mount point letter");
                                 // remove mount point
@@ -543,7 +542,7 @@ namespace Hypvmng
                             else
                             {
                                 // Check if Win32_LogicalDisk is for the right disk number.
-                                foreach (ManagementObject disk in Collection2)
+                                foreach (ManagementObject disk in logicalDisks)
                                 {
                                     try
                                     {
@@ -551,9 +550,9 @@ namespace Hypvmng
                                         // Only the first related partition is checked; its
                                         // DiskIndex decides whether this letter belongs to the
                                         // requested disk.
-                                        ManagementObjectCollection OC_partitions = disk.GetRelated("Win32_DiskPartition");
+                                        ManagementObjectCollection partitions = disk.GetRelated("Win32_DiskPartition");
                                         ManagementObject partition = null;
-                                        foreach (ManagementObject p in OC_partitions)
+                                        foreach (ManagementObject p in partitions)
                                         {
                                             partition = p;
                                             break;
@@ -949,12 +948,12 @@ namespace Hypvmng
                     foreach (ManagementObject mobj in volumeSearcher.Get())
                     {
                         // A volume with no file system reads as empty and is not listed.
-                        string s = Convert.ToString(mobj["FileSystem"]);
-                        Logger.WriteLogLine(s);
+                        string strFileSystem = Convert.ToString(mobj["FileSystem"]);
+                        Logger.WriteLogLine(strFileSystem);
                         // CSV volumes are listed by name because they have no drive letter. Types
                         // 2–4 (removable, local, network) with free space count. A CSV volume with
                         // a letter can appear twice.
-                        if (s == "CSVFS")
+                        if (strFileSystem == "CSVFS")
                         {
                             uint uiDriveType = (uint)mobj["DriveType"];
                             ulong freeSpace = (ulong)mobj["FreeSpace"];
@@ -976,7 +975,7 @@ namespace Hypvmng
                         { 
                             // Lettered volumes of the same drive types with free space are added
                             // as "X:(bytes)".
-                            if (mobj["DriveLetter"] != null && mobj["DriveLetter"] != null && mobj["FreeSpace"] != null && mobj["DriveType"] != null)
+                            if (mobj["DriveLetter"] != null && mobj["FreeSpace"] != null && mobj["DriveType"] != null)
                             {
                                 uint uiDriveType = (uint)mobj["DriveType"];
                                 ulong freeSpace = (ulong)mobj["FreeSpace"];
@@ -1023,17 +1022,17 @@ namespace Hypvmng
             return nRetVal;
         }
 
-        static ManagementObjectCollection GetEthernetSwitchs(GlobalVars gvEtherNet)
+        static ManagementObjectCollection GetEthernetSwitchs(GlobalVars gbVars)
         {
             string strQuery = "";
             strQuery = "select * from Msvm_VirtualEthernetSwitch";
             // Generation 1 WMI names the switch class Msvm_VirtualSwitch; newer namespaces use
             // Msvm_VirtualEthernetSwitch.
-            if (wmiSystemClassV1 == gvEtherNet.wmiType)
+            if (wmiSystemClassV1 == gbVars.wmiType)
             {
                 strQuery = "select * from Msvm_VirtualSwitch";
             }
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(gvEtherNet.m_MngScope, new ObjectQuery(strQuery));
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(gbVars.m_MngScope, new ObjectQuery(strQuery));
             return searcher.Get();
         }
 
