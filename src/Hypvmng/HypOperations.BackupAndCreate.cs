@@ -187,10 +187,10 @@ namespace Hypvmng
                             inParams["ExportSettingData"] = exportSettingsObject.GetText(TextFormat.CimDtd20);
 
                             outParams = objVariables.m_virtualSystemService.InvokeMethod("ExportSystemDefinition", inParams, null);
-                            // A return value of 0x1000 means the method started an asynchronous
+                            // ReturnCode.Started means the method started an asynchronous
                             // job, and JobCompleted waits on it. A failed job sets
                             // ERR_FAILED_TO_EXPORT_CP.
-                            if (((uint)outParams["ReturnValue"]) == 0x1000)
+                            if (((uint)outParams["ReturnValue"]) == ReturnCode.Started)
                             {
                                 if (Utility.JobCompleted(outParams, objVariables.m_MngScope))
                                     Logger.WriteLogLine("VmExportVmBackupCheckpoint Task Completed");
@@ -323,7 +323,7 @@ namespace Hypvmng
                                 inParams["AffectedSnapshot"] = virtualSystemSnapshot.Path.Path;
 
                                 outParams = objVariables.m_virtualSystemSnapshotService.InvokeMethod("ConvertToReferencePoint", inParams, null);
-                                if (((uint)outParams["ReturnValue"]) == 0x1000)//check job creation
+                                if (((uint)outParams["ReturnValue"]) == ReturnCode.Started)//check job creation
                                 {
                                     if (Utility.JobCompleted(outParams, objVariables.m_MngScope))
                                     {
@@ -551,7 +551,7 @@ namespace Hypvmng
                     }
                 }
                 // Some VMMS method return success but put error message on strerror so VMMS needed polling to see if error has been updated
-                if (((uint)outParams["ReturnValue"]) == 0x1000)
+                if (((uint)outParams["ReturnValue"]) == ReturnCode.Started)
                 {
                     if (Utility.JobCompleted(outParams, objVariables.m_MngScope))
                     {
@@ -742,7 +742,7 @@ namespace Hypvmng
             }
 
             // Some VMMS method return success but put error message on strerror so VMMS needed polling to see if error has been updated
-            if (((uint)outParams["ReturnValue"]) == 0x1000)
+            if (((uint)outParams["ReturnValue"]) == ReturnCode.Started)
             {
                 if (Utility.JobCompleted(outParams, objVariables.m_MngScope))
                 {
@@ -899,7 +899,7 @@ namespace Hypvmng
             // For wmiType other than 1 or 2, outParameters is null and this cast throws. A failed
             // v1 call returns ErrorGetVmSettings; otherwise the method returns 0, whatever the
             // result.
-            if (((uint)outParameters["ReturnValue"]) == 0x1000)
+            if (((uint)outParameters["ReturnValue"]) == ReturnCode.Started)
             {
                 if (!Utility.JobCompleted(outParameters, gbVars.m_MngScope))
                     Console.WriteLine("Failed to Modify VM");
