@@ -647,7 +647,7 @@ namespace Hypvmng
             strFileParentPath = strFileParentPath.Replace(@"\\", @"\");
             // Set only when the parent name ends in "vhd"; it later forces MaxInternalSize to 0
             // for the v2 create.
-            bool rename_parent = false;
+            bool bRenameParent = false;
 
             SplitAuthInfo(ref strUsername, ref strDomain);
 
@@ -740,7 +740,7 @@ namespace Hypvmng
                         if (strFileParentPath.Substring(strFileParentPath.Length - 3).Equals("vhd", StringComparison.InvariantCultureIgnoreCase))
                         {
                             strParentFile = strFileParentPath.Replace(".avhd", ".vhd");
-                            rename_parent = true;
+                            bRenameParent = true;
                         }
                         // The parent is renamed on disk before the differencing disk is created,
                         // so from here on the parent file exists only under strParentFile even if
@@ -813,12 +813,12 @@ namespace Hypvmng
                         strParentFile = strFileParentPath.Replace(".avhdx", ".vhdx");
                     }
                     // The "vhd" test also matches ".avhd" endings, so a name like "base.avhd"
-                    // becomes "base.vhd" and rename_parent is set; a ".vhdx" name ends in "hdx"
+                    // becomes "base.vhd" and bRenameParent is set; a ".vhdx" name ends in "hdx"
                     // and matches only the first test.
                     if (strFileParentPath.Substring(strFileParentPath.Length - 3).Equals("vhd", StringComparison.InvariantCultureIgnoreCase))
                     {
                         strParentFile = strFileParentPath.Replace(".avhd", ".vhd");
-                        rename_parent = true;
+                        bRenameParent = true;
                     }
                     // Both paths are normalised before the move so that the file moved and the
                     // path sent to the service name the same file.
@@ -905,7 +905,7 @@ namespace Hypvmng
                                 vHDSettingDataInstance["Format"] = node.Value;
                             }
                         }
-                        if (rename_parent)
+                        if (bRenameParent)
                         {
                             // For a .avhd parent the size is reset to 0 after the parent's values
                             // are copied, so this overrides the MaxInternalSize taken from the

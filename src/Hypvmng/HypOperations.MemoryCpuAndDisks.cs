@@ -223,7 +223,7 @@ namespace Hypvmng
             // The instance is only created locally to be serialized. It is never written to the
             // server by itself.
             ManagementObject phydisksettingdata = ethernetSettingsClass.CreateInstance();
-            string[] conection = new string[] { strPDisk };
+            string[] hostResource = new string[] { strPDisk };
 
             phydisksettingdata["ResourceType"] = (ushort)22;
             if (wmiSystemClassV1 == gbDiskVars.wmiType)
@@ -244,16 +244,16 @@ namespace Hypvmng
             // Parent is the WMI path of the controller the disk is attached under.
             phydisksettingdata["Parent"] = strPControll;
             // HostResource must be an array, even for a single host disk path.
-            phydisksettingdata["HostResource"] = conection;
+            phydisksettingdata["HostResource"] = hostResource;
 
             // The text is taken before the objects are disposed. The returned string does not
             // depend on them.
-            string outi = phydisksettingdata.GetText(TextFormat.CimDtd20);
+            string strSettings = phydisksettingdata.GetText(TextFormat.CimDtd20);
 
             ethernetSettingsClass.Dispose();
             phydisksettingdata.Dispose();
 
-            return outi;
+            return strSettings;
         }
 
         /// <summary>

@@ -379,11 +379,11 @@ namespace Hypvmng
                 //
                 // For new operations
                 //
-                ManagementPath virtualMangementSerivePath = new ManagementPath("Msvm_VirtualSystemManagementService");
-                ManagementClass virtualManagementSerivce = new ManagementClass(gbVars.m_MngScope, virtualMangementSerivePath, null);
+                ManagementPath virtualManagementServicePath = new ManagementPath("Msvm_VirtualSystemManagementService");
+                ManagementClass virtualManagementService = new ManagementClass(gbVars.m_MngScope, virtualManagementServicePath, null);
                 // Only the first instance is kept. A host exposes one management service instance,
                 // and breaking out of the loop avoids enumerating the rest.
-                foreach (ManagementObject virtualHost in virtualManagementSerivce.GetInstances())
+                foreach (ManagementObject virtualHost in virtualManagementService.GetInstances())
                 {
                     gbVars.m_hostInstance = virtualHost;
                     break;
@@ -836,11 +836,11 @@ namespace Hypvmng
                 }
             }
 
-            GlobalVars testNetWork = SessionManager.FindSession(strTargetMachine);
-            if (null == testNetWork)
+            GlobalVars gbVars = SessionManager.FindSession(strTargetMachine);
+            if (null == gbVars)
                 return HypInterface.RET_ERROR_NON_WMI_CLASS;
 
-            virtualMachine = Utility.GetTargetComputer(strVmName, testNetWork.m_MngScope, strIdGuid, false);
+            virtualMachine = Utility.GetTargetComputer(strVmName, gbVars.m_MngScope, strIdGuid, false);
             if (virtualMachine == null)
                 return HypInterface.RET_ERROR_VM_NOT_EXISTS;
 
@@ -865,13 +865,13 @@ namespace Hypvmng
 
                 try
                 {
-                    ManagementBaseObject remArgs = testNetWork.m_virtualSystemService.GetMethodParameters("RemoveResourceSettings");
+                    ManagementBaseObject remArgs = gbVars.m_virtualSystemService.GetMethodParameters("RemoveResourceSettings");
                     string[] setting = new string[1];
                     setting[0] = cntlVirtualMachineData.Path.Path;
                     remArgs["ResourceSettings"] = setting;
 
-                    ManagementBaseObject remOut = testNetWork.m_virtualSystemService.InvokeMethod("RemoveResourceSettings", remArgs, null);
-                    if ((UInt32)remOut["ReturnValue"] == HypInterface.WMI_JOB_STARTED ? !Utility.JobCompleted(remOut, testNetWork.m_MngScope) : (UInt32)remOut["ReturnValue"] != HypInterface.WMI_SUCCESS)
+                    ManagementBaseObject remOut = gbVars.m_virtualSystemService.InvokeMethod("RemoveResourceSettings", remArgs, null);
+                    if ((UInt32)remOut["ReturnValue"] == HypInterface.WMI_JOB_STARTED ? !Utility.JobCompleted(remOut, gbVars.m_MngScope) : (UInt32)remOut["ReturnValue"] != HypInterface.WMI_SUCCESS)
                         throw new Exception(string.Format("RemoveResourceSettings returned {0}", remOut["ReturnValue"]));
                 }
                 catch (Exception)
@@ -934,11 +934,11 @@ namespace Hypvmng
                 }
             }
 
-            GlobalVars testNetWork = SessionManager.FindSession(strTargetMachine);
-            if (null == testNetWork)
+            GlobalVars gbVars = SessionManager.FindSession(strTargetMachine);
+            if (null == gbVars)
                 return HypInterface.RET_ERROR_NON_WMI_CLASS;
 
-            virtualMachine = Utility.GetTargetComputer(strVmName, testNetWork.m_MngScope, strIdGuid, false);
+            virtualMachine = Utility.GetTargetComputer(strVmName, gbVars.m_MngScope, strIdGuid, false);
             if (virtualMachine == null)
                 return HypInterface.RET_ERROR_VM_NOT_EXISTS;
 
@@ -948,7 +948,7 @@ namespace Hypvmng
             if (virtualMachineData == null)
                 return HypInterface.RET_ERROR_VM_DATA_LOAD;
 
-            ManagementObjectCollection networkSwitchs = GetEthernetSwitchs(testNetWork);
+            ManagementObjectCollection networkSwitchs = GetEthernetSwitchs(gbVars);
             
             ManagementObject networkSwitch = null;
 
@@ -968,63 +968,63 @@ namespace Hypvmng
             Random random = new Random();
             // Ten random characters from the 36 listed make a name such as "NetWork
             // Adapter(K3F9Q0ZP2M)". The adapter is found again below by this exact name.
-            string myName = String.Format("NetWork Adapter({0})", new string(Enumerable.Repeat("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789", 10).Select(s => s[random.Next(s.Length)]).ToArray()));
+            string strAdapterName = String.Format("NetWork Adapter({0})", new string(Enumerable.Repeat("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789", 10).Select(s => s[random.Next(s.Length)]).ToArray()));
 
-            if (testNetWork.wmiType == HypInterface.WMITYPE_2012)
+            if (gbVars.wmiType == HypInterface.WMITYPE_2012)
             {
                 // requestedResources is built but never passed on.
                 string[] requestedResources = networkSwitch == null ? new string[0] : new string[] { networkSwitch.Path.Path };
 
-                newSyntheticAdapter = GetDefaultSyntheticAdapter(testNetWork);
-                newSyntheticAdapter["ElementName"] = myName;
+                newSyntheticAdapter = GetDefaultSyntheticAdapter(gbVars);
+                newSyntheticAdapter["ElementName"] = strAdapterName;
 
-                string[] val = new string[1];
+                string[] systemIdentifiers = new string[1];
                 // Each new adapter gets a fresh braced GUID as its identifier, for example
                 // "{xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx}".
-                val[0] = "{" + Guid.NewGuid().ToString() + "}";
-                newSyntheticAdapter["VirtualSystemIdentifiers"] = val;
+                systemIdentifiers[0] = "{" + Guid.NewGuid().ToString() + "}";
+                newSyntheticAdapter["VirtualSystemIdentifiers"] = systemIdentifiers;
                 if (strAddressMAc.Length > 0)
                 {
                     newSyntheticAdapter["Address"] = strAddressMAc;
                     newSyntheticAdapter["StaticMacAddress"] = true;
                 }
 
-                inParams = testNetWork.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
+                inParams = gbVars.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                 inParams["TargetSystem"] = virtualMachine.Path.Path;
                 inParams["ResourcesettingData"] = new string[] { newSyntheticAdapter.GetText(TextFormat.CimDtd20) };
 
-                outParams = testNetWork.m_virtualSystemService.InvokeMethod("AddVirtualSystemResources", inParams, null);
+                outParams = gbVars.m_virtualSystemService.InvokeMethod("AddVirtualSystemResources", inParams, null);
             }
 
 
 
             
 
-            ManagementObject newSyntheticAdapter1 = null;
+            ManagementObject addedAdapter = null;
 
-            if (testNetWork.wmiType == HypInterface.WMITYPE_2012R2)
+            if (gbVars.wmiType == HypInterface.WMITYPE_2012R2)
             {
                 // AddResourceSettings method is used instead of AddVirtualSystemResources..
-                newSyntheticAdapter = GetDefaultSyntheticAdapter(testNetWork);
-                newSyntheticAdapter["ElementName"] = myName;
+                newSyntheticAdapter = GetDefaultSyntheticAdapter(gbVars);
+                newSyntheticAdapter["ElementName"] = strAdapterName;
 
-                string[] val2 = new string[1];
-                val2[0] = "{" + Guid.NewGuid().ToString() + "}";
-                newSyntheticAdapter["VirtualSystemIdentifiers"] = val2;
+                string[] systemIdentifiers = new string[1];
+                systemIdentifiers[0] = "{" + Guid.NewGuid().ToString() + "}";
+                newSyntheticAdapter["VirtualSystemIdentifiers"] = systemIdentifiers;
                 if (strAddressMAc.Length > 0)
                 {
                     newSyntheticAdapter["Address"] = strAddressMAc;
                     newSyntheticAdapter["StaticMacAddress"] = true;
                 }
 
-                inParams = testNetWork.m_virtualSystemService.GetMethodParameters("AddResourceSettings");
+                inParams = gbVars.m_virtualSystemService.GetMethodParameters("AddResourceSettings");
                 // v2 adds resources to the settings object (AffectedConfiguration), where v1 adds
                 // them to the computer system (TargetSystem).
                 inParams["AffectedConfiguration"] = virtualMachineData.Path.Path;
                 inParams["ResourceSettings"] = new string[] { newSyntheticAdapter.GetText(TextFormat.WmiDtd20) };
 
 
-                outParams = testNetWork.m_virtualSystemService.InvokeMethod("AddResourceSettings", inParams, null);
+                outParams = gbVars.m_virtualSystemService.InvokeMethod("AddResourceSettings", inParams, null);
                
             }
 
@@ -1035,7 +1035,7 @@ namespace Hypvmng
             if ((UInt32)outParams["ReturnValue"] == HypInterface.WMI_JOB_STARTED)
             {
                 // Synthetic Ethernet Port is a synchronouse operation
-                if (!Utility.JobCompleted(outParams, testNetWork.m_MngScope))
+                if (!Utility.JobCompleted(outParams, gbVars.m_MngScope))
                 {                    
                     nRet = HypInterface.RET_ERROR_NETWORK_ADAPTER_ADD;                    
                 }
@@ -1050,15 +1050,15 @@ namespace Hypvmng
             {
                 // Ok
                 nRet = HypInterface.RET_SUCCESS;
-                if (testNetWork.wmiType == HypInterface.WMITYPE_2012)
+                if (gbVars.wmiType == HypInterface.WMITYPE_2012)
                 {
                     // The result path is wrapped without a scope. It is read only for its Path,
                     // which carries the host name.
-                    newSyntheticAdapter1 = new ManagementObject(((string[])outParams["NewResources"])[0]);
+                    addedAdapter = new ManagementObject(((string[])outParams["NewResources"])[0]);
                 }
-                if (testNetWork.wmiType == HypInterface.WMITYPE_2012R2)
+                if (gbVars.wmiType == HypInterface.WMITYPE_2012R2)
                 {
-                    newSyntheticAdapter1 = new ManagementObject(((string[])outParams["ResultingResourceSettings"])[0]);
+                    addedAdapter = new ManagementObject(((string[])outParams["ResultingResourceSettings"])[0]);
                 }
 
             }
@@ -1074,51 +1074,51 @@ namespace Hypvmng
                     
                     // The match is by generated name. If the add failed, nothing matches and the
                     // switch step does nothing.
-                    if (cntlVirtualMachineData["ElementName"].ToString().Equals(myName))
+                    if (cntlVirtualMachineData["ElementName"].ToString().Equals(strAdapterName))
                     {
-                        Console.WriteLine("Adapter found: " + myName);
+                        Console.WriteLine("Adapter found: " + strAdapterName);
 
 
-                        ManagementObject allocationSettingData = GetDefaultEthernetPortAllocationSettingData(testNetWork);
+                        ManagementObject allocationSettingData = GetDefaultEthernetPortAllocationSettingData(gbVars);
                         ManagementBaseObject modifySettingParam = null;
                         ManagementBaseObject modifyOutParams = null;
 
-                        if (testNetWork.wmiType == HypInterface.WMITYPE_2012)
+                        if (gbVars.wmiType == HypInterface.WMITYPE_2012)
                         {
                             // On v1 the switch goes in Connection and the port is changed through
                             // ModifyVirtualSystemResources. On v2 a new allocation whose Parent is
                             // the added adapter is created with AddResourceSettings.
                             allocationSettingData["Connection"] = new String[] { networkSwitch.Path.Path };
 
-                            modifySettingParam = testNetWork.m_virtualSystemService.GetMethodParameters("ModifyVirtualSystemResources");
+                            modifySettingParam = gbVars.m_virtualSystemService.GetMethodParameters("ModifyVirtualSystemResources");
                             modifySettingParam["ComputerSystem"] = virtualMachine.Path.Path;
                             modifySettingParam["ResourcesettingData"] = new string[] { allocationSettingData.GetText(TextFormat.WmiDtd20) };
 
 
 
-                            modifyOutParams = testNetWork.m_virtualSystemService.InvokeMethod("ModifyVirtualSystemResources", modifySettingParam, null);
+                            modifyOutParams = gbVars.m_virtualSystemService.InvokeMethod("ModifyVirtualSystemResources", modifySettingParam, null);
                         }
 
 
                         
 
-                        if (testNetWork.wmiType == HypInterface.WMITYPE_2012R2)
+                        if (gbVars.wmiType == HypInterface.WMITYPE_2012R2)
                         {
                             // please reference http://msdn.microsoft.com/en-us/library/hh850237.aspx
 
 
                             // sets the parent on the allocationSettingData object
-                            allocationSettingData["Parent"] = newSyntheticAdapter1.Path.Path;
+                            allocationSettingData["Parent"] = addedAdapter.Path.Path;
                             allocationSettingData["HostResource"] = new String[] { networkSwitch.Path.Path };
 
                             // method to invoke. Using AddResourceSettings instead of ModifyVirtualSystemResources (Although MS marks it obsolete)..
-                            modifySettingParam = testNetWork.m_virtualSystemService.GetMethodParameters("AddResourceSettings");
+                            modifySettingParam = gbVars.m_virtualSystemService.GetMethodParameters("AddResourceSettings");
                             modifySettingParam["AffectedConfiguration"] = virtualMachineData.Path.Path;
                             modifySettingParam["ResourceSettings"] = new string[] { allocationSettingData.GetText(TextFormat.WmiDtd20) };
 
 
 
-                            modifyOutParams = testNetWork.m_virtualSystemService.InvokeMethod("AddResourceSettings", modifySettingParam, null);
+                            modifyOutParams = gbVars.m_virtualSystemService.InvokeMethod("AddResourceSettings", modifySettingParam, null);
 
                         }
 
@@ -1130,7 +1130,7 @@ namespace Hypvmng
                         if ((UInt32)modifyOutParams["ReturnValue"] == HypInterface.WMI_JOB_STARTED)
                         {
                             // Synthetic Ethernet Port modification is a synchronouse operation
-                            if (!Utility.JobCompleted(modifyOutParams, testNetWork.m_MngScope))
+                            if (!Utility.JobCompleted(modifyOutParams, gbVars.m_MngScope))
                                 nRet = HypInterface.RET_ERROR_NETWORK_ADAPTER_ADD;
                         }
                         else if ((UInt32)modifyOutParams["ReturnValue"] == HypInterface.WMI_SUCCESS)

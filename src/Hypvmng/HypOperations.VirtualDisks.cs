@@ -967,11 +967,11 @@ namespace Hypvmng
                     string[] bootorder = (string[])settings["BootSourceOrder"];
 
                     //1. Describe the new boot order - flip the order
-                    string[] bootOrder2 = (string[])bootorder.Clone();
-                    bootOrder2[0] = bootorder[1];
-                    bootOrder2[1] = bootorder[0];
+                    string[] newBootOrder = (string[])bootorder.Clone();
+                    newBootOrder[0] = bootorder[1];
+                    newBootOrder[1] = bootorder[0];
 
-                    settings["BootSourceOrder"] = bootOrder2;
+                    settings["BootSourceOrder"] = newBootOrder;
 
                     using (ManagementBaseObject inParams = gbDiskVars.m_virtualSystemService.GetMethodParameters("ModifySystemSettings"))
                     {
@@ -1039,22 +1039,22 @@ namespace Hypvmng
             else
             {
                 // get Checkpoint snapshot
-                ManagementObjectCollection sets;
+                ManagementObjectCollection snapshots;
                 // The snapshot collection from this call is not used below. The checkpoint is
                 // looked up again by GetCheckPointObject.
-                Utility.GetVirtualSystemSnapshot(gbVmController, strChekpointUUIID, out sets, false, gbVars.wmiType);
+                Utility.GetVirtualSystemSnapshot(gbVmController, strChekpointUUIID, out snapshots, false, gbVars.wmiType);
 
                 // get checkpoint snapshot by name
-                ManagementObject snap = null;
+                ManagementObject checkpoint = null;
 
                 // GetCheckPointObject opens its own session with the same credentials. Zero or a
                 // negative value is taken as success, and a null snapshot then gives code 15.
                 nRetCode = GetCheckPointObject(inStrVmName, inStrIdGuid, strChekpointUUIID,
-                                strTargetMachine, strDomain, strUsername, strPassword, out snap);
+                                strTargetMachine, strDomain, strUsername, strPassword, out checkpoint);
 
                 if (0 >= nRetCode)
                 {
-                    if (null == snap)
+                    if (null == checkpoint)
                     {
                         nRetCode = ErrorCodes.ErrorGetCheckpoint;
                     }
@@ -1065,7 +1065,7 @@ namespace Hypvmng
                         {
                             Logger.WriteLogLine("Calling ApplyVirtualSystemSnapshot");
                             inParams = gbVars.m_virtualSystemService.GetMethodParameters("ApplyVirtualSystemSnapshot");
-                            inParams["SnapshotSettingData"] = snap.Path.Path;
+                            inParams["SnapshotSettingData"] = checkpoint.Path.Path;
                             inParams["ComputerSystem"] = gbVmController.Path.Path;
 
                             // Execute the method
@@ -1075,7 +1075,7 @@ namespace Hypvmng
                         {
                             Logger.WriteLogLine("Calling ApplySnapshot");
                             inParams = gbVars.m_virtualSystemSnapshotService.GetMethodParameters("ApplySnapshot");
-                            inParams["Snapshot"] = snap.Path.Path;
+                            inParams["Snapshot"] = checkpoint.Path.Path;
 
                             // Execute the method
                             outParams = gbVars.m_virtualSystemSnapshotService.InvokeMethod("ApplySnapshot", inParams, null);
