@@ -38,8 +38,8 @@ namespace ISCSI
     {
         static List<GlobalVars> GVSession = new List<GlobalVars>();
 	/// <summary>
-	/// Returns 0 when a new session is created, 0x64 when one already exists for this machine, or
-	/// the connect result. Callers treat 0x64 as success.
+	/// Returns 0 when a new session is created, ErrorSessionAlreadyExists when one already exists
+	/// for this machine, or the connect result. Callers treat ErrorSessionAlreadyExists as success.
 	/// </summary>
 	public static int BeginNewSession(string strTargetMachine, string strDomain, string strUsername, string strPassword)
 	{
@@ -49,7 +49,7 @@ namespace ISCSI
 	    if (gbVars != null)
 	    {
 		Logger.WriteLogLine("Session already exists");
-		return 0x64;
+		return ErrorCodes.ErrorSessionAlreadyExists;
 	    }
 
 	    int nRet = 0;
@@ -331,11 +331,11 @@ namespace ISCSI
             if (nRet > 0)
             {
 		// Session code 4 is reported to callers as 14.
-		if (nRet == 0x04)
+		if (nRet == ErrorCodes.ErrorGetHypervApi)
 		{
 		    return ErrorCodes.ErrorConnection;
 		}
-		else if (nRet == 0x64)
+		else if (nRet == ErrorCodes.ErrorSessionAlreadyExists)
 		{
 		    nRet = 0;
 		}
@@ -459,11 +459,11 @@ namespace ISCSI
             nRet = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUserName, strPassword);
             if (nRet > 0)
             {
-		if (nRet == 0x04)
+		if (nRet == ErrorCodes.ErrorGetHypervApi)
 		{
 		    return ErrorCodes.ErrorConnection;
 		}
-		else if (nRet == 0x64)
+		else if (nRet == ErrorCodes.ErrorSessionAlreadyExists)
 		{
 		    nRet = 0;
 		}
@@ -555,11 +555,11 @@ namespace ISCSI
             nRet = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUserName, strPassword);
             if (nRet > 0)
             {
-		if (nRet == 0x04)
+		if (nRet == ErrorCodes.ErrorGetHypervApi)
 		{
 		    return ErrorCodes.ErrorConnection;
 		}
-		else if (nRet == 0x64)
+		else if (nRet == ErrorCodes.ErrorSessionAlreadyExists)
 		{
 		    nRet = 0;
 		}
@@ -651,11 +651,11 @@ namespace ISCSI
 
             if (nRet > 0)
             {
-		if (nRet == 0x04)
+		if (nRet == ErrorCodes.ErrorGetHypervApi)
 		{
 		    return ErrorCodes.ErrorConnection;
 		}
-		else if (nRet == 0x64)
+		else if (nRet == ErrorCodes.ErrorSessionAlreadyExists)
 		{
 		    nRet = 0;
 		}
