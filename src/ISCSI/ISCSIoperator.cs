@@ -323,7 +323,6 @@ namespace ISCSI
         //TargetPortalPortNumber is the port number of the TCP connection with the target portal
         public int AddTargetPortal(string strTargetMachine, string strDomain, string strUserName, string strPassword, string strInitiatorname, string strIpAddress, ushort nPortNumber, bool bAddRemove)
         {
-            Logger.GetLogFile(); 
             Logger.WriteLogLine("Begin AddTargetPortal");
             int nRet = 0;
 
@@ -409,7 +408,6 @@ namespace ISCSI
 
 		private ManagementObject GetOnePortalItem(GlobalVars gVars, string strPortalName)
         {
-            Logger.GetLogFile();
             ManagementObject portal = null;
             m_strQuery = "SELECT * FROM MSFT_iSCSITargetPortal";
 			try
@@ -425,11 +423,11 @@ namespace ISCSI
                     if (string.Equals(strPortalName, portalItem["TargetPortalAddress"].ToString(), StringComparison.OrdinalIgnoreCase))
 					{
 						portal = portalItem;
-						ManagementBaseObject outParams = portal.GetMethodParameters("Update");
-						outParams["TargetPortalAddress"] = portal["TargetPortalAddress"];
+						ManagementBaseObject inParams = portal.GetMethodParameters("Update");
+						inParams["TargetPortalAddress"] = portal["TargetPortalAddress"];
 						try
 						{
-							portal.InvokeMethod("Update", outParams, null);
+							portal.InvokeMethod("Update", inParams, null);
 						}
 						catch (Exception)
 						{
@@ -451,7 +449,6 @@ namespace ISCSI
 		/// </summary>
 		public int GetPortalalList(string strTargetMachine, string strDomain, string strUserName, string strPassword,  out List<CS_PORTAL_ITEM> lstPortals)
 		{
-            Logger.GetLogFile();
             List<CS_PORTAL_ITEM> tempListPortal = new List<CS_PORTAL_ITEM>();
 			lstPortals = tempListPortal;
             int nRet = 0;
@@ -516,9 +513,7 @@ namespace ISCSI
 		/// </summary>
 		private ManagementObject GetOneTargetOnPortal(GlobalVars gVars, string strPortalName, string strTargetNodeAddress)
 		{
-            Logger.GetLogFile();
             Logger.WriteLogLine("Begin GetOneTargetOnPortal");
-            List<CS_TARGET_ITEM> tempListPortalTargets = new List<CS_TARGET_ITEM>();
             ManagementObject portal = GetOnePortalItem(gVars, strPortalName);
 			if (portal == null)
 			{ 
@@ -546,7 +541,6 @@ namespace ISCSI
         /// </summary>
         public int GetTargetsOnPortal(string strTargetMachine, string strDomain, string strUserName, string strPassword, string strPortalName, out List<CS_TARGET_ITEM> lstPortalTargets)
         {
-            Logger.GetLogFile();
             Logger.WriteLogLine("Begin GetTargetsOnPortal");
             List<CS_TARGET_ITEM> tempListPortalTargets = new List<CS_TARGET_ITEM>();
             lstPortalTargets = tempListPortalTargets;
@@ -604,7 +598,6 @@ namespace ISCSI
         /// </summary>
         private int RefreshTargetList(GlobalVars gVars, string TargetPortalAddress)
         {
-            Logger.GetLogFile();
             int nRet = 0;
 
             //Get Target Portal object
@@ -641,7 +634,6 @@ namespace ISCSI
         /// </summary>
         public int ConnectToTarget(out List<UInt32> nPhyDiskNums, bool bConnect, string strTargetMachine, string strDomain, string strUserName,  string strPassword, string TargetPortalAddress, string strTargetNodeAddress, uint nPortNum)
         {
-            Logger.GetLogFile();
             Logger.WriteLogLine("Begin ConnectToTarget");
             List<UInt32> tempListDisks = new List<UInt32>();
             nPhyDiskNums = tempListDisks;
