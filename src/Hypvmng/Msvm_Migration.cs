@@ -89,9 +89,9 @@ namespace Hypvmng
             progress = SessionManager.BeginNewSession(strTargetMachine, strDomain, strUserName, strPassword);
             if (progress > 0)
             {
-                if ((int)ErrorCodes.ErrorGetHypervApi == progress)
-                    return (int)ErrorCodes.ErrorConnection;
-                else if ((int)ErrorCodes.ErrorSessionAlreadyExists == progress)
+                if (ErrorCodes.ErrorGetHypervApi == progress)
+                    return ErrorCodes.ErrorConnection;
+                else if (ErrorCodes.ErrorSessionAlreadyExists == progress)
                     progress = 0;
                 else
                     return -2;
@@ -167,23 +167,23 @@ namespace Hypvmng
                 hr = SessionManager.BeginNewSession(strTargetMachine, strDomainLocal, strUser, strPassword);
                 if (hr > 0)
                 {
-                    if ((int)ErrorCodes.ErrorGetHypervApi == hr)
-                        return (int)ErrorCodes.ErrorConnection;
-                    else if ((int)ErrorCodes.ErrorSessionAlreadyExists == hr)
-                        hr = (int)ErrorCodes.NoError;
+                    if (ErrorCodes.ErrorGetHypervApi == hr)
+                        return ErrorCodes.ErrorConnection;
+                    else if (ErrorCodes.ErrorSessionAlreadyExists == hr)
+                        hr = ErrorCodes.NoError;
                     else
                         return hr;
                 }
 
                 GlobalVars gbVars = SessionManager.FindSession(strTargetMachine);
                 if (gbVars == null)
-                    return (int)ErrorCodes.ErrorConnection;
+                    return ErrorCodes.ErrorConnection;
 
                 // The VM is found by name or GUID within the session's management scope.
                 ManagementObject computerSystem = Utility.GetTargetComputer(inStrVmName, gbVars.m_MngScope, inStrIdGuid, false);
                 if (computerSystem == null)
                 {
-                    hr = (int)ErrorCodes.ErrorFindVm; return hr;
+                    hr = ErrorCodes.ErrorFindVm; return hr;
                 }
 
                 using (ManagementObject systemSettings = Utility.GetVirtualMachineSettings(computerSystem))
@@ -276,22 +276,22 @@ namespace Hypvmng
                         if ((uint)moveOutputParam["ReturnValue"] == ReturnCode.Started)
                         {
                             strJobId = (string)moveOutputParam["Job"];
-                            hr = (int)ErrorCodes.NoError;
+                            hr = ErrorCodes.NoError;
                         }
                         else if ((uint)moveOutputParam["ReturnValue"] == ReturnCode.Completed)
                         {
-                            hr = (int)ErrorCodes.NoError;
+                            hr = ErrorCodes.NoError;
                         }
                         else
                         {
                             Logger.WriteLogLine(string.Format("MigrateVirtualSystemToHost Error  [{0}]", moveOutputParam["ReturnValue"]));
-                            hr = (int)ErrorCodes.ErrorMigrateStrorage;
+                            hr = ErrorCodes.ErrorMigrateStrorage;
                         }
                     }
                     catch (Exception ex)
                     {
                         Logger.WriteLogLine(ex.ToString());
-                        hr = (int)ErrorCodes.ErrorMigrateStrorage;
+                        hr = ErrorCodes.ErrorMigrateStrorage;
                     }
 
                     if (moveInputParam != null) moveInputParam.Dispose();
