@@ -67,7 +67,7 @@ namespace Hypvmng
             {
                 Logger.WriteLogLine(string.Format("Exception: VmExportVmBackupCheckpoint failed with error {0}", e.ToString()));
                 // Any WMI failure is reported as status 33, and objReferencePoints stays null.
-                nStatus = 33;
+                nStatus = ErrorCodes.ErrorGetReferencePoints;
             }
             Logger.WriteLogLine("VmGetReferencePoints End");
             return nStatus;

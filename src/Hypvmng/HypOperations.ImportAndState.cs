@@ -337,7 +337,7 @@ namespace Hypvmng
                     else
                     {
                         Logger.WriteLogLine("Failed to ImportSystemDefinition");
-                        nRes = 52;
+                        nRes = ErrorCodes.vmImportError;
                         if (inParams != null) { inParams.Dispose(); }
                         if (outParams != null) { outParams.Dispose(); }
 

@@ -605,7 +605,7 @@ namespace Hypvmng
                 {
                     // 24 is the failure code used by this method for both a failed job and a
                     // non-zero, non-job return value.
-                    rc = 24;
+                    rc = ErrorCodes.ErrorSetParentVhdFailed;
                 }
             }
             else if ((uint)outparams.Properties["ReturnValue"].Value == 0u)
@@ -616,7 +616,7 @@ namespace Hypvmng
             {
                 Logger.WriteLogLine(String.Format("SetParentVirtualHardDisk was not successful: error [{0}].",
                 (uint)(outparams.Properties["ReturnValue"].Value)));
-                rc = 24;
+                rc = ErrorCodes.ErrorSetParentVhdFailed;
             }
             Logger.WriteLogLine("SetParentVirtualHardDisk End");
             return rc;
@@ -835,7 +835,7 @@ namespace Hypvmng
                         {
                             // A failed or unfinished query job sets 12 but still goes on to call
                             // CreateVirtualHardDisk, whose own result check can then set rc again.
-                            rc = 12;
+                            rc = ErrorCodes.ErrorCreateVDisk;
                         }
                     }
                     else if ((uint)outParams.Properties["ReturnValue"].Value == 0u)
@@ -917,7 +917,7 @@ namespace Hypvmng
                     {
                         Logger.WriteLogLine(String.Format("CreateVirtualHardDisk was not successful: error [{0}].",
                         (uint)(outParams.Properties["ReturnValue"].Value)));
-                        rc = 12;
+                        rc = ErrorCodes.ErrorCreateVDisk;
                     }
                 }
                 Logger.WriteLogLine("Calling WMI method CreateVirtualHardDisk");
@@ -933,7 +933,7 @@ namespace Hypvmng
                     Logger.WriteLogLine(String.Format("CreateVirtualHardDisk was not successful: error [{0}].",
                     (uint)(outParams.Properties["ReturnValue"].Value)));
                     Logger.WriteLogLine(strFilePath + "\\" + strFileName);
-                    rc = 12;
+                    rc = ErrorCodes.ErrorCreateVDisk;
                 }
             }
             else if ((uint)outParams.Properties["ReturnValue"].Value == 0u)
@@ -944,7 +944,7 @@ namespace Hypvmng
             {
                 Logger.WriteLogLine(String.Format("CreateVirtualHardDisk was not successful: error [{0}].",
                 (uint)(outParams.Properties["ReturnValue"].Value)));
-                rc = 12;
+                rc = ErrorCodes.ErrorCreateVDisk;
             }
 
             if (vHDSettingClass != null)
