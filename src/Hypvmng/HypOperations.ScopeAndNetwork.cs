@@ -43,7 +43,7 @@ namespace Hypvmng
 
             int nRet = 0;
   
-            String strH2012R2WmiNamespace = "root\\virtualization\\v2";
+            String strVirtualizationNamespace = "root\\virtualization\\v2";
 
             // current root namespace scope
             string strRootScope = "root\\";
@@ -117,7 +117,7 @@ namespace Hypvmng
             // namespace; for remote hosts, both again with an empty authority. The first namespace
             // that connects decides wmiType, and every later property name and method choice
             // branches on wmiType.
-            strH2012R2WmiNamespace = string.Format("\\\\{0}\\root\\virtualization\\v2", strTargetMachine);
+            strVirtualizationNamespace = string.Format("\\\\{0}\\root\\virtualization\\v2", strTargetMachine);
             
             
             if (bWriteLog)
@@ -136,7 +136,7 @@ namespace Hypvmng
             #region connect first time to WMI for manipulate virtual by v2
             try
             {
-                gbVars.m_MngScope = new ManagementScope(strH2012R2WmiNamespace, connOptions);
+                gbVars.m_MngScope = new ManagementScope(strVirtualizationNamespace, connOptions);
                 gbVars.m_MngScope.Connect();    // if failed , will get exception 
                 // wmiType is set only after Connect returns. A failed attempt therefore leaves it
                 // as it was, so the next attempt's assignment is the one that counts.
@@ -149,7 +149,7 @@ namespace Hypvmng
 
                 if (bWriteLog)
                 {
-                    Logger.WriteLogLine("1st failed to connect to [" + strH2012R2WmiNamespace + "]");
+                    Logger.WriteLogLine("1st failed to connect to [" + strVirtualizationNamespace + "]");
                     Logger.WriteLogLine("1st details..." + e.Message);
                 }
             }
@@ -161,16 +161,16 @@ namespace Hypvmng
                 // namespace for 2012 is 'root\virtualization'
                 try
                 {
-                    strH2012R2WmiNamespace = string.Format("\\\\{0}\\root\\virtualization", strTargetMachine);
+                    strVirtualizationNamespace = string.Format("\\\\{0}\\root\\virtualization", strTargetMachine);
                     if (bLocal )
                     {
                         // The local path has to pass null here too. connOptions is already null
                         // for local, so either value gives the same connection.
-                        gbVars.m_MngScope = new ManagementScope(strH2012R2WmiNamespace, null);
+                        gbVars.m_MngScope = new ManagementScope(strVirtualizationNamespace, null);
                     }
                     else
                     {
-                        gbVars.m_MngScope = new ManagementScope(strH2012R2WmiNamespace, connOptions);
+                        gbVars.m_MngScope = new ManagementScope(strVirtualizationNamespace, connOptions);
                         // The authority is reassigned only after the scope has been built, which
                         // repeats the value it already holds.
                         connOptions.Authority = string.Format("NTLMDOMAIN:{0}", strDomain);
@@ -184,7 +184,7 @@ namespace Hypvmng
                     bSucc = false;
                     if (bWriteLog)
                     {
-                        Logger.WriteLogLine("2nd failed to connect to ...[" + strH2012R2WmiNamespace + "]");
+                        Logger.WriteLogLine("2nd failed to connect to ...[" + strVirtualizationNamespace + "]");
                         Logger.WriteLogLine("2nd details..." + e.Message);                    
                     }
                     
@@ -195,14 +195,14 @@ namespace Hypvmng
             #region connect third time to WMI for manipulate virtual 
             if (!bSucc && !bLocal)
             {
-                strH2012R2WmiNamespace = string.Format("\\\\{0}\\root\\virtualization\\v2", strTargetMachine);
+                strVirtualizationNamespace = string.Format("\\\\{0}\\root\\virtualization\\v2", strTargetMachine);
                 // These last two attempts drop the NTLMDOMAIN authority and let WMI choose the
                 // authentication. They run only for remote hosts, since a local connection carries
                 // no options.
                 connOptions.Authority = "";
                 try
                 {
-                    gbVars.m_MngScope = new ManagementScope(strH2012R2WmiNamespace, connOptions);
+                    gbVars.m_MngScope = new ManagementScope(strVirtualizationNamespace, connOptions);
 
                     gbVars.m_MngScope.Connect();    // if failed , will get exception 
                     gbVars.wmiType = HypInterface.WMITYPE_2012R2;  // turn on 2012R2  feature , so process nano server and other 2012R2 and above
@@ -213,7 +213,7 @@ namespace Hypvmng
                     bSucc = false;
                     if (bWriteLog)
                     {
-                        Logger.WriteLogLine("3rd failed to connect to ..." + strH2012R2WmiNamespace);
+                        Logger.WriteLogLine("3rd failed to connect to ..." + strVirtualizationNamespace);
                         Logger.WriteLogLine("3rd details..." + e.Message);                        
                     }
                 }
@@ -223,11 +223,11 @@ namespace Hypvmng
             #region connect fourth time to WMI for manipulate virtual 
             if (!bSucc && !bLocal)
             {
-                strH2012R2WmiNamespace = string.Format("\\\\{0}\\root\\virtualization", strTargetMachine);
+                strVirtualizationNamespace = string.Format("\\\\{0}\\root\\virtualization", strTargetMachine);
                 connOptions.Authority = "";
                 try
                 {
-                    gbVars.m_MngScope = new ManagementScope(strH2012R2WmiNamespace, connOptions);
+                    gbVars.m_MngScope = new ManagementScope(strVirtualizationNamespace, connOptions);
                     gbVars.m_MngScope.Connect();   // if failed , will get exception 
                     gbVars.wmiType = HypInterface.WMITYPE_2012;  // turn on 2012 feature
                     bSucc = true;
@@ -237,7 +237,7 @@ namespace Hypvmng
                     bSucc = false;
                     if (bWriteLog)
                     {
-                        Logger.WriteLogLine("4th failed to connect to ..." + strH2012R2WmiNamespace);
+                        Logger.WriteLogLine("4th failed to connect to ..." + strVirtualizationNamespace);
                         Logger.WriteLogLine("4th details..." + e.Message);                    
                     }
                 }
@@ -515,7 +515,7 @@ namespace Hypvmng
             Logger.WriteLogLine("GetDiskSettings");
             Logger.WriteLogLine(string.Format("Parameters n16ResourceType{0}  strResourceSubType{1} strPDisk{2} strPControll{3} strChannel{4}",
                 n16ResourceType, strResourceSubType, strPDisk, strPControll, strChannel));
-            string strEmbededInstance = string.Empty;
+            string strEmbeddedInstance = string.Empty;
 
             ManagementPath resourceAllocationSettingDataPath = new ManagementPath("Msvm_ResourceAllocationSettingData");
             ManagementClass resourceAllocationSettingDataClass = new ManagementClass(scope, resourceAllocationSettingDataPath, null);
@@ -567,7 +567,7 @@ namespace Hypvmng
             }
 
             // Get embedded instance
-            strEmbededInstance = resourceAllocationSettingDataObject.GetText(TextFormat.CimDtd20);
+            strEmbeddedInstance = resourceAllocationSettingDataObject.GetText(TextFormat.CimDtd20);
             if (null != resourceAllocationSettingDataClass)
                 resourceAllocationSettingDataClass.Dispose();
 
@@ -575,8 +575,8 @@ namespace Hypvmng
                 resourceAllocationSettingDataObject.Dispose();
 
 
-            Logger.WriteLogLine("GetDiskSettings value: "+strEmbededInstance.ToString());
-            return strEmbededInstance;
+            Logger.WriteLogLine("GetDiskSettings value: "+strEmbeddedInstance.ToString());
+            return strEmbeddedInstance;
         }
 
         /// <summary>
@@ -591,7 +591,7 @@ namespace Hypvmng
                                               string strChannel,
                                               GlobalVars gbVars)
         {
-            string strEmbededInstance;
+            string strEmbeddedInstance;
 
             // Get an optical drive resource SCSI
             ManagementObject resourceAllocationSettingDataDvd = null;
@@ -612,16 +612,12 @@ namespace Hypvmng
             resourceAllocationSettingDataDvd["Parent"] = strPControll;
 
             // Get embedded instance
-            strEmbededInstance = resourceAllocationSettingDataDvd.GetText(TextFormat.CimDtd20);
-            if (null != resourceAllocationSettingDataDvd)
-                resourceAllocationSettingDataDvd.Dispose();
-
-            // This check repeats the one above, so the object gets Dispose called twice.
+            strEmbeddedInstance = resourceAllocationSettingDataDvd.GetText(TextFormat.CimDtd20);
             if (null != resourceAllocationSettingDataDvd)
                 resourceAllocationSettingDataDvd.Dispose();
 
             
-            return strEmbededInstance;
+            return strEmbeddedInstance;
         }
 
 
@@ -722,18 +718,12 @@ namespace Hypvmng
 
         
         /// <summary>
-        /// Returns the default synthetic Ethernet port settings. The first assignment is always
-        /// replaced by the if/else below: v1 uses the "Microsoft Synthetic Ethernet Port" subtype
-        /// and every other wmiType uses the v2 name.
+        /// Returns the default synthetic Ethernet port settings: v1 uses the "Microsoft Synthetic
+        /// Ethernet Port" subtype and every other wmiType uses the v2 name.
         /// </summary>
         private static ManagementObject GetDefaultSyntheticAdapter(GlobalVars gbVars)
         {
             ObjectQuery query = null;
-            {
-                query = new ObjectQuery(
-                    @"select * from Msvm_ResourcePool where ResourceSubType = 'Microsoft:Hyper-V:Synthetic Ethernet Port' and Primordial = True");
-            }
-
             if (gbVars.wmiType == HypInterface.WMITYPE_2012)
             {
                 query = new ObjectQuery(
