@@ -16,7 +16,7 @@ namespace Hypvmng
             const uint Resource_SCSI_Controller = 6;
             const uint Resource_IDE_Controller = 5;
 
-            ManagementObject gbVmController = null;
+            ManagementObject virtualMachine = null;
             ManagementBaseObject inParams = null;
             ManagementObject PhyHardDiskObj = null;
             ManagementBaseObject outParams = null;
@@ -67,8 +67,8 @@ namespace Hypvmng
             }
 
             // Get target VM object
-            gbVmController = Utility.GetTargetComputer(inStrVmName, gbDiskVars.m_MngScope, inStrIdGuid, false);
-            if (null == gbVmController)
+            virtualMachine = Utility.GetTargetComputer(inStrVmName, gbDiskVars.m_MngScope, inStrIdGuid, false);
+            if (null == virtualMachine)
             {
                 nRetCode = ErrorCodes.ErrorFindVm;
             }
@@ -87,12 +87,12 @@ namespace Hypvmng
                     // the method returns 2.
                     if (wmiSystemClassV1 == gbDiskVars.wmiType)
                     {
-                        vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(gbVmController, Resource_IDE_Controller,
+                        vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(virtualMachine, Resource_IDE_Controller,
                             "Microsoft Emulated IDE Controller", "", strControllerLun, true);
                     }
                     if (wmiSystemClassV2 == gbDiskVars.wmiType)
                     {
-                        vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(gbVmController, Resource_IDE_Controller,
+                        vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(virtualMachine, Resource_IDE_Controller,
                                                     "Microsoft:Hyper-V:Emulated IDE Controller", "", strControllerLun, true);
                     }
                 }
@@ -102,19 +102,19 @@ namespace Hypvmng
                     strControllerLun = "1";
                     if (wmiSystemClassV1 == gbDiskVars.wmiType)
                     {
-                        vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(gbVmController, Resource_IDE_Controller,
+                        vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(virtualMachine, Resource_IDE_Controller,
                                                     "Microsoft Emulated IDE Controller", "", strControllerLun, true);
                     }
                     if (wmiSystemClassV2 == gbDiskVars.wmiType)
                     {
-                        vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(gbVmController, Resource_IDE_Controller,
+                        vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(virtualMachine, Resource_IDE_Controller,
                                                     "Microsoft:Hyper-V:Emulated IDE Controller", "", strControllerLun, true);
                     }
                 }
                 else if (strContoller.Equals("SCSI 0", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Get current VM data
-                    vsmsOldSystem = Utility.GetVirtualMachineSettings(gbVmController);
+                    vsmsOldSystem = Utility.GetVirtualMachineSettings(virtualMachine);
 
                     Logger.WriteLogLine("FIND SCSI 0");
                     strControllerLun = "0";
@@ -132,7 +132,7 @@ namespace Hypvmng
                 else if (strContoller.Equals("SCSI 1", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Get current VM data
-                    vsmsOldSystem = Utility.GetVirtualMachineSettings(gbVmController);
+                    vsmsOldSystem = Utility.GetVirtualMachineSettings(virtualMachine);
 
                     Logger.WriteLogLine("FIND SCSI 1");
                     strControllerLun = "1";
@@ -150,7 +150,7 @@ namespace Hypvmng
                 else if (strContoller.Equals("SCSI 2", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Get current VM data
-                    vsmsOldSystem = Utility.GetVirtualMachineSettings(gbVmController);
+                    vsmsOldSystem = Utility.GetVirtualMachineSettings(virtualMachine);
 
                     Logger.WriteLogLine("FIND SCSI 2");
                     strControllerLun = "2";
@@ -168,7 +168,7 @@ namespace Hypvmng
                 else if (strContoller.Equals("SCSI 3", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Get current VM data
-                    vsmsOldSystem = Utility.GetVirtualMachineSettings(gbVmController);
+                    vsmsOldSystem = Utility.GetVirtualMachineSettings(virtualMachine);
 
                     Logger.WriteLogLine("FIND SCSI 3");
                     strControllerLun = "3";
@@ -245,7 +245,7 @@ namespace Hypvmng
                                 inParams["ResourcesettingData"] = nRec;
                             }
 
-                            inParams["TargetSystem"] = gbVmController.Path.Path;
+                            inParams["TargetSystem"] = virtualMachine.Path.Path;
                             outParams = gbDiskVars.m_virtualSystemService.InvokeMethod("AddVirtualSystemResources", inParams, null);
                         }
                         if (wmiSystemClassV2 == gbDiskVars.wmiType)
@@ -254,7 +254,7 @@ namespace Hypvmng
                             // The settings are read again just before the call, because
                             // AddResourceSettings needs the VM's current settings path as
                             // AffectedConfiguration.
-                            vsmsOldSystem = Utility.GetVirtualMachineSettings(gbVmController);
+                            vsmsOldSystem = Utility.GetVirtualMachineSettings(virtualMachine);
                             inParams = gbDiskVars.m_virtualSystemService.GetMethodParameters("AddResourceSettings");
                             if (1000 == nPhyHardDiskNum)
                             {
@@ -353,7 +353,7 @@ namespace Hypvmng
                                     inParams["ResourcesettingData"] = nRec;
                                 }
 
-                                inParams["TargetSystem"] = gbVmController.Path.Path;
+                                inParams["TargetSystem"] = virtualMachine.Path.Path;
                                 outParams = gbDiskVars.m_virtualSystemService.InvokeMethod("AddVirtualSystemResources", inParams, null);
                             }
                             if (wmiSystemClassV2 == gbDiskVars.wmiType)
@@ -390,7 +390,7 @@ namespace Hypvmng
                         // earlier step failed, as long as nRetCode was 0 when this block began.
                         if (wmiSystemClassV2 == gbDiskVars.wmiType)
                         {
-                            SetGeneration2BootOrder(gbVmController, gbDiskVars);
+                            SetGeneration2BootOrder(virtualMachine, gbDiskVars);
                         }
                     }
                 }
@@ -401,9 +401,9 @@ namespace Hypvmng
             {
                 inParams.Dispose();
             }
-            if (gbVmController != null)
+            if (virtualMachine != null)
             {
-                gbVmController.Dispose();
+                virtualMachine.Dispose();
             }
             if (PhyHardDiskObj != null)
             {
@@ -445,7 +445,7 @@ namespace Hypvmng
             const uint Resource_SCSI_Controller = 6;
             const uint Resource_IDE_Controller = 5;
 
-            ManagementObject gbVmController = null;
+            ManagementObject virtualMachine = null;
             ManagementBaseObject inParams = null;
             ManagementObject PhyHardDiskObj = null;
             ManagementBaseObject outParams = null;
@@ -487,8 +487,8 @@ namespace Hypvmng
             }
 
             // Get target VM object
-            gbVmController = Utility.GetTargetComputer(inStrVmName, gbDiskVars.m_MngScope, inStrIdGuid, false);
-            if (null == gbVmController)
+            virtualMachine = Utility.GetTargetComputer(inStrVmName, gbDiskVars.m_MngScope, inStrIdGuid, false);
+            if (null == virtualMachine)
             {
                 nRetCode = ErrorCodes.ErrorFindVm;
             }
@@ -501,12 +501,12 @@ namespace Hypvmng
                     strControllerLun = "0";
                     if (wmiSystemClassV1 == gbDiskVars.wmiType)
                     {
-                        vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(gbVmController, Resource_IDE_Controller,
+                        vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(virtualMachine, Resource_IDE_Controller,
                             "Microsoft Emulated IDE Controller", "", strControllerLun, true);
                     }
                     if (wmiSystemClassV2 == gbDiskVars.wmiType)
                     {
-                        vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(gbVmController, Resource_IDE_Controller,
+                        vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(virtualMachine, Resource_IDE_Controller,
                                                     "Microsoft:Hyper-V:Emulated IDE Controller", "", strControllerLun, true);
                     }
                 }
@@ -516,19 +516,19 @@ namespace Hypvmng
                     strControllerLun = "1";
                     if (wmiSystemClassV1 == gbDiskVars.wmiType)
                     {
-                        vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(gbVmController, Resource_IDE_Controller,
+                        vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(virtualMachine, Resource_IDE_Controller,
                                                     "Microsoft Emulated IDE Controller", "", strControllerLun, true);
                     }
                     if (wmiSystemClassV2 == gbDiskVars.wmiType)
                     {
-                        vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(gbVmController, Resource_IDE_Controller,
+                        vsmsEmulatedIDEController = Utility.GetResourceAllocationsettingData(virtualMachine, Resource_IDE_Controller,
                                                     "Microsoft:Hyper-V:Emulated IDE Controller", "", strControllerLun, true);
                     }
                 }
                 else if (strContoller.Equals("SCSI 0", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Get current VM data
-                    vsmsOldSystem = Utility.GetVirtualMachineSettings(gbVmController);
+                    vsmsOldSystem = Utility.GetVirtualMachineSettings(virtualMachine);
 
                     Logger.WriteLogLine("FIND SCSI 0");
                     strControllerLun = "0";
@@ -546,7 +546,7 @@ namespace Hypvmng
                 else if (strContoller.Equals("SCSI 1", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Get current VM data
-                    vsmsOldSystem = Utility.GetVirtualMachineSettings(gbVmController);
+                    vsmsOldSystem = Utility.GetVirtualMachineSettings(virtualMachine);
 
                     Logger.WriteLogLine("FIND SCSI 1");
                     strControllerLun = "1";
@@ -564,7 +564,7 @@ namespace Hypvmng
                 else if (strContoller.Equals("SCSI 2", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Get current VM data
-                    vsmsOldSystem = Utility.GetVirtualMachineSettings(gbVmController);
+                    vsmsOldSystem = Utility.GetVirtualMachineSettings(virtualMachine);
 
                     Logger.WriteLogLine("FIND SCSI 2");
                     strControllerLun = "2";
@@ -582,7 +582,7 @@ namespace Hypvmng
                 else if (strContoller.Equals("SCSI 3", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Get current VM data
-                    vsmsOldSystem = Utility.GetVirtualMachineSettings(gbVmController);
+                    vsmsOldSystem = Utility.GetVirtualMachineSettings(virtualMachine);
 
                     Logger.WriteLogLine("FIND SCSI 3");
                     strControllerLun = "3";
@@ -655,14 +655,14 @@ namespace Hypvmng
                                 inParams["ResourcesettingData"] = nRec;
                             }
 
-                            inParams["TargetSystem"] = gbVmController.Path.Path;
+                            inParams["TargetSystem"] = virtualMachine.Path.Path;
                             outParams = gbDiskVars.m_virtualSystemService.InvokeMethod("AddVirtualSystemResources", inParams, null);
                         }
                         if (wmiSystemClassV2 == gbDiskVars.wmiType)
                         {
 
                             Logger.WriteLogLine("Prepare AddResourceSettings");
-                            vsmsOldSystem = Utility.GetVirtualMachineSettings(gbVmController);
+                            vsmsOldSystem = Utility.GetVirtualMachineSettings(virtualMachine);
                             inParams = gbDiskVars.m_virtualSystemService.GetMethodParameters("AddResourceSettings");
                             if (1000 == nPhyHardDiskNum)
                             {
@@ -879,7 +879,7 @@ namespace Hypvmng
                                     inParams["ResourcesettingData"] = nRec;
                                 }
 
-                                inParams["TargetSystem"] = gbVmController.Path.Path;
+                                inParams["TargetSystem"] = virtualMachine.Path.Path;
                                 outParams = gbDiskVars.m_virtualSystemService.InvokeMethod("AddVirtualSystemResources", inParams, null);
                             }
                             if (wmiSystemClassV2 == gbDiskVars.wmiType)
@@ -913,7 +913,7 @@ namespace Hypvmng
 
                         if (wmiSystemClassV2 == gbDiskVars.wmiType)
                         {
-                            SetGeneration2BootOrder(gbVmController, gbDiskVars);
+                            SetGeneration2BootOrder(virtualMachine, gbDiskVars);
                         }
                     }
                 }
@@ -924,9 +924,9 @@ namespace Hypvmng
             {
                 inParams.Dispose();
             }
-            if (gbVmController != null)
+            if (virtualMachine != null)
             {
-                gbVmController.Dispose();
+                virtualMachine.Dispose();
             }
             if (PhyHardDiskObj != null)
             {
@@ -1031,8 +1031,8 @@ namespace Hypvmng
             }
 
             // Get target VM object
-            ManagementObject gbVmController = Utility.GetTargetComputer(inStrVmName, gbVars.m_MngScope, inStrIdGuid, false);
-            if (null == gbVmController)
+            ManagementObject virtualMachine = Utility.GetTargetComputer(inStrVmName, gbVars.m_MngScope, inStrIdGuid, false);
+            if (null == virtualMachine)
             {
                 nRetCode = ErrorCodes.ErrorFindVm;
             }
@@ -1042,7 +1042,7 @@ namespace Hypvmng
                 ManagementObjectCollection snapshots;
                 // The snapshot collection from this call is not used below. The checkpoint is
                 // looked up again by GetCheckPointObject.
-                Utility.GetVirtualSystemSnapshot(gbVmController, strChekpointUUIID, out snapshots, false, gbVars.wmiType);
+                Utility.GetVirtualSystemSnapshot(virtualMachine, strChekpointUUIID, out snapshots, false, gbVars.wmiType);
 
                 // get checkpoint snapshot by name
                 ManagementObject checkpoint = null;
@@ -1066,7 +1066,7 @@ namespace Hypvmng
                             Logger.WriteLogLine("Calling ApplyVirtualSystemSnapshot");
                             inParams = gbVars.m_virtualSystemService.GetMethodParameters("ApplyVirtualSystemSnapshot");
                             inParams["SnapshotSettingData"] = checkpoint.Path.Path;
-                            inParams["ComputerSystem"] = gbVmController.Path.Path;
+                            inParams["ComputerSystem"] = virtualMachine.Path.Path;
 
                             // Execute the method
                             outParams = gbVars.m_virtualSystemService.InvokeMethod("ApplyVirtualSystemSnapshot", inParams, null);
@@ -1114,9 +1114,9 @@ namespace Hypvmng
                 outParams.Dispose();
             }
 
-            if (gbVmController != null)
+            if (virtualMachine != null)
             {
-                gbVmController.Dispose();
+                virtualMachine.Dispose();
             }
 
 
