@@ -19,7 +19,6 @@ namespace Hypvmng
             
             objReferencePoints = null;
             int nStatus = 0;
-            List<VmCheckPointData> objStruct = new List<VmCheckPointData>();
             // BeginNewSession returns 4 for bad credentials and 100 for an already open session;
             // any other positive value is passed back to the caller unchanged, and 100 is treated
             // the same as a fresh success.
@@ -596,9 +595,9 @@ namespace Hypvmng
                                 {
                                     if (vmItems["ResourceSubType"].ToString() == "Microsoft Virtual Hard Disk")
                                     {
-                                        string[] array = (string[])vmItems["Connection"];
-                                        System.Console.WriteLine(array[0]);
-                                        lstVirtualDisks.Add(array[0]);
+                                        string[] connections = (string[])vmItems["Connection"];
+                                        System.Console.WriteLine(connections[0]);
+                                        lstVirtualDisks.Add(connections[0]);
                                     }
                                 }
                                 catch (Exception dex)
@@ -621,9 +620,9 @@ namespace Hypvmng
                                 {
                                     // Only the first HostResource entry of each storage item is
                                     // kept. Items without one throw and are skipped silently.
-                                    string[] array = (string[])vmItems["HostResource"];
-                                    System.Console.WriteLine(array[0]);
-                                    lstVirtualDisks.Add(array[0]);
+                                    string[] hostResources = (string[])vmItems["HostResource"];
+                                    System.Console.WriteLine(hostResources[0]);
+                                    lstVirtualDisks.Add(hostResources[0]);
                                 }
                                 catch (Exception dex)
                                 {
