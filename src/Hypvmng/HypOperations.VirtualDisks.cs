@@ -223,26 +223,26 @@ namespace Hypvmng
                             inParams = gbDiskVars.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                             if (1000 == nPhyHardDiskNum)
                             {
-                                String[] nRec = new String[1];
-                                nRec[0] = GetOpticalDrive(gbDiskVars.m_MngScope, "", vsmsEmulatedIDEController.Path.Path,
+                                String[] strResourceSettings = new String[1];
+                                strResourceSettings[0] = GetOpticalDrive(gbDiskVars.m_MngScope, "", vsmsEmulatedIDEController.Path.Path,
                                             String.Format("{0}", nControllerUnitNum), gbDiskVars);
-                                inParams["ResourcesettingData"] = nRec;
+                                inParams["ResourcesettingData"] = strResourceSettings;
                             }
                             else if (-1 == nPhyHardDiskNum)
                             {
-                                String[] nRec = new String[1];
-                                nRec[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
+                                String[] strResourceSettings = new String[1];
+                                strResourceSettings[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
                                                 "Microsoft Synthetic Disk Drive", "", vsmsEmulatedIDEController.Path.Path,
                                                 String.Format("{0}", nControllerUnitNum), gbDiskVars, false);
-                                inParams["ResourcesettingData"] = nRec;
+                                inParams["ResourcesettingData"] = strResourceSettings;
                             }
                             else
                             {
-                                String[] nRec = new String[1];
-                                nRec[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
+                                String[] strResourceSettings = new String[1];
+                                strResourceSettings[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
                                     "Microsoft Physical Disk Drive", PhyHardDiskObj.Path.Path, vsmsEmulatedIDEController.Path.Path,
                                     String.Format("{0}", nControllerUnitNum), gbDiskVars, false);
-                                inParams["ResourcesettingData"] = nRec;
+                                inParams["ResourcesettingData"] = strResourceSettings;
                             }
 
                             inParams["TargetSystem"] = virtualMachine.Path.Path;
@@ -258,29 +258,29 @@ namespace Hypvmng
                             inParams = gbDiskVars.m_virtualSystemService.GetMethodParameters("AddResourceSettings");
                             if (1000 == nPhyHardDiskNum)
                             {
-                                String[] nRec = new String[1];
-                                nRec[0] = GetOpticalDrive(gbDiskVars.m_MngScope, "", vsmsEmulatedIDEController.Path.Path,
+                                String[] strResourceSettings = new String[1];
+                                strResourceSettings[0] = GetOpticalDrive(gbDiskVars.m_MngScope, "", vsmsEmulatedIDEController.Path.Path,
                                             String.Format("{0}", nControllerUnitNum), gbDiskVars);
-                                inParams["ResourceSettings"] = nRec;
+                                inParams["ResourceSettings"] = strResourceSettings;
                             }
                             else if (-1 == nPhyHardDiskNum)
                             {
                                 Logger.WriteLogLine("Setting up DiskSynthetic2, " + vsmsEmulatedIDEController.Path.Path);
-                                String[] nRec = new String[1];
-                                nRec[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
+                                String[] strResourceSettings = new String[1];
+                                strResourceSettings[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
                                                 "Microsoft:Hyper-V:Synthetic Disk Drive", "", vsmsEmulatedIDEController.Path.Path,
                                                 String.Format("{0}", nControllerUnitNum), gbDiskVars, false);
 
-                                inParams["ResourceSettings"] = nRec;
+                                inParams["ResourceSettings"] = strResourceSettings;
                             }
                             else
                             {
-                                String[] nRec = new String[1];
-                                nRec[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
+                                String[] strResourceSettings = new String[1];
+                                strResourceSettings[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
                                     "Microsoft:Hyper-V:Physical Disk Drive", PhyHardDiskObj.Path.Path, vsmsEmulatedIDEController.Path.Path,
                                     String.Format("{0}", nControllerUnitNum), gbDiskVars, false);
 
-                                inParams["ResourceSettings"] = nRec;
+                                inParams["ResourceSettings"] = strResourceSettings;
                             }
 
                             inParams["AffectedConfiguration"] = vsmsOldSystem.Path.Path;
@@ -329,28 +329,28 @@ namespace Hypvmng
                                 inParams = gbDiskVars.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                                 if (1000 == nPhyHardDiskNum)
                                 {
-                                    String[] nRec = new String[1];
-                                    nRec[0] = GetOpticalDrive(gbDiskVars.m_MngScope, "", vsmsEmulatedIDEController.Path.Path,
+                                    String[] strResourceSettings = new String[1];
+                                    strResourceSettings[0] = GetOpticalDrive(gbDiskVars.m_MngScope, "", vsmsEmulatedIDEController.Path.Path,
                                                 String.Format("{0}", nControllerUnitNum), gbDiskVars);
-                                    inParams["ResourcesettingData"] = nRec;
+                                    inParams["ResourcesettingData"] = strResourceSettings;
                                 }
                                 else if (-1 == nPhyHardDiskNum)
                                 {
-                                    String[] nRec = new String[1];
-                                    nRec[0] = GetDiskSettings(gbDiskVars.m_MngScope, 21,
+                                    String[] strResourceSettings = new String[1];
+                                    strResourceSettings[0] = GetDiskSettings(gbDiskVars.m_MngScope, 21,
                                         "Microsoft Virtual Hard Disk", strVirtualDiskFile, vsmsDefineSystem.Path.Path, "",
                                         gbDiskVars, true);
 
-                                    inParams["ResourcesettingData"] = nRec;
+                                    inParams["ResourcesettingData"] = strResourceSettings;
                                 }
                                 else
                                 {
-                                    String[] nRec = new String[1];
-                                    nRec[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
+                                    String[] strResourceSettings = new String[1];
+                                    strResourceSettings[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
                                         "Microsoft Physical Disk Drive", PhyHardDiskObj.Path.Path, vsmsEmulatedIDEController.Path.Path, String.Format("{0}", nControllerUnitNum),
                                         gbDiskVars, false);
 
-                                    inParams["ResourcesettingData"] = nRec;
+                                    inParams["ResourcesettingData"] = strResourceSettings;
                                 }
 
                                 inParams["TargetSystem"] = virtualMachine.Path.Path;
@@ -360,12 +360,12 @@ namespace Hypvmng
                             {
                                 Logger.WriteLogLine("Setting up AddResourceSettings, " + strVirtualDiskFile);
                                 inParams = gbDiskVars.m_virtualSystemService.GetMethodParameters("AddResourceSettings");
-                                String[] nRec = new String[1];
-                                nRec[0] = GetDiskSettings(gbDiskVars.m_MngScope, 21,
+                                String[] strResourceSettings = new String[1];
+                                strResourceSettings[0] = GetDiskSettings(gbDiskVars.m_MngScope, 21,
                                     "Microsoft:Hyper-V:Virtual Hard Disk", strVirtualDiskFile, vsmsDefineSystem.Path.Path, "",
                                     gbDiskVars, true);
 
-                                inParams["ResourceSettings"] = nRec;
+                                inParams["ResourceSettings"] = strResourceSettings;
 
                                 // Like the first call, this one passes the VM's settings path as
                                 // AffectedConfiguration.
@@ -633,26 +633,26 @@ namespace Hypvmng
                             inParams = gbDiskVars.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                             if (1000 == nPhyHardDiskNum)
                             {
-                                String[] nRec = new String[1];
-                                nRec[0] = GetOpticalDrive(gbDiskVars.m_MngScope, "", vsmsEmulatedIDEController.Path.Path,
+                                String[] strResourceSettings = new String[1];
+                                strResourceSettings[0] = GetOpticalDrive(gbDiskVars.m_MngScope, "", vsmsEmulatedIDEController.Path.Path,
                                             String.Format("{0}", nControllerUnitNum), gbDiskVars);
-                                inParams["ResourcesettingData"] = nRec;
+                                inParams["ResourcesettingData"] = strResourceSettings;
                             }
                             else if (-1 == nPhyHardDiskNum)
                             {
-                                String[] nRec = new String[1];
-                                nRec[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
+                                String[] strResourceSettings = new String[1];
+                                strResourceSettings[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
                                                 "Microsoft Synthetic Disk Drive", "", vsmsEmulatedIDEController.Path.Path,
                                                 String.Format("{0}", nControllerUnitNum), gbDiskVars, false);
-                                inParams["ResourcesettingData"] = nRec;
+                                inParams["ResourcesettingData"] = strResourceSettings;
                             }
                             else
                             {
-                                String[] nRec = new String[1];
-                                nRec[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
+                                String[] strResourceSettings = new String[1];
+                                strResourceSettings[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
                                     "Microsoft Physical Disk Drive", PhyHardDiskObj.Path.Path, vsmsEmulatedIDEController.Path.Path,
                                     String.Format("{0}", nControllerUnitNum), gbDiskVars, false);
-                                inParams["ResourcesettingData"] = nRec;
+                                inParams["ResourcesettingData"] = strResourceSettings;
                             }
 
                             inParams["TargetSystem"] = virtualMachine.Path.Path;
@@ -666,19 +666,19 @@ namespace Hypvmng
                             inParams = gbDiskVars.m_virtualSystemService.GetMethodParameters("AddResourceSettings");
                             if (1000 == nPhyHardDiskNum)
                             {
-                                String[] nRec = new String[1];
-                                nRec[0] = GetOpticalDrive(gbDiskVars.m_MngScope, "", vsmsEmulatedIDEController.Path.Path,
+                                String[] strResourceSettings = new String[1];
+                                strResourceSettings[0] = GetOpticalDrive(gbDiskVars.m_MngScope, "", vsmsEmulatedIDEController.Path.Path,
                                             String.Format("{0}", nControllerUnitNum), gbDiskVars);
-                                inParams["ResourceSettings"] = nRec;
+                                inParams["ResourceSettings"] = strResourceSettings;
                             }
                             else if (-1 == nPhyHardDiskNum && !bRemoveDisk)
                             {
                                 Logger.WriteLogLine("Setting up DiskSynthetic2, " + vsmsEmulatedIDEController.Path.Path);
-                                String[] nRec = new String[1];
-                                nRec[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
+                                String[] strResourceSettings = new String[1];
+                                strResourceSettings[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
                                                 "Microsoft:Hyper-V:Synthetic Disk Drive", "", vsmsEmulatedIDEController.Path.Path,
                                                 String.Format("{0}", nControllerUnitNum), gbDiskVars, false);
-                                inParams["ResourceSettings"] = nRec;
+                                inParams["ResourceSettings"] = strResourceSettings;
                             }
                             else if (bRemoveDisk)
                             {
@@ -804,12 +804,12 @@ namespace Hypvmng
                             }
                             else
                             {
-                                String[] nRec = new String[1];
-                                nRec[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
+                                String[] strResourceSettings = new String[1];
+                                strResourceSettings[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
                                     "Microsoft:Hyper-V:Physical Disk Drive", PhyHardDiskObj.Path.Path, vsmsEmulatedIDEController.Path.Path,
                                     String.Format("{0}", nControllerUnitNum), gbDiskVars, false);
 
-                                inParams["ResourceSettings"] = nRec;
+                                inParams["ResourceSettings"] = strResourceSettings;
                             }
 
                             inParams["AffectedConfiguration"] = vsmsOldSystem.Path.Path;
@@ -855,28 +855,28 @@ namespace Hypvmng
                                 inParams = gbDiskVars.m_virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
                                 if (1000 == nPhyHardDiskNum)
                                 {
-                                    String[] nRec = new String[1];
-                                    nRec[0] = GetOpticalDrive(gbDiskVars.m_MngScope, "", vsmsEmulatedIDEController.Path.Path,
+                                    String[] strResourceSettings = new String[1];
+                                    strResourceSettings[0] = GetOpticalDrive(gbDiskVars.m_MngScope, "", vsmsEmulatedIDEController.Path.Path,
                                                 String.Format("{0}", nControllerUnitNum), gbDiskVars);
-                                    inParams["ResourcesettingData"] = nRec;
+                                    inParams["ResourcesettingData"] = strResourceSettings;
                                 }
                                 else if (-1 == nPhyHardDiskNum)
                                 {
-                                    String[] nRec = new String[1];
-                                    nRec[0] = GetDiskSettings(gbDiskVars.m_MngScope, 21,
+                                    String[] strResourceSettings = new String[1];
+                                    strResourceSettings[0] = GetDiskSettings(gbDiskVars.m_MngScope, 21,
                                         "Microsoft Virtual Hard Disk", strVirtualDiskFile, vsmsDefineSystem.Path.Path, "",
                                         gbDiskVars, true);
 
-                                    inParams["ResourcesettingData"] = nRec;
+                                    inParams["ResourcesettingData"] = strResourceSettings;
                                 }
                                 else
                                 {
-                                    String[] nRec = new String[1];
-                                    nRec[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
+                                    String[] strResourceSettings = new String[1];
+                                    strResourceSettings[0] = GetDiskSettings(gbDiskVars.m_MngScope, 22,
                                         "Microsoft Physical Disk Drive", PhyHardDiskObj.Path.Path, vsmsEmulatedIDEController.Path.Path, String.Format("{0}", nControllerUnitNum),
                                         gbDiskVars, false);
 
-                                    inParams["ResourcesettingData"] = nRec;
+                                    inParams["ResourcesettingData"] = strResourceSettings;
                                 }
 
                                 inParams["TargetSystem"] = virtualMachine.Path.Path;
@@ -886,12 +886,12 @@ namespace Hypvmng
                             {
                                 Logger.WriteLogLine("Setting up AddResourceSettings, " + strVirtualDiskFile);
                                 inParams = gbDiskVars.m_virtualSystemService.GetMethodParameters("AddResourceSettings");
-                                String[] nRec = new String[1];
-                                nRec[0] = GetDiskSettings(gbDiskVars.m_MngScope, 21,
+                                String[] strResourceSettings = new String[1];
+                                strResourceSettings[0] = GetDiskSettings(gbDiskVars.m_MngScope, 21,
                                     "Microsoft:Hyper-V:Virtual Hard Disk", strVirtualDiskFile, vsmsDefineSystem.Path.Path, "",
                                     gbDiskVars, true);
 
-                                inParams["ResourceSettings"] = nRec;
+                                inParams["ResourceSettings"] = strResourceSettings;
 
                                 inParams["AffectedConfiguration"] = vsmsOldSystem.Path.Path;
                                 outParams = gbDiskVars.m_virtualSystemService.InvokeMethod("AddResourceSettings", inParams, null);
