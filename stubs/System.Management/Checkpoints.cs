@@ -103,8 +103,8 @@ namespace System.Management
                 snapshot["IsSaved"] = Convert.ToUInt16(system["EnabledState"]) == 2;
                 c.Ns.Add(snapshot);
                 c.Ns.Associate("Msvm_SnapshotOfVirtualSystem", "Antecedent", system, "Dependent", snapshot);
-                if (!string.IsNullOrEmpty(c.S("SnapshotSettings")))
-                    snapshot["ConsistencyLevel"] = Convert.ToUInt16(CimXml.Parse(c.S("SnapshotSettings"))["ConsistencyLevel"]);
+                if (!string.IsNullOrEmpty(c.InString("SnapshotSettings")))
+                    snapshot["ConsistencyLevel"] = Convert.ToUInt16(CimXml.Parse(c.InString("SnapshotSettings"))["ConsistencyLevel"]);
                 CopyDevices(current, snapshot);
                 NewDifferencingDisks(current, guid);
                 c.Out["ResultingSnapshot"] = snapshot.FullPath;
@@ -157,13 +157,13 @@ namespace System.Management
             Reg(VSMS, "ExportSystemDefinition", "ComputerSystem:reference,ExportDirectory,ExportSettingData", "Job:reference", c =>
             {
                 var system = Ref(c, "ComputerSystem");
-                var options = string.IsNullOrEmpty(c.S("ExportSettingData")) ? new CimInstance("Msvm_VirtualSystemExportSettingData") : CimXml.Parse(c.S("ExportSettingData"));
+                var options = string.IsNullOrEmpty(c.InString("ExportSettingData")) ? new CimInstance("Msvm_VirtualSystemExportSettingData") : CimXml.Parse(c.InString("ExportSettingData"));
                 string snapshotPath = (string)options["SnapshotVirtualSystem"], basePath = (string)options["DifferentialBackupBase"];
                 var snapshot = string.IsNullOrEmpty(snapshotPath) ? null : c.Ns.Machine.ResolveAnywhere(snapshotPath, c.Ns);
                 var basePoint = string.IsNullOrEmpty(basePath) ? null : c.Ns.Machine.ResolveAnywhere(basePath, c.Ns);
-                if (system == null || string.IsNullOrEmpty(c.S("ExportDirectory")) || (snapshotPath != null && snapshot == null) || (basePath != null && basePoint == null))
+                if (system == null || string.IsNullOrEmpty(c.InString("ExportDirectory")) || (snapshotPath != null && snapshot == null) || (basePath != null && basePoint == null))
                     return InvalidParameter;
-                string dir = c.S("ExportDirectory").TrimEnd('\\', '/');
+                string dir = c.InString("ExportDirectory").TrimEnd('\\', '/');
                 if (Equals(options["CreateVmExportSubdirectory"], true)) dir += "\\" + system["ElementName"];
                 // The definition: the system, its settings, the one snapshot named (if any), their
                 // devices and the associations among them.
@@ -197,7 +197,7 @@ namespace System.Management
             });
             Reg(VSMS, "ImportSystemDefinition", "SystemDefinitionFile,SnapshotFolder,GenerateNewSystemIdentifier:boolean", "ImportedSystem:reference,Job:reference", c =>
             {
-                string file = HostFile(c.S("SystemDefinitionFile"));
+                string file = HostFile(c.InString("SystemDefinitionFile"));
                 if (string.IsNullOrEmpty(file) || !File.Exists(file)) return InvalidParameter;
                 var xml = new XmlDocument();
                 xml.Load(file);
@@ -235,7 +235,7 @@ namespace System.Management
                         if ((string)inst["VirtualSystemType"] == "Microsoft:Hyper-V:System:Realized")
                         {
                             inst["VirtualSystemType"] = "Microsoft:Hyper-V:System:Planned";
-                            inst["SnapshotDataRoot"] = c.S("SnapshotFolder") ?? inst["SnapshotDataRoot"];
+                            inst["SnapshotDataRoot"] = c.InString("SnapshotFolder") ?? inst["SnapshotDataRoot"];
                         }
                     }
                     paths[oldPath] = c.Ns.Add(inst);

@@ -25,10 +25,10 @@ namespace System.Management
             const string portalParams = "InitiatorInstanceName,InitiatorPortalAddress,TargetPortalAddress,TargetPortalPortNumber:uint16";
             Reg(Portal, "New", portalParams + ",AuthenticationType,ChapUsername,ChapSecret", "CreatedTargetPortal:object", c =>
             {
-                if (string.IsNullOrEmpty(c.S("TargetPortalAddress"))) return InvalidParameter;
-                var portal = c.Ns.OfClass(Portal).FirstOrDefault(p => string.Equals((string)p["TargetPortalAddress"], c.S("TargetPortalAddress"), StringComparison.OrdinalIgnoreCase))
-                    ?? New(c.Ns, Portal, ("InitiatorInstanceName", c.S("InitiatorInstanceName") ?? "", true), ("InitiatorPortalAddress", c.S("InitiatorPortalAddress") ?? "", true),
-                        ("TargetPortalAddress", c.S("TargetPortalAddress"), true), ("TargetPortalPortNumber", Convert.ToUInt16(c.In["TargetPortalPortNumber"] ?? (ushort)3260), true));
+                if (string.IsNullOrEmpty(c.InString("TargetPortalAddress"))) return InvalidParameter;
+                var portal = c.Ns.OfClass(Portal).FirstOrDefault(p => string.Equals((string)p["TargetPortalAddress"], c.InString("TargetPortalAddress"), StringComparison.OrdinalIgnoreCase))
+                    ?? New(c.Ns, Portal, ("InitiatorInstanceName", c.InString("InitiatorInstanceName") ?? "", true), ("InitiatorPortalAddress", c.InString("InitiatorPortalAddress") ?? "", true),
+                        ("TargetPortalAddress", c.InString("TargetPortalAddress"), true), ("TargetPortalPortNumber", Convert.ToUInt16(c.In["TargetPortalPortNumber"] ?? (ushort)3260), true));
                 Discover(c.Ns, portal);
                 c.Out["CreatedTargetPortal"] = portal.Clone();
                 return 0;

@@ -12,7 +12,7 @@ namespace System.Management
         public CimInstance In;
         public CimInstance Out;
 
-        public string S(string name) { return In[name] as string; }
+        public string InString(string name) { return In[name] as string; }
 
         /// <summary>Answers through a finished Msvm_ConcreteJob, tied to what the job affected.</summary>
         public uint Job(params CimInstance[] affected)
@@ -132,19 +132,19 @@ namespace System.Management
             Reg("Win32_Process", "Create", "CommandLine,CurrentDirectory,ProcessStartupInformation:object", "ProcessId:uint32", c =>
             {
                 uint id = (uint)(c.Ns.OfClass("Win32_Process").Select(p => Convert.ToUInt32(p["ProcessId"])).DefaultIfEmpty(1000u).Max() + 4);
-                New(c.Ns, "Win32_Process", ("Handle", id.ToString(), true), ("ProcessId", id, false), ("CommandLine", c.S("CommandLine"), false),
-                    ("Name", (c.S("CommandLine") ?? "").Split(' ')[0], false));
+                New(c.Ns, "Win32_Process", ("Handle", id.ToString(), true), ("ProcessId", id, false), ("CommandLine", c.InString("CommandLine"), false),
+                    ("Name", (c.InString("CommandLine") ?? "").Split(' ')[0], false));
                 c.Out["ProcessId"] = id;
                 return 0;
             });
             Reg("Win32_Share", "Create", "Path,Name,Type:uint32,MaximumAllowed:uint32,Description,Password,Access:object", "", c =>
             {
-                if (c.Ns.OfClass("Win32_Share").Any(s => string.Equals((string)s["Name"], c.S("Name"), StringComparison.OrdinalIgnoreCase)))
+                if (c.Ns.OfClass("Win32_Share").Any(s => string.Equals((string)s["Name"], c.InString("Name"), StringComparison.OrdinalIgnoreCase)))
                     return 22; // duplicate share
-                if (string.IsNullOrEmpty(c.S("Path")) || string.IsNullOrEmpty(c.S("Name"))) return 21;
-                New(c.Ns, "Win32_Share", ("Name", c.S("Name"), true), ("Path", c.S("Path"), false), ("Type", c.In["Type"] ?? 0u, false),
-                    ("Description", c.S("Description"), false), ("MaximumAllowed", c.In["MaximumAllowed"], false), ("AllowMaximum", c.In["MaximumAllowed"] == null, false),
-                    ("Caption", c.S("Name"), false));
+                if (string.IsNullOrEmpty(c.InString("Path")) || string.IsNullOrEmpty(c.InString("Name"))) return 21;
+                New(c.Ns, "Win32_Share", ("Name", c.InString("Name"), true), ("Path", c.InString("Path"), false), ("Type", c.In["Type"] ?? 0u, false),
+                    ("Description", c.InString("Description"), false), ("MaximumAllowed", c.In["MaximumAllowed"], false), ("AllowMaximum", c.In["MaximumAllowed"] == null, false),
+                    ("Caption", c.InString("Name"), false));
                 return 0;
             });
             Reg("Win32_Share", "Delete", "", "", c => { c.Ns.Remove(c.Target); return 0; });

@@ -43,7 +43,7 @@ namespace System.Management
             const string IMS = "Msvm_ImageManagementService";
             Reg(IMS, "CreateVirtualHardDisk", "VirtualDiskSettingData", "Job:reference", c =>
             {
-                var vhd = CimXml.Parse(c.S("VirtualDiskSettingData"));
+                var vhd = CimXml.Parse(c.InString("VirtualDiskSettingData"));
                 var path = (string)vhd["Path"];
                 if (string.IsNullOrEmpty(path) || File.Exists(HostFile(path))) return InvalidParameter;
                 var type = Convert.ToUInt16(vhd["Type"]);
@@ -60,17 +60,17 @@ namespace System.Management
             });
             Reg(IMS, "GetVirtualHardDiskSettingData", "Path", "SettingData,Job:reference", c =>
             {
-                var vhd = ReadVhd(c.S("Path"));
+                var vhd = ReadVhd(c.InString("Path"));
                 if (vhd == null) return InvalidParameter;
                 c.Out["SettingData"] = CimXml.Write(vhd);
                 return 0;
             });
             Reg(IMS, "SetParentVirtualHardDisk", "ChildPath,ParentPath,LeafPath,IgnoreIDMismatch:boolean", "Job:reference", c =>
             {
-                var child = ReadVhd(c.S("ChildPath"));
-                if (child == null || ReadVhd(c.S("ParentPath")) == null) return InvalidParameter;
-                child["Path"] = c.S("ChildPath");
-                child["ParentPath"] = c.S("ParentPath");
+                var child = ReadVhd(c.InString("ChildPath"));
+                if (child == null || ReadVhd(c.InString("ParentPath")) == null) return InvalidParameter;
+                child["Path"] = c.InString("ChildPath");
+                child["ParentPath"] = c.InString("ParentPath");
                 child["Type"] = (ushort)4;
                 WriteVhd(child);
                 return c.Job();
@@ -118,9 +118,9 @@ namespace System.Management
                     }
                     stored["HostResource"] = given["HostResource"];
                 }
-                if (!string.IsNullOrEmpty(c.S("NewSystemSettingData")))
+                if (!string.IsNullOrEmpty(c.InString("NewSystemSettingData")))
                 {
-                    var given = CimXml.Parse(c.S("NewSystemSettingData"));
+                    var given = CimXml.Parse(c.InString("NewSystemSettingData"));
                     var settings = SettingsOf(system);
                     foreach (var root in new[] { "ConfigurationDataRoot", "SnapshotDataRoot", "SwapFileDataRoot" })
                         settings[root] = given[root];

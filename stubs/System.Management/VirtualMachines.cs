@@ -123,7 +123,7 @@ namespace System.Management
         {
             Reg(VSMS, "DefineSystem", "SystemSettings,ResourceSettings:string[],ReferenceConfiguration:reference", "ResultingSystem:reference,Job:reference", c =>
             {
-                var given = c.S("SystemSettings");
+                var given = c.InString("SystemSettings");
                 if (string.IsNullOrEmpty(given)) return InvalidParameter;
                 string guid = NewGuid();
                 var settings = CimXml.Parse(given);
@@ -172,7 +172,7 @@ namespace System.Management
             });
             Reg(VSMS, "ModifySystemSettings", "SystemSettings", "Job:reference", c =>
             {
-                var given = CimXml.Parse(c.S("SystemSettings"));
+                var given = CimXml.Parse(c.InString("SystemSettings"));
                 var stored = ByInstanceId(c.Ns, (string)given["InstanceID"]);
                 if (stored == null) return InvalidParameter;
                 stored.CopyFrom(given, "VirtualSystemIdentifier", "VirtualSystemType", "ConfigurationFile");
