@@ -57,8 +57,6 @@ namespace Hypvmng
             string strTargetMachine, string strDomain,
             string strUsername, string strPassword)
         {
-            ManagementObject virtualMachineComponent = null;
-            ManagementObject virtualMachineSettingData = null;
             strValue = "";
 
             int rc = SessionManager.BeginNewSession(strTargetMachine, strDomain,
@@ -127,12 +125,6 @@ namespace Hypvmng
                     }
                 }
             }
-
-            if (virtualMachineComponent != null)
-                virtualMachineComponent.Dispose();
-
-            if (virtualMachineSettingData != null)
-                virtualMachineSettingData.Dispose();
 
             return rc;
         }
